@@ -1,0 +1,6 @@
+using UnityEngine.Networking;
+
+public class AddQuestToPlayerMessage : MessageBase {
+    public uint cid;
+    public string quest;
+}

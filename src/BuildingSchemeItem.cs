@@ -1,0 +1,158 @@
+using UnityEngine;
+using UnityEngine.Networking;
+using System.Xml;
+
+public class BuildingSchemeItem : Item
+{
+    public static BuildingSchemeItem current = null;
+
+    public static void OnServerBuildFromScheme(NetworkMessage netMsg)
+    {
+        BuildFromSchemeMessage msg = netMsg.ReadMessage<BuildFromSchemeMessage>();
+        int cid = netMsg.conn.connectionId;
+        // xml cache
+        XmlDocument netDoc = (XmlDocument)Game.players[cid];
+        // find item
+        foreach (XmlNode _item in netDoc.GetElementsByTagName("item"))
+        {
+            if (_item.Attributes["name"].Value == msg.scheme)
+            {
+                // get building sheme item
+                BuildingSchemeItem building = Resources.Load<BuildingSchemeItem>("Items/" + msg.scheme);
+                if (building)
+                {
+                    XmlNodeList buildingsNode = netDoc.GetElementsByTagName("buildings");
+                    // check if already has one
+                    foreach (XmlNode building_ in netDoc.GetElementsByTagName("building"))
+                    {
+                        if (building_.Attributes["name"].Value == building.schemeBuilding.title)
+                        {
+                            msg.res = -1;
+                        }
+                    }
+                    // building builidng
+                    if (msg.res == 0)
+                    {
+                        XmlNode character = netDoc.GetElementsByTagName("character")[0];
+                        GameObject buildingGameObject = GameObject.Instantiate(building.schemeBuilding.gameObject, new Vector3(msg.x, msg.y, 0f), Quaternion.identity);
+                        // check collisions
+                        Collider2D[] cols = new Collider2D[1];
+                        ContactFilter2D filter;
+                        filter = new ContactFilter2D();
+                        filter.useTriggers = false;
+                        if (Physics2D.OverlapCollider(buildingGameObject.GetComponent<Collider2D>(), filter, cols) == 0)
+                        {
+                            Building newBuilding = buildingGameObject.GetComponent<Building>();
+                            newBuilding.Networkstructure = 1;
+                            newBuilding.Networkowner = character.Attributes["id"].Value;
+
+                            XmlNode buildingXmlNode = netDoc.CreateElement("building");
+                            XmlAttribute name = netDoc.CreateAttribute("name");
+                            name.Value = building.schemeBuilding.title;
+                            buildingXmlNode.Attributes.Append(name);
+                            XmlAttribute structure = netDoc.CreateAttribute("structure");
+                            structure.Value = newBuilding.structure.ToString();
+                            buildingXmlNode.Attributes.Append(structure);
+                            XmlAttribute structureMax = netDoc.CreateAttribute("structureMax");
+                            structureMax.Value = newBuilding.structureMax.ToString();
+                            buildingXmlNode.Attributes.Append(structureMax);
+                            XmlAttribute _x = netDoc.CreateAttribute("x");
+                            _x.Value = newBuilding.transform.position.x.ToString();
+                            buildingXmlNode.Attributes.Append(_x);
+                            XmlAttribute _y = netDoc.CreateAttribute("y");
+                            _y.Value = newBuilding.transform.position.y.ToString();
+                            buildingXmlNode.Attributes.Append(_y);
+
+                            buildingsNode[0].AppendChild(buildingXmlNode);
+
+                            msg.res = 1;
+
+                            // update for all observers
+                            NetworkServer.Spawn(buildingGameObject);
+                        }
+                    }
+
+                    // response
+                    NetworkServer.SendToClient(cid, 2500, msg);
+                    break;
+                }
+            }
+        }
+    }
+
+    public Building schemeBuilding;
+    private Building floatingBuilding;
+    private Collider2D buildingCollider;
+
+    public override void Use(UIInventoryItem inventoryItem)
+    {
+        foreach (GameObject building in GameObject.FindGameObjectsWithTag("Building"))
+        {
+            Building building_ = building.GetComponent<Building>();
+            if (building_.owner == Game.characterId.ToString() && schemeBuilding.title == building_.title)
+            {
+                UITchat.instance.AddTchatMessage("Un bâtiment de ce type est déjà en votre possession. Détruisez-le pour en ajouter un nouveau.", "events");
+                return;
+            }
+        }
+
+        // SET BUILDING TO PLACE IN GAME
+        UIGame.instance.ToggleInventory();
+        floatingBuilding = GameObject.Instantiate(schemeBuilding, Vector3.zero, Quaternion.identity);
+        floatingBuilding.SetPlacing(true);
+        buildingCollider = floatingBuilding.GetComponent<Collider2D>();
+        BuildingSchemeItem.current = this;
+    }
+
+    public void SetFloatingBuilding(float x, float y)
+    {
+        // update building transform
+        floatingBuilding.gameObject.SetActive(true);
+        floatingBuilding.transform.position = new Vector3(x, y, 0f);
+        Targetable targ = floatingBuilding.GetComponent<Targetable>();
+        if (!BuildingCollides())
+        {
+            targ.SetOutline(true, Color.green);
+            return;
+        }
+        targ.SetOutline(true, Color.red);
+    }
+
+    public bool BuildingCollides()
+    {
+        if (!buildingCollider)
+            return true;
+
+        ContactFilter2D filter;
+        filter = new ContactFilter2D();
+        filter.useTriggers = false;
+
+        Collider2D[] cols = new Collider2D[1];
+        return Physics2D.OverlapCollider(buildingCollider, filter, cols) > 0;
+    }
+
+    public void RemoveFloatingBuilding()
+    {
+        GameObject.DestroyImmediate(floatingBuilding.gameObject);
+        floatingBuilding = null;
+    }
+
+    public void Pose(float wantedX, float wantedY)
+    {
+        if (BuildingCollides())
+            return;
+
+        // create new building
+        RemoveFloatingBuilding();
+        BuildingSchemeItem.current = null;
+        BuildFromSchemeMessage msg = new BuildFromSchemeMessage
+        {
+            player = Player.current.netId,
+            scheme = name,
+            x = wantedX,
+            y = wantedY,
+            res = 0
+        };
+        NetworkHandler.instance.client.Send(2500, msg);
+    }
+}
