@@ -15,6 +15,8 @@ public class AreaItem : NetworkBehaviour, IPointerClickHandler, IPointerDownHand
 
     [SyncVar]
     public NetworkInstanceId owner;
+    /// Sets the owner SyncVar (written by the UNet weaver in Unity)
+    public NetworkInstanceId Networkowner { get { return owner; } set { owner = value; } }
 
     public static void OnServerPickupItem(NetworkMessage netMsg)
     {

@@ -12,12 +12,16 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
 {
     [SyncVar, Tooltip("Points de structure du bâtiment")]
     public float structure = 1;
+    /// Sets the structure SyncVar (written by the UNet weaver in Unity)
+    public float Networkstructure { get { return structure; } set { structure = value; } }
     [SyncVar, Tooltip("Points de structure max. du bâtiment")]
     public float structureMax = 500;
     [Tooltip("Intitulé du bâtiment")]
     public string title;
     [Tooltip("Propriétaire du bâtiment"), SyncVar]
     public string owner;
+    /// Sets the owner SyncVar (written by the UNet weaver in Unity)
+    public string Networkowner { get { return owner; } set { owner = value; } }
     [SyncVar] string bid;
     public bool sellMode;
 

@@ -12,6 +12,8 @@ public class Entity : NetworkBehaviour, IPointerClickHandler, IPointerEnterHandl
 	// points de vie
 	[Range(0, 1000), SyncVar, Tooltip("Points de vie")]
 	public float life = 25;
+	/// Sets the life SyncVar (written by the UNet weaver in Unity)
+	public float Networklife { get { return life; } set { life = value; } }
 
 	// points de vie maximum
 	[Range(0, 1000), SyncVar, Tooltip("Points de vie (maximum)")]

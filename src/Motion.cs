@@ -57,6 +57,8 @@ public class Motion : NetworkBehaviour {
 	// authorized moves
 	[SyncVar, Tooltip("Déplacement autorisé ?")]
 	public bool canMove = true;
+	/// Sets the canMove SyncVar (written by the UNet weaver in Unity)
+	public bool NetworkcanMove { get { return canMove; } set { canMove = value; } }
 	public int serverOrientation;
 	public bool serverMotion;
 	[Tooltip("Rafraichissement par seconde")]

@@ -56,11 +56,11 @@ public class NetworkHandler : NetworkManager {
         networkPort =1616;
 
         // Check if server
-        isServer = true;
+        isServer = Util.GetIniValue("isServer", "true").ToLower() == "true";
         // Set some properties if server
         if(isServer)
         {
-            PlayerPrefs.SetString ("web_domain", "https://game-portal.example");
+            PlayerPrefs.SetString ("web_domain", Util.GetIniValue("web_domain", "https://game-portal.example"));
             // Customizing web path for channeled data
             PlayerPrefs.SetString("web_path", PlayerPrefs.GetString("web_domain") +"/wp-content/plugins/gameapi/api/"+channel+"/");
             // Limiting the fps at 60 ( to avoid physic problems )

@@ -20,6 +20,7 @@ public class Player : Entity {
 	[Range(0f, 100f)]
 	[SyncVar]
 	public float thirst = 100f; /// The thirst gauge value
+	public float Networkthirst { get { return thirst; } set { thirst = value; } } /// Sets the thirst SyncVar (written by the UNet weaver in Unity)
 	[Range(-1f, 1f)]
 	public float karma; /// The karma factor value
 	[Range(0f, 9999999f)]
@@ -30,13 +31,16 @@ public class Player : Entity {
 	public string hair; /// The hair type
 	public string hairColor; /// The hair hexadecimal color
 	public uint cid; /// The authenticatd player's character ID
+	public string playerName { get { return title; } } /// The character's name (the entity title)
 	[SyncVar]
 	public NetworkInstanceId groupId; /// The player group's unique NetworkInstanceID
+	public NetworkInstanceId NetworkgroupId { get { return groupId; } set { groupId = value; } } /// Sets the groupId SyncVar (written by the UNet weaver in Unity)
 	[SyncVar]
 	public string currentWeapon; /// The currently equipped weapon name
 	public string deathArea; /// The area to spawn the player if he died
 	[SyncVar]
 	public string area; /// The current player area
+	public string Networkarea { get { return area; } set { area = value; } } /// Sets the area SyncVar (written by the UNet weaver in Unity)
 	public Animator skinAnimator; /// The Animator component for the player's skin
 	public Animator hairAnimator; /// The Animator component for the player's hair
 	public Targetable target; /// The targeted Targetable object

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// One program of the game (the web API stand-in or the host) run as its own process, with its output kept.
+    /// </summary>
+    public sealed class Proc : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        readonly Process process;
+        readonly List<string> output = new List<string>();
+        int seen;
+        public readonly string Name;
+
+        Proc(string name, string dll, string args)
+        {
+            Name = name;
+            var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + args)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, WorkingDirectory = Root,
+            };
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        static string FindRoot()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "Game.slnx"))) return d.FullName;
+            throw new InvalidOperationException("Game.slnx not found");
+        }
+
+        static string Built(string project, string dll) => Path.Combine(Root, project, "bin", Config, "net10.0", dll);
+
+        /// <summary>Starts the web API stand-in on a free port, keeping its files in a new folder.</summary>
+        public static Proc WebApi(out int port)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Proc p = new Proc("web", Built("stubs/WebApi", "WebApi.dll"), port + " \"" + NewFolder() + "\"");
+            p.WaitFor("127.0.0.1:" + port);
+            return p;
+        }
+
+        /// <summary>Starts the host with a new data folder holding this config.ini.</summary>
+        public static Proc Host(string name, string config, string dataFolder = null)
+        {
+            string data = dataFolder ?? NewFolder();
+            File.WriteAllText(Path.Combine(data, "config.ini"), config);
+            return new Proc(name, Built("example", "Host.dll"), "--data \"" + data + "\" --root \"" + Root + "\"") { DataFolder = data };
+        }
+
+        public string DataFolder { get; private set; }
+
+        public static string NewFolder()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        /// <summary>Types one line into the host.</summary>
+        public void Send(string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits for an output line (after the ones already matched) holding the text; returns it.</summary>
+        public string WaitFor(string text, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                lock (output)
+                    for (int i = seen; i < output.Count; i++)
+                        if (output[i].Contains(text)) { seen = i + 1; return output[i]; }
+                if (process.HasExited) break;
+                Thread.Sleep(50);
+            }
+            throw new Xunit.Sdk.XunitException(Name + ": no line with \"" + text + "\". Last lines:\n" + Tail());
+        }
+
+        /// <summary>True when a line after the ones already matched holds the text, within the time.</summary>
+        public bool Sees(string text, int seconds)
+        {
+            try { WaitFor(text, seconds); return true; }
+            catch (Xunit.Sdk.XunitException) { return false; }
+        }
+
+        public string Tail(int n = 40)
+        {
+            lock (output) return string.Join("\n", output.Skip(Math.Max(0, output.Count - n)));
+        }
+
+        public bool Exited => process.HasExited;
+
+        public void Dispose()
+        {
+            try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(5000); } }
+            catch (InvalidOperationException) { }
+        }
+    }
+}
