@@ -39,7 +39,8 @@ public class Skill : NetworkBehaviour {
     protected float cooldownTimer = Mathf.Infinity;
 
     /// <summary>
-    /// True once the local player's own skill is shown in the skill list (clients only).
+    /// True once this skill needs no more showing: shown in the local player's skill list, or
+    /// not the local player's, or on the server.
     /// </summary>
     bool shownInUI = false;
 
@@ -185,9 +186,10 @@ public class Skill : NetworkBehaviour {
             shownInUI = true;
             return;
         }
-        if (Player.current == null || UISkill.instance == null || owner != Player.current.netId) return;
+        if (Player.current == null || UISkill.instance == null) return;
+        // Skills of other players and of creatures are never shown.
         shownInUI = true;
-        if (UISkill.instance.HasSkill(this)) return;
+        if (owner != Player.current.netId || UISkill.instance.HasSkill(this)) return;
 
         foreach (UISkillItem item in UISkill.instance.skillSlots.GetComponentsInChildren<UISkillItem>(true)) {
             if (item.skill && item.skill.title == title) {

@@ -48,7 +48,7 @@ namespace UnityEngine.Networking
         /// Connects to serverIp:serverPort in the background; the Connect handler runs once connected, the
         /// Disconnect handler if it cannot connect
         /// </summary>
-        public void Connect(string serverIp, int serverPort)
+        internal void Connect(string serverIp, int serverPort)
         {
             m_Connection = new NetworkConnection();
             m_Connection.connectionId = 1;
@@ -235,16 +235,6 @@ namespace UnityEngine.Networking
         static NetworkConnection s_ReadyConnection;
         static bool s_IsReady;
         static bool s_IsSpawnFinished;
-
-        /// <summary>
-        /// Has this client told the server it is ready?
-        /// </summary>
-        public static bool ready { get { return s_IsReady; } }
-
-        /// <summary>
-        /// The connection that was made ready
-        /// </summary>
-        public static NetworkConnection readyConnection { get { return s_ReadyConnection; } }
 
         /// <summary>
         /// This client's object of netId (null if none)

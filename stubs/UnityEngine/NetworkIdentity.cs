@@ -55,12 +55,12 @@ namespace UnityEngine.Networking
         /// <summary>
         /// On the client, the connection to the server of the local player
         /// </summary>
-        public NetworkConnection connectionToServer { get { return m_ConnectionToServer; } }
+        internal NetworkConnection connectionToServer { get { return m_ConnectionToServer; } }
 
         /// <summary>
         /// The player controller id of a player object
         /// </summary>
-        public short playerControllerId { get { return m_PlayerId; } }
+        internal short playerControllerId { get { return m_PlayerId; } }
 
         /// <summary>
         /// The id of the prefab the clients make this object from

@@ -68,14 +68,6 @@ namespace UnityEngine.Networking
             msg.Deserialize(reader);
             return msg;
         }
-
-        /// <summary>
-        /// Reads the payload into msg
-        /// </summary>
-        public void ReadMessage<TMsg>(TMsg msg) where TMsg : MessageBase
-        {
-            msg.Deserialize(reader);
-        }
     }
 
     /// <summary>
@@ -227,11 +219,6 @@ namespace UnityEngine.Networking
                 // Unity logs an exception thrown by a handler and goes on with the next frame
                 Debug.LogError(e.ToString());
             }
-        }
-
-        public override string ToString()
-        {
-            return string.Format("hostId: {0} connectionId: {1} isReady: {2}", hostId, connectionId, isReady);
         }
     }
 
