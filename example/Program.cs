@@ -41,10 +41,13 @@ public static class Program
         Engine.Init(Path.GetFullPath(root), Path.GetFullPath(data));
         SceneManager.LoadScene(FirstScene);
         var clock = System.Diagnostics.Stopwatch.StartNew();
+        string scene = null;
         while (!Engine.QuitRequested)
         {
             long frameStart = clock.ElapsedMilliseconds;
             Engine.Step();
+            if (SceneManager.GetActiveScene().name != scene)
+                Console.WriteLine("scene: " + (scene = SceneManager.GetActiveScene().name));
             while (Time.time >= waitUntil && lines.TryDequeue(out string line))
             {
                 try { Run(line); }
@@ -96,8 +99,12 @@ public static class Program
                 Input.ClickMouse(0);
                 break;
             case "wait": waitUntil = Time.time + float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); break;
-            case "scene": Console.WriteLine("scene: " + SceneManager.GetActiveScene().name); break;
             case "show": Show(w.Count > 1 ? Find(w[1]) : null); break;
+            case "list":
+                var names = new List<string>();
+                foreach (GameObject go in GameObject.FindGameObjectsWithTag(w[1])) names.Add(go.name);
+                Console.WriteLine(w[1] + ": " + names.Count + " [" + string.Join(", ", names) + "]");
+                break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("host: unknown verb " + w[0]); break;
         }
