@@ -86,7 +86,7 @@ namespace Tests
         }
 
         /// <summary>Waits for an output line (after the ones already matched) holding the text; returns it.</summary>
-        public string WaitFor(string text, int seconds = 30)
+        public string WaitFor(string text, double seconds = 30)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < until)
@@ -101,7 +101,7 @@ namespace Tests
         }
 
         /// <summary>True when a line after the ones already matched holds the text, within the time.</summary>
-        public bool Sees(string text, int seconds)
+        public bool Sees(string text, double seconds)
         {
             try { WaitFor(text, seconds); return true; }
             catch (Xunit.Sdk.XunitException) { return false; }
@@ -118,6 +118,114 @@ namespace Tests
         {
             try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(5000); } }
             catch (InvalidOperationException) { }
+        }
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// The web API stand-in and the game server, started once for all tests (the server keeps port 1616).
+    /// </summary>
+    public sealed class GameServer : IDisposable
+    {
+        public readonly Proc Web;
+        public readonly int WebPort;
+        public Proc Server { get; private set; }
+
+        public GameServer()
+        {
+            Web = Proc.WebApi(out WebPort);
+            StartServer();
+        }
+
+        public void StartServer()
+        {
+            Server = Proc.Host("server", "isServer=true\nweb_domain=http://127.0.0.1:" + WebPort + "\n");
+            Server.WaitFor("scene: carte du jeu");
+            Web.WaitFor("load_world.php");
+        }
+
+        /// <summary>Quits the server as its operator would.</summary>
+        public void StopServer()
+        {
+            Server.Send("quit");
+            for (int i = 0; i < 100 && !Server.Exited; i++) Thread.Sleep(100);
+            Server.Dispose();
+        }
+
+        /// <summary>A client showing the login screen, connected.</summary>
+        public Proc Client(string name = "client")
+        {
+            Proc c = Proc.Host(name, "isServer=false\n");
+            c.WaitFor("scene: connexion au jeu");
+            c.Shows("/Menu principal/Statut", "Connecté au serveur");
+            return c;
+        }
+
+        /// <summary>Registers an account, logs in, creates a character and plays it; returns at "carte du jeu".</summary>
+        public Proc Player(string character, string clientName = "client")
+        {
+            Proc c = Client(clientName);
+            string account = "u" + character;
+            c.Register(account, account + "@example.org", "secret12", "secret12");
+            c.WaitFor("Utilisateur inscrit avec succès");
+            c.Login(account, "secret12");
+            c.WaitFor("scene: selection du personnage");
+            c.Send("click /Selection/UI/Creer");
+            c.WaitFor("scene: creation du personnage");
+            c.Send("type /Creation/UI/Nom " + character);
+            c.Send("click /Creation/UI/Valider");
+            c.WaitFor("scene: selection du personnage");
+            c.Shows("/Selection/UI/Nom", character);
+            c.Send("click /Selection/UI/Jouer");
+            c.WaitFor("scene: carte du jeu");
+            c.Shows("/Canvas/HUD/Nom", character);
+            return c;
+        }
+
+        public void Dispose()
+        {
+            Server?.Dispose();
+            Web.Dispose();
+        }
+
+        public static string NewName() => "P" + Guid.NewGuid().ToString("N").Substring(0, 7);
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameServer> { }
+
+    public static class Typing
+    {
+        public static void Register(this Proc c, string user, string email, string pw, string conf)
+        {
+            c.Send("click \"/Menu principal/BoutonPlus\"");
+            c.Send("click \"/Menu principal/Plus/BoutonInscription\"");
+            c.Send("type \"/Menu principal/Inscription/Identifiant\" \"" + user + "\"");
+            c.Send("type \"/Menu principal/Inscription/Email\" \"" + email + "\"");
+            c.Send("type \"/Menu principal/Inscription/MotDePasse\" \"" + pw + "\"");
+            c.Send("type \"/Menu principal/Inscription/Confirmation\" \"" + conf + "\"");
+            c.Send("click \"/Menu principal/Inscription/Valider\"");
+        }
+
+        public static void Login(this Proc c, string user, string pw)
+        {
+            c.Send("type \"/Menu principal/Identifiant\" \"" + user + "\"");
+            c.Send("type \"/Menu principal/MotDePasse\" \"" + pw + "\"");
+            c.Send("click \"/Menu principal/Connexion\"");
+        }
+
+        /// <summary>Asks the host to show an object until a line holds the text.</summary>
+        public static string Shows(this Proc c, string path, string text, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                c.Send("show \"" + path + "\"");
+                try { return c.WaitFor(text, 0.3); }
+                catch (Xunit.Sdk.XunitException) when (DateTime.UtcNow < until) { }
+            }
         }
     }
 }
