@@ -56,6 +56,8 @@ public static class Program
             long spent = clock.ElapsedMilliseconds - frameStart;
             if (spent < 16) Thread.Sleep((int)(16 - spent));
         }
+        // A second more of frames: OnApplicationQuit runs and the requests it sends are answered.
+        for (float end = Time.time + 1f; Time.time < end; Thread.Sleep(16)) Engine.Step();
         return 0;
     }
 
@@ -102,7 +104,7 @@ public static class Program
             case "show": Show(w.Count > 1 ? Find(w[1]) : null); break;
             case "list":
                 var names = new List<string>();
-                foreach (GameObject go in GameObject.FindGameObjectsWithTag(w[1])) names.Add(go.name);
+                foreach (GameObject go in GameObject.FindGameObjectsWithTag(w[1])) names.Add(go.name + " " + (Vector2)go.transform.position);
                 Console.WriteLine(w[1] + ": " + names.Count + " [" + string.Join(", ", names) + "]");
                 break;
             case "quit": Application.Quit(); break;

@@ -12,7 +12,7 @@ using UnityEngine.EventSystems;
 ///   the network.
 /// 
 /// </summary>
-public class Player : Entity {
+public class Player : Entity, IPointerClickHandler {
 	public static Player current; /// The local player instance
 	[Range(0f, 100f)]
 	[SyncVar]

@@ -341,9 +341,7 @@ public class World : MonoBehaviour {
             Game.worldDocument.LoadXml(response);
             foreach (XmlNode node in Game.worldDocument.GetElementsByTagName("building")) {
                 Building prefab = Resources.Load<Building>("Buildings/" + node.Attributes["name"].Value);
-                // The decimal point is swapped for a comma before parsing, so this parse works
-                // only under a culture that uses a comma separator.
-                Vector3 pos = new Vector3((float)Convert.ToDouble(node.Attributes["x"].Value.Replace(".",",")), (float)Convert.ToDouble(node.Attributes["y"].Value.Replace(".", ",")), 0);
+                Vector3 pos = new Vector3(Util.ToFloat(node.Attributes["x"].Value), Util.ToFloat(node.Attributes["y"].Value), 0);
                 GameObject newBuild = Instantiate(prefab.gameObject, pos, Quaternion.identity);
                 Building build = newBuild.GetComponent<Building>();
                 var ne = newBuild.AddComponent<NetworkEntity>();
@@ -379,7 +377,7 @@ public class World : MonoBehaviour {
             var pgroup = group.GetComponent<PlayerGroup>();
             XmlElement groupNode = xmlDoc.CreateElement("group");
             var playersCids = new List<string>();
-            foreach (var player in pgroup.requestingPlayers) {
+            foreach (var player in pgroup.players) {
                 var go = NetworkServer.FindLocalObject(player.player);
                 playersCids.Add(go.GetComponent<Player>().cid.ToString());
             }
@@ -406,7 +404,7 @@ public class World : MonoBehaviour {
 
             var itemNodes = Building.GetBuildingItemNodes(b, true);
             foreach (var item in itemNodes) {
-                node.AppendChild(item);
+                node.AppendChild(xmlDoc.ImportNode(item, true));
             }
             var definitionNodes = Building.GetBuildingItemNodes(b, false);
             var i = 0;

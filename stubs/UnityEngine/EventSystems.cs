@@ -222,7 +222,7 @@ namespace UnityEngine.EventSystems {
         /// <summary>
         /// A pointer event at an object's screen point (the mouse moves there): for a UI object (a RectTransform,
         /// or under a Canvas) its world position, as on an overlay canvas, with no camera; for a world object the
-        /// main camera's view of its position, with that camera.
+        /// main camera's view of its position, with that camera (or the mouse, if already over its collider).
         /// </summary>
         private static PointerEventData PointerAt(GameObject go) {
             PointerEventData data = new PointerEventData(current);
@@ -234,6 +234,8 @@ namespace UnityEngine.EventSystems {
             else {
                 Camera cam = Camera.main;
                 data.position = cam != null ? (Vector2)cam.WorldToScreenPoint(p) : new Vector2(p.x, p.y);
+                Collider2D col = go.GetComponent<Collider2D>();
+                if (cam != null && col != null && col.OverlapPoint(cam.ScreenToWorldPoint(Input.mousePosition))) data.position = Input.mousePosition;
                 data.pressEventCamera = cam;
             }
             Input.SetMousePosition(data.position);
