@@ -96,6 +96,18 @@ namespace Tests
             Assert.EndsWith("Texte: <color=green>" + n1 + "</color> : bonjour espèce d'*****",
                 p2.Shows("/Canvas/Tchat/Zone/Texte", n1 + "</color> : bonjour espèce d'*****"));
         }
+
+        [Fact]
+        public void SwitchTargetThenContextMenuListsThePlayersActions()
+        {
+            using Proc p1 = game.Player(GameServer.NewName(), "p1");
+            using Proc p2 = game.Player(GameServer.NewName(), "p2");
+            for (int i = 0; i < 2; i++)
+                foreach (string line in new[] { "axis SwitchTarget 1", "wait 0.2", "axis SwitchTarget 0", "wait 0.2" }) p1.Send(line);
+            p1.Send("button ContextualMenu");
+            p1.Shows("/Canvas/MenuContextuel", "Rejoindre le groupe");
+            p1.Shows("/Canvas/MenuContextuel", "Échanger des objets");
+        }
     }
 
     public static class WorldTyping
