@@ -41,7 +41,8 @@ public class NetworkHandler : NetworkManager {
     /// </summary>
     void Awake()
     {
-        // Init singleton
+        // Init singleton: a handler kept from an earlier load of this scene gives way, its client closed
+        if (instance) { instance.client?.Disconnect(); Destroy(instance.gameObject); }
         instance = this;
         // Set this game object as not destroyable
         DontDestroyOnLoad(gameObject);
