@@ -346,10 +346,10 @@ public class NetworkHandler : NetworkManager {
     {
         client.Disconnect();
         connection = null;
-        DestroyImmediate(GameObject.Find("Son"));
         // Load first
         if (!SceneManager.GetActiveScene().name.Equals("connexion au jeu"))
         {
+            DestroyImmediate(GameObject.Find("Son"));
             SceneManager.LoadScene("connexion au jeu");
         }
         StartCoroutine (Reconnect ());
@@ -361,7 +361,6 @@ public class NetworkHandler : NetworkManager {
     /// <param name="conn">Pointer to the network connection</param>
     /// <param name="errorCode">Error code.</param>
     public override void OnClientError(NetworkConnection conn, int errorCode) {
-        DestroyImmediate(GameObject.Find("Son"));
         Debug.Log("network status");
         Debug.Log(errorCode);
         client.Disconnect();
@@ -369,6 +368,7 @@ public class NetworkHandler : NetworkManager {
         // Load first
         if (!SceneManager.GetActiveScene().name.Equals("connexion au jeu"))
         {
+            DestroyImmediate(GameObject.Find("Son"));
             SceneManager.LoadScene("connexion au jeu");
         }
         StartCoroutine (Reconnect ());
