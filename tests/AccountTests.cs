@@ -36,9 +36,9 @@ namespace Tests
             finally { if (game.Server.Exited) game.StartServer(); }
             c.Shows(Menu + "/Statut", "Connecté au serveur");
             c.Send("list Untagged");
-            string[] objects = c.WaitFor("Untagged:").Split(',', '[', ']').Select(s => s.Trim()).ToArray();
-            Assert.Single(objects, o => o == "NetworkHandler");
-            Assert.Contains("Son", objects);
+            string objects = c.WaitFor("Untagged:");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(objects, @"\bNetworkHandler \("));
+            Assert.Contains("Son (", objects);
             c.Login(name, "secret12");
             c.WaitFor("scene: selection du personnage");
         }

@@ -107,6 +107,12 @@ namespace Tests
             catch (Xunit.Sdk.XunitException) { return false; }
         }
 
+        /// <summary>The first output line holding the text, matched or not (null if none).</summary>
+        public string First(string text)
+        {
+            lock (output) return output.FirstOrDefault(l => l.Contains(text));
+        }
+
         public string Tail(int n = 40)
         {
             lock (output) return string.Join("\n", output.Skip(Math.Max(0, output.Count - n)));

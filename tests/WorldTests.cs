@@ -38,13 +38,14 @@ namespace Tests
         public void CharacterComesBackWhereItLeft()
         {
             string name = GameServer.NewName();
-            string at;
+            string at, uid;
             using (Proc c = game.Player(name))
             {
                 c.Move("Vertical", 1, 1);
                 at = c.Position(name);
+                uid = System.Text.RegularExpressions.Regex.Match(c.First("uid=\""), "uid=\"(\\d+)\"").Groups[1].Value;
             }
-            game.Web.WaitFor("save_character.php -> 200");
+            game.Web.WaitFor("save_character.php -> 200 uid=" + uid + " ");
             using Proc again = game.Client();
             again.Login("u" + name, "secret12");
             again.WaitFor("scene: selection du personnage");
