@@ -49,6 +49,7 @@ namespace Tests
             using Proc again = game.Client();
             again.Login("u" + name, "secret12");
             again.WaitFor("scene: selection du personnage");
+            again.Shows("/Selection/UI/Nom", name);
             again.Send("click /Selection/UI/Jouer");
             again.WaitFor("scene: carte du jeu");
             Assert.NotEqual("(25.0, 25.0)", at);
