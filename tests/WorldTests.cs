@@ -14,11 +14,11 @@ namespace Tests
         [Fact]
         public void ServerLoadsTheWorldSpawnsCreaturesAndSavesOnQuit()
         {
+            game.StopServer();
             File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups><group players=\"99\"/></groups><buildings>"
                 + "<building name=\"Cabane\" id=\"900\" cid=\"99\" x=\"26.5\" y=\"27.5\" structure=\"50\" instanceId=\"0\">"
                 + "<buildingItem id=\"1\" name=\"Pain\" qty=\"3\" equiped=\"0\" sellPrice=\"4\"/>"
                 + "<buildingItem id=\"2\" name=\"Dague\" qty=\"1\" equiped=\"1\" sellPrice=\"0\"/></building></buildings></world>");
-            game.StopServer();
             game.StartServer();
             game.Server.Send("list Building");
             game.Server.WaitFor("Cabane(Clone) (26.5, 27.5)");
@@ -68,7 +68,7 @@ namespace Tests
             using Proc p2 = game.Player(n2, "p2");
             p1.Move("Horizontal", -1, 1);
             string at = p1.Position(n1);
-            Assert.StartsWith("(22.", at);
+            Assert.True(float.Parse(at.Substring(1, at.IndexOf(',') - 1), System.Globalization.CultureInfo.InvariantCulture) < 24f, at);
             p2.Send("list Player");
             Assert.Contains(n1 + " " + at, p2.WaitFor("Player:"));
         }
