@@ -105,6 +105,7 @@ public static class Program
                 foreach (GameObject go in GameObject.FindGameObjectsWithTag(w[1])) names.Add(go.name);
                 Console.WriteLine(w[1] + ": " + names.Count + " [" + string.Join(", ", names) + "]");
                 break;
+            case "field": Field(Find(w[1]), w[2], w[3]); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("host: unknown verb " + w[0]); break;
         }
@@ -139,6 +140,21 @@ public static class Program
         else if (text && !string.IsNullOrEmpty(text.text)) Console.WriteLine(path + ": " + text.text);
         if (toggle) Console.WriteLine(path + " (" + (toggle.isOn ? "x" : " ") + ")");
         foreach (Transform c in t) ShowTree(c, path + "/" + c.name);
+    }
+
+    /// <summary>
+    /// Prints a field or property of a component, as the inspector shows it.
+    /// </summary>
+    static void Field(GameObject go, string component, string member)
+    {
+        foreach (Component c in go.GetComponents<Component>())
+        {
+            if (c.GetType().Name != component) continue;
+            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var f = c.GetType().GetField(member, all);
+            object v = f != null ? f.GetValue(c) : c.GetType().GetProperty(member, all)?.GetValue(c);
+            Console.WriteLine(go.name + " " + component + "." + member + " = " + v);
+        }
     }
 
     static List<string> Split(string line)

@@ -341,7 +341,8 @@ namespace UnityEngine.EventSystems {
         /// <summary>
         /// Drags an object onto another: press on the first, OnBeginDrag and OnDrag on the dragged object (the first
         /// of the object and its parents handling drags, which becomes pointerDrag), the pointer moves onto the
-        /// target, release: OnPointerUp, OnDrop on the target (or its first parent handling it), OnEndDrag.
+        /// target, release: OnPointerUp, OnDrop on the target (or its first parent handling it), OnEndDrag, and
+        /// Input.GetMouseButtonUp(0) in the next frame.
         /// </summary>
         public static void DragAndDrop(GameObject from, GameObject to) {
             if (from == null || to == null) {
@@ -383,6 +384,7 @@ namespace UnityEngine.EventSystems {
                 Execute<IEndDragHandler>(dragged, h => h.OnEndDrag(data));
             }
             data.pointerDrag = null;
+            Input.ClickMouse(0);
         }
     }
 }
