@@ -682,9 +682,9 @@ public class NetworkHandler : NetworkManager {
             {
                 // Consume item
                 UseItemMessage useLure = new UseItemMessage() { item = msg.lure, offset=0, user =msg.player};
-                UIInventory.ServerUseItem(connection, useLure);
+                UIInventory.ServerUseItem(netMsg.conn, useLure);
                 UseItemMessage useRod = new UseItemMessage() { item = msg.rod, offset = 0, user = msg.player };
-                UIInventory.ServerUseItem(connection, useRod);
+                UIInventory.ServerUseItem(netMsg.conn, useRod);
                 // Send to server a do action message
                 NetworkActionMessage amsg = new NetworkActionMessage() { actionId = msg.actionId, player = msg.player };
                 ActionManager.instance.ServerDoAction(amsg);

@@ -207,7 +207,7 @@ public class UICraft : MonoBehaviour
         UISkill.ServerUseSkill(useSkillMsg, craftSkill);
 
         // Send message back to client to notify it
-        NetworkHandler.instance.client.Send(CraftItemMsgType, msg);
+        NetworkServer.SendToClient(conn.connectionId, CraftItemMsgType, msg);
     }
 
     public void OnClientCraftItem(NetworkMessage netMsg)

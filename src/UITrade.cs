@@ -97,9 +97,9 @@ public class UITrade : MonoBehaviour {
                                     int[] prices = Item.GetPrice(cost);
                                     if (b) {       
                                         uint cid = System.Convert.ToUInt32(b.owner);
-                                        UnityAction method = () => SavePlayerMoney(cid, cost);
+                                        UnityAction method = () => World.instance.StartCoroutine(SavePlayerMoney(cid, cost));
                                         if(World.instance.LoadPlayer(cid, method) != null){
-                                            SavePlayerMoney(cid, cost);
+                                            World.instance.StartCoroutine(SavePlayerMoney(cid, cost));
                                         }
                                     }
                                     RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[] { "Cornes", "Lumines", "Cranes" }, qties = prices };
@@ -124,7 +124,7 @@ public class UITrade : MonoBehaviour {
     public static IEnumerator SavePlayerMoney(uint characterId, int cost){
         foreach(XmlDocument xml in World.instance.playersToSave){
             XmlNode ch = xml.GetElementsByTagName("character") [0];
-            if(ch.Attributes["uid"].Value == characterId.ToString()){
+            if(ch.Attributes["id"].Value == characterId.ToString()){
                 ch.Attributes["money"].Value = (System.Convert.ToInt32(ch.Attributes["money"].Value) + cost).ToString();
             }
         }
