@@ -311,6 +311,7 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
             
             if(draggedItem) {
                 UIItemDropper.instance.SetDropper(eventData.position, draggedItem, OnItemDropped);
+                UIInventoryItem.currentDrag = null;
             }
         }
     }
