@@ -41,7 +41,8 @@ public class NetworkHandler : NetworkManager {
     /// </summary>
     void Awake()
     {
-        // Init singleton
+        // Init singleton: a handler kept from an earlier load of this scene gives way, its client closed
+        if (instance) { instance.client?.Disconnect(); Destroy(instance.gameObject); }
         instance = this;
         // Set this game object as not destroyable
         DontDestroyOnLoad(gameObject);
@@ -345,10 +346,10 @@ public class NetworkHandler : NetworkManager {
     {
         client.Disconnect();
         connection = null;
-        DestroyImmediate(GameObject.Find("Son"));
         // Load first
         if (!SceneManager.GetActiveScene().name.Equals("connexion au jeu"))
         {
+            DestroyImmediate(GameObject.Find("Son"));
             SceneManager.LoadScene("connexion au jeu");
         }
         StartCoroutine (Reconnect ());
@@ -360,7 +361,6 @@ public class NetworkHandler : NetworkManager {
     /// <param name="conn">Pointer to the network connection</param>
     /// <param name="errorCode">Error code.</param>
     public override void OnClientError(NetworkConnection conn, int errorCode) {
-        DestroyImmediate(GameObject.Find("Son"));
         Debug.Log("network status");
         Debug.Log(errorCode);
         client.Disconnect();
@@ -368,6 +368,7 @@ public class NetworkHandler : NetworkManager {
         // Load first
         if (!SceneManager.GetActiveScene().name.Equals("connexion au jeu"))
         {
+            DestroyImmediate(GameObject.Find("Son"));
             SceneManager.LoadScene("connexion au jeu");
         }
         StartCoroutine (Reconnect ());
