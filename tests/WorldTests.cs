@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -108,10 +111,108 @@ namespace Tests
             p1.Shows("/Canvas/MenuContextuel", "Rejoindre le groupe");
             p1.Shows("/Canvas/MenuContextuel", "Échanger des objets");
         }
+
+        [Fact]
+        public void WolfAttacksAndDefendsThenDiesAndDropsLootItsKillerSees()
+        {
+            string name = GameServer.NewName();
+            using Proc c = game.Replay(name, "Loup", s => s.Replace("<skills />",
+                "<skills><skill name=\"Frappe\" level=\"20\" xp=\"0\" barIndex=\"0\" /></skills>"));
+            c.Send("wait 2");
+            c.Send("click /Loup");
+            for (int i = 0; i < 4; i++) c.Send("click /Canvas/BarreCompetences/Slot1\nwait 1.6");
+            c.Send("click /Canvas/Tchat/Canaux/Combats");
+            c.Shows("/Canvas/Tchat/Zone/Texte", "Vous infligez <color=red>3</color> dégâts à <color=red>Loup</color>");
+            Assert.Matches("Player\\(Clone\\)</color> (rate son coup|vous inflige)", c.Tail(200));
+            c.Send("hover \"/ObjetAuSol(Clone)\"");
+            c.Shows("/Canvas/Panel/Messages", "TexteAnime(Clone): Cornes");
+        }
+
+        [Fact]
+        public void HungerAndThirstFallLifeAndManaComeBackAndTheDeadRiseAtTheAltar()
+        {
+            string name = GameServer.NewName();
+            using (Proc c = game.Replay(name, null, s => Regex.Replace(s, "hunger=\"100\" thirst=\"100\" life=\"25\"(.*) mana=\"20\"",
+                "hunger=\"50\" thirst=\"50\" life=\"10\"$1 mana=\"5\"").Replace("map=\"Village\" x=\"25\" y=\"25\"", "map=\"Sanctuaire\" x=\"95\" y=\"5\"")))
+            {
+                c.Send("wait 20.5");
+                c.Position(name);
+            }
+            string saved = game.Saved(name);
+            Assert.Contains("hunger=\"49\" thirst=\"49\"", saved);
+            Assert.True(float.Parse(Regex.Match(saved, " life=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 13);
+            Assert.True(float.Parse(Regex.Match(saved, " mana=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 8);
+
+            using Proc d = game.Replay(name, "Loup", s => Regex.Replace(s, "hunger=\"[^\"]*\" thirst=\"[^\"]*\" life=\"[^\"]*\"",
+                "hunger=\"0\" thirst=\"0\" life=\"1\""), false);
+            d.Shows("/Canvas/HUD/Zone", "Sanctuaire des âmes", 40);
+            Assert.Matches(@"^\(5\d\.\d, \d\.\d\)$", d.Position(name));
+            d.Send("axis Horizontal 1\naxis Vertical 1\nwait 15\naxis Horizontal 0\naxis Vertical 0");
+            d.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair", 30);
+        }
+
+        [Fact]
+        public void SoupStrengthensForItsDurationWithItsIconAndBreadFeedsWithoutDuration()
+        {
+            string name = GameServer.NewName();
+            game.Server.Send("list Effect");
+            int before = int.Parse(Regex.Match(game.Server.WaitFor("Effect:"), @"Effect: (\d+)").Groups[1].Value);
+            using (Proc c = game.Replay(name, null, s => s.Replace("hunger=\"100\" thirst=\"100\"", "hunger=\"10\" thirst=\"50\"")
+                .Replace("<items />", "<items><item name=\"Soupe\" qty=\"2\" equiped=\"0\" /><item name=\"Pain\" qty=\"1\" equiped=\"0\" /></items>")))
+            {
+                c.Send("click /Canvas/HUD/Inventaire");
+                c.Shows("/Canvas/Inventaire/Objets/Soupe", "Text: 2");
+                c.Send("click /Canvas/Inventaire/Objets/Soupe right");
+                c.Shows("/Canvas/HUD/Effets", "Titre: Revigoré");
+                c.Shows("/Canvas/Inventaire/Objets/Soupe", "Text: 1");
+                game.Server.Send("list Effect");
+                Assert.Contains("Effect: " + (before + 1) + " [", game.Server.WaitFor("Effect:"));
+                c.Send("click /Canvas/Inventaire/Objets/Pain right");
+                c.Shows("/Canvas/HUD/Effets", "Titre: Rassasié");
+                game.Server.Send("list Effect");
+                Assert.Contains("Effect: " + (before + 1) + " [", game.Server.WaitFor("Effect:"));
+            }
+            string saved = game.Saved(name);
+            Assert.Contains("hunger=\"90\" thirst=\"70\"", saved);
+            Assert.Contains("strength=\"1\"", saved);
+            game.Server.Send("list Effect");
+            Assert.Contains("Effect: " + before + " [", game.Server.WaitFor("Effect:"));
+        }
     }
 
     public static class WorldTyping
     {
+        static string CharacterFile(GameServer game, string name) =>
+            Directory.GetFiles(Path.Combine(game.WebFolder(), "characters")).First(f => File.ReadAllText(f).Contains("name=\"" + name + "\""));
+
+        /// <summary>The character as the web API keeps it, once the server saved it.</summary>
+        public static string Saved(this GameServer game, string name)
+        {
+            string file = CharacterFile(game, name), id = Regex.Match(File.ReadAllText(file), "<character id=\"(\\d+)\"").Groups[1].Value;
+            while (!game.Web.WaitFor("save_character.php -> 200").EndsWith(" cid=" + id)) { }
+            return File.ReadAllText(file);
+        }
+
+        /// <summary>Creates the character (or takes its last save), changes the save, puts it where the server lists
+        /// a TAG object (if given), and plays it again.</summary>
+        public static Proc Replay(this GameServer game, string name, string at, Func<string, string> change, bool create = true)
+        {
+            if (create) game.Player(name).Dispose();
+            string file = CharacterFile(game, name), saved = change(create ? game.Saved(name) : File.ReadAllText(file));
+            if (at != null)
+            {
+                game.Server.Send("list Entity");
+                Match m = Regex.Match(game.Server.WaitFor("Entity:"), at + @"(?:\(Clone\))? \(([-\d.]+), ([-\d.]+)\)");
+                saved = Regex.Replace(saved, " map=\"[^\"]*\" x=\"[^\"]*\" y=\"[^\"]*\"", " map=\"Foret\" x=\"" + m.Groups[1] + "\" y=\"" + m.Groups[2] + "\"");
+            }
+            File.WriteAllText(file, saved);
+            Proc c = game.Client();
+            c.Login("u" + name, "secret12");
+            c.Shows("/Selection/UI/Nom", "Nom: " + name);
+            c.Send("click /Selection/UI/Jouer");
+            c.WaitFor("scene: carte du jeu");
+            return c;
+        }
         /// <summary>The web API stand-in's data folder, from its first line.</summary>
         public static string WebFolder(this GameServer game) =>
             Regex.Match(game.Web.Tail(int.MaxValue), "with data in (.+)").Groups[1].Value.Trim();
