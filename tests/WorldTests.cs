@@ -207,11 +207,15 @@ namespace Tests
             }
             File.WriteAllText(file, saved);
             Proc c = game.Client();
-            c.Login("u" + name, "secret12");
-            c.Shows("/Selection/UI/Nom", "Nom: " + name);
-            c.Send("click /Selection/UI/Jouer");
-            c.WaitFor("scene: carte du jeu");
-            return c;
+            try
+            {
+                c.Login("u" + name, "secret12");
+                c.Shows("/Selection/UI/Nom", "Nom: " + name);
+                c.Send("click /Selection/UI/Jouer");
+                c.WaitFor("scene: carte du jeu");
+                return c;
+            }
+            catch { c.Dispose(); throw; }
         }
         /// <summary>The web API stand-in's data folder, from its first line.</summary>
         public static string WebFolder(this GameServer game) =>
