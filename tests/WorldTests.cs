@@ -128,6 +128,7 @@ namespace Tests
             Assert.Matches("Player\\(Clone\\)</color> (rate son coup|vous inflige)", c.Tail(200));
             c.Send("hover \"/ObjetAuSol(Clone)\"");
             c.Shows("/Canvas/Panel/Messages", "TexteAnime(Clone): Cornes");
+            game.RestartForSleepingWolves();
         }
 
         [Fact]
@@ -151,6 +152,7 @@ namespace Tests
             Assert.Matches(@"^\(5\d\.\d, \d\.\d\)$", d.Position(name));
             d.Send("axis Horizontal 1\naxis Vertical 1\nwait 15\naxis Horizontal 0\naxis Vertical 0");
             d.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair", 30);
+            game.RestartForSleepingWolves();
         }
 
         [Fact]
@@ -224,6 +226,13 @@ namespace Tests
             Regex.Match(game.Web.Tail(int.MaxValue), "with data in (.+)").Groups[1].Value.Trim();
 
         /// <summary>Holds an axis for some seconds, then lets go.</summary>
+        /// <summary>Wolves woken by a test roam as far as the village: the next tests start with a fresh server.</summary>
+        public static void RestartForSleepingWolves(this GameServer game)
+        {
+            game.StopServer();
+            game.StartServer();
+        }
+
         public static void Move(this Proc c, string axis, int value, double seconds)
         {
             c.Send("axis " + axis + " " + value);
