@@ -77,10 +77,10 @@ namespace Tests
             c.TakeQuest();
             c.Walk("Horizontal", 1, 1.5);
             c.Walk("Vertical", -1, 2);
-            c.GatherBerries(1);
+            int berries = c.GatherBerries(1);
             c.Send("click /Canvas/Inventaire/Objets/Baies right");
             c.Send("wait 0.5");
-            Assert.DoesNotContain("Baies", c.Block(Inv));
+            Assert.Equal(berries - 1, Playing.Berries(c.Block(Inv)));
             c.Walk("Horizontal", -1, 4);
             c.Send("click /Canvas/Inventaire/Objets/Gourde right");
             c.Shows(Inv, "Objets/Gourde (eau)/Text: 1");
@@ -205,13 +205,13 @@ namespace Tests
             c.Send("drag /Canvas/Inventaire/Objets/Gaule /Canvas/Peche/Canne");
             c.Send("drag /Canvas/Inventaire/Objets/Ver /Canvas/Peche/Appat");
             c.Send("click /Canvas/Peche/Pecher");
-            c.WaitFor("fish appared", 15);
+            c.WaitFor("fish appared");
             c.Send("wait 2.5");
             c.Walk("Vertical", -1, 0.2);
             c.Walk("Vertical", 1, 0.2);
             Assert.DoesNotContain("Poisson", c.Block(Inv));
             c.Send("click /Canvas/Peche/Pecher");
-            c.WaitFor("fish appared", 15);
+            c.WaitFor("fish appared");
             c.Send("axis Vertical -1");
             c.Send("wait 0.2");
             c.Send("axis Vertical 0");
@@ -285,16 +285,22 @@ namespace Tests
         }
 
         /// <summary>At the bush, gathers until the player holds at least n berries.</summary>
-        public static void GatherBerries(this Proc c, int n)
+        public static int GatherBerries(this Proc c, int n)
         {
             for (int i = 0; i < 10; i++)
             {
                 c.Menu("Cueillir des baies");
                 c.Send("wait 2.4");
-                Match m = Regex.Match(c.Block("/Canvas/Inventaire"), @"Baies/Text: (\d+)");
-                if (m.Success && int.Parse(m.Groups[1].Value) >= n) return;
+                int has = Berries(c.Block("/Canvas/Inventaire"));
+                if (has >= n) return has;
             }
             throw new Xunit.Sdk.XunitException("no berries");
+        }
+
+        public static int Berries(string inventory)
+        {
+            Match m = Regex.Match(inventory, @"Baies/Text: (\d+)");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
         }
 
         /// <summary>Takes the quest, gathers three berries and brings them back: a dagger, 40 Cornes and skills.</summary>
