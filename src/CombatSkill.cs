@@ -353,7 +353,7 @@ public class CombatSkill : Skill {
 				targetBuilding.structure -= damages;
 			}
 			if (targetBuilding.structure <= 0) {
-				targetBuilding.SendMessage ("OnDestroyed", (Player)attackerPlayer, SendMessageOptions.DontRequireReceiver);
+				targetBuilding.SendMessage ("OnDestroyed", user, SendMessageOptions.DontRequireReceiver);
 			}
 		}
 		else {

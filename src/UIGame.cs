@@ -131,7 +131,7 @@ public class UIGame : MonoBehaviour {
     // Chat lines are only written when the local player is the target or the attacker; fights
     // between other entities only get the floating text.
     if (target == Player.current.gameObject) {
-      GameObject attacker = ClientScene.FindLocalObject(msg.target);
+      GameObject attacker = ClientScene.FindLocalObject(msg.player);
       if (msg.damages < 1) {
         UITchat.instance.AddTchatMessage("<color=#454545>" + attacker.name + "</color> rate son coup...", "fights", "");
       } else {
