@@ -227,16 +227,13 @@ public class PlayerGroup : NetworkBehaviour {
 		
 	}
 	
-	void Start () {
-		
-		if (NetworkHandler.instance.isServer) {
-			return;
-		}
-
+	/// <summary>
+	/// Client handlers of 1100/1101/1102, registered once with the map's other handlers (UIGame); each finds its group by msg.groupId.
+	/// </summary>
+	public static void RegisterClientHandlers() {
 		NetworkHandler.instance.client.RegisterHandler(1100, OnClientJoinPlayerGroup);
 		NetworkHandler.instance.client.RegisterHandler(1101, OnClientLeavePlayerGroup);
 		NetworkHandler.instance.client.RegisterHandler(1102, OnClientSetGroupFlag);
-
 	}
 	
 	void Update () {
@@ -323,21 +320,22 @@ public class PlayerGroup : NetworkBehaviour {
 		arrows = new Hashtable();
 	}
 	
-	void OnClientSetGroupFlag(NetworkMessage netMsg) {
+	static void OnClientSetGroupFlag(NetworkMessage netMsg) {
 
 		SetGroupFlagMessage msg = netMsg.ReadMessage<SetGroupFlagMessage>();
+		PlayerGroup group = ClientScene.FindLocalObject(msg.groupId).GetComponent<PlayerGroup>();
 
-		if (flag != null) {
-			DestroyImmediate(flag.gameObject);
+		if (group.flag != null) {
+			DestroyImmediate(group.flag.gameObject);
 		}
 		
-		flag = (GameObject)Instantiate(UIPlayerGroup.instance.flagPrefab);
-		flag.transform.SetParent(UIPlayerGroup.instance.uiFlags.transform, false);
-		flagPos = new Vector2(msg.x, msg.y);
+		group.flag = (GameObject)Instantiate(UIPlayerGroup.instance.flagPrefab);
+		group.flag.transform.SetParent(UIPlayerGroup.instance.uiFlags.transform, false);
+		group.flagPos = new Vector2(msg.x, msg.y);
 
 	}
 
-	void OnClientJoinPlayerGroup(NetworkMessage netMsg) {
+	static void OnClientJoinPlayerGroup(NetworkMessage netMsg) {
 
 		JoinPlayerGroupMessage msg = netMsg.ReadMessage<JoinPlayerGroupMessage>();
 
@@ -365,8 +363,9 @@ public class PlayerGroup : NetworkBehaviour {
 		
 	}
 	
-	void OnClientLeavePlayerGroup(NetworkMessage netMsg) {
+	static void OnClientLeavePlayerGroup(NetworkMessage netMsg) {
 		LeavePlayerGroupMessage msg = netMsg.ReadMessage<LeavePlayerGroupMessage>();
+		Hashtable arrows = ClientScene.FindLocalObject(msg.groupId).GetComponent<PlayerGroup>().arrows;
 
 		RectTransform arrowObj = (RectTransform)arrows[msg.player.Value];
 		if (arrowObj) {

@@ -88,6 +88,7 @@ public class UIGame : MonoBehaviour {
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.FishAppeared, UIFishing.OnClientFishAppeared);
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.ReceivedDamages, OnClientReceivedDamages);
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.Projectile, OnClientProjectile);
+      PlayerGroup.RegisterClientHandlers();
     }
   }
 
