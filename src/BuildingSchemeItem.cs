@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Networking;
 using System.Xml;
+using System.Linq;
 
 public class BuildingSchemeItem : Item
 {
@@ -46,7 +47,7 @@ public class BuildingSchemeItem : Item
                             newBuilding.Networkstructure = 1;
                             newBuilding.Networkowner = character.Attributes["id"].Value;
 
-                            XmlNode buildingXmlNode = netDoc.CreateElement("building");
+                            XmlElement buildingXmlNode = netDoc.CreateElement("building");
                             XmlAttribute name = netDoc.CreateAttribute("name");
                             name.Value = building.schemeBuilding.title;
                             buildingXmlNode.Attributes.Append(name);
@@ -63,7 +64,15 @@ public class BuildingSchemeItem : Item
                             _y.Value = newBuilding.transform.position.y.ToString();
                             buildingXmlNode.Attributes.Append(_y);
 
+                            buildingXmlNode.SetAttribute("cid", newBuilding.owner);
+                            buildingXmlNode.SetAttribute("id", (Game.worldDocument.GetElementsByTagName("building").Cast<XmlNode>().Select(n => System.Convert.ToInt32(n.Attributes["id"].Value)).DefaultIfEmpty(0).Max() + 1).ToString());
                             buildingsNode[0].AppendChild(buildingXmlNode);
+                            // The world document holds it as World.LoadWorld's buildings, for Building.Start and World.SaveWorld.
+                            XmlElement worldNode = (XmlElement)Game.worldDocument.ImportNode(buildingXmlNode, false);
+                            worldNode.SetAttribute("instanceId", character.Attributes["instanceId"].Value);
+                            Game.worldDocument.GetElementsByTagName("buildings")[0].AppendChild(worldNode);
+                            newBuilding.SetBuildingId(buildingXmlNode.GetAttribute("id"));
+                            buildingGameObject.AddComponent<NetworkEntity>().instanceId = System.Convert.ToInt32(worldNode.GetAttribute("instanceId"));
 
                             msg.res = 1;
 

@@ -50,8 +50,6 @@ namespace WebApi
         private static readonly Regex CommaNumber = new Regex(@"^-?\d+,\d+$");
 
         public readonly string DataFolder;
-        /// <summary>Building ids in the last load_world answer: the ones the running game server knows about.</summary>
-        private HashSet<string> servedBuildings = new HashSet<string>();
 
         /// <summary>What an endpoint answers: HTTP status, XML body and a note for the log line.</summary>
         public class Result
@@ -254,9 +252,8 @@ namespace WebApi
             EnsureContainers(character);
             NormalizeNumbers(character);
             foreach (XmlNode b in Container(character, "buildings").ChildNodes) NormalizeNumbers(b);
-            int added = AddNewBuildingsToWorld(character);
             Program.SaveFile(CharacterPath(cid), doc);
-            return Answer("<response res=\"1\"/>", "uid=" + user + " cid=" + cid + (added > 0 ? " +" + added + " building(s) in world" : ""));
+            return Answer("<response res=\"1\"/>", "uid=" + user + " cid=" + cid);
         }
 
         // ---- world ----
@@ -272,33 +269,16 @@ namespace WebApi
                 return Answer("<response res=\"0\" msg=\"bad saveData\"/>", "saveData root is not <world>");
             XmlNode buildings = Container(posted.DocumentElement, "buildings");
             Container(posted.DocumentElement, "groups");
-            // Buildings stored since the game server's last load_world (made by a character save) are kept.
-            HashSet<string> postedIds = new HashSet<string>(buildings.ChildNodes.Cast<XmlNode>().Select(b => Program.Get(b, "id")));
-            XmlDocument old = Program.LoadFile(WorldPath);
-            int kept = 0;
-            if (old != null)
-            {
-                foreach (XmlNode b in old.GetElementsByTagName("building"))
-                {
-                    string id = Program.Get(b, "id");
-                    if (!postedIds.Contains(id) && !servedBuildings.Contains(id))
-                    {
-                        buildings.AppendChild(posted.ImportNode(b, true));
-                        kept++;
-                    }
-                }
-            }
             foreach (XmlNode b in buildings.ChildNodes) NormalizeNumbers(b);
             Program.SaveFile(WorldPath, posted);
             return Answer("<response res=\"1\"/>", buildings.ChildNodes.Count + " building(s), "
-                + posted.GetElementsByTagName("group").Count + " group(s)" + (kept > 0 ? ", " + kept + " kept" : ""));
+                + posted.GetElementsByTagName("group").Count + " group(s)");
         }
 
         private Result LoadWorld()
         {
             XmlDocument world = LoadWorldFile();
-            servedBuildings = new HashSet<string>(world.GetElementsByTagName("building").Cast<XmlNode>().Select(b => Program.Get(b, "id")));
-            return Answer(world.DocumentElement.OuterXml, servedBuildings.Count + " building(s), " + world.GetElementsByTagName("group").Count + " group(s)");
+            return Answer(world.DocumentElement.OuterXml, world.GetElementsByTagName("building").Count + " building(s), " + world.GetElementsByTagName("group").Count + " group(s)");
         }
 
         /// <summary>
@@ -310,37 +290,6 @@ namespace WebApi
             Container(world.DocumentElement, "groups");
             Container(world.DocumentElement, "buildings");
             return world;
-        }
-
-        /// <summary>
-        /// A building that a character made from a scheme (BuildingSchemeItem: name, structure, x, y, no id) gets an id
-        /// and its owner's cid, and joins the world so that load_world spawns it.
-        /// </summary>
-        private int AddNewBuildingsToWorld(XmlNode character)
-        {
-            List<XmlNode> fresh = Container(character, "buildings").ChildNodes.Cast<XmlNode>()
-                .Where(b => b.Name == "building" && string.IsNullOrEmpty(Program.Get(b, "id"))).ToList();
-            if (fresh.Count == 0) return 0;
-            XmlDocument world = LoadWorldFile();
-            XmlNode buildings = Container(world.DocumentElement, "buildings");
-            foreach (XmlNode b in fresh)
-            {
-                int id = NextId("building", i => BuildingIdUsed(i.ToString()));
-                Program.Set(b, "id", id.ToString());
-                Program.Set(b, "cid", Program.Get(character, "id"));
-                XmlElement w = (XmlElement)world.ImportNode(b, false);
-                w.SetAttribute("instanceId", Program.Get(character, "instanceId") ?? "0");
-                buildings.AppendChild(w);
-            }
-            Program.SaveFile(WorldPath, world);
-            return fresh.Count;
-        }
-
-        private bool BuildingIdUsed(string id)
-        {
-            XmlDocument world = Program.LoadFile(WorldPath);
-            if (world != null && world.GetElementsByTagName("building").Cast<XmlNode>().Any(b => Program.Get(b, "id") == id)) return true;
-            return Characters().Any(c => c.GetElementsByTagName("building").Cast<XmlNode>().Any(b => Program.Get(b, "id") == id));
         }
 
         // ---- files ----
