@@ -381,8 +381,8 @@ public class UIBuilding : MonoBehaviour, IDropHandler {
 
     /// <summary>
     /// Writes the quantity and price the stock has of the item at index into the building's world node
-    /// (its &lt;item&gt; or &lt;buildingItem&gt; child with equiped="0", made if missing; kept at quantity 0 so
-    /// World.SaveWorld still finds its id).
+    /// (its &lt;item&gt; or &lt;buildingItem&gt; child with equiped="0", made if missing with an empty id, none being
+    /// stored yet; kept at quantity 0 so World.SaveWorld still finds its id).
     /// </summary>
     private static void WriteWorldNode(Building b, Stock stock, int index) {
         if (Game.worldDocument == null || index < 0) return;
@@ -402,6 +402,7 @@ public class UIBuilding : MonoBehaviour, IDropHandler {
         if (entry == null) {
             if (stock.quantities[index] <= 0) return;
             entry = buildingNode.OwnerDocument.CreateElement("buildingItem");
+            entry.SetAttribute("id", "");
             entry.SetAttribute("name", item.name);
             entry.SetAttribute("equiped", "0");
             buildingNode.AppendChild(entry);
