@@ -141,6 +141,8 @@ public class PlayerGroup : NetworkBehaviour {
 					break;
 				}
 			}
+			// The refused player is no longer in the lists below, so he is told here.
+			NetworkServer.SendToClient(NetworkServer.FindLocalObject(msg.player).GetComponent<UnityEngine.Networking.NetworkIdentity>().connectionToClient.connectionId, 1100, msg);
 		} else if (msg.accepted == 1) {
 			//accept to the playergroup
 			foreach (PlayerGroupStruct ps in group.requestingPlayers){

@@ -1,0 +1,276 @@
+using System;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Progression, building and window jobs (26 to 34), run as players would through the host.</summary>
+    [Collection("game")]
+    public class ProgressionTests
+    {
+        readonly GameServer game;
+        public ProgressionTests(GameServer game) { this.game = game; }
+
+        [Fact]
+        public void TalkingToTheInnkeeperGivesAQuestAndOpensTheShop()
+        {
+            using Proc c = game.Player(GameServer.NewName());
+            c.Walk("Horizontal", 1, 0.6);
+            c.Talk("Avez-vous du travail pour moi ?");
+            c.Choose("Prends cette gourde");
+            c.Shows("/Canvas/Notifications", "+ Gourde (x1)");
+            c.Send("click /Canvas/HUD/Quetes");
+            c.Send("click /Canvas/Quetes/Liste/Principale/Cueillette");
+            c.Shows("/Canvas/Quetes", "Cueillez trois baies");
+            // Without the berries (has_item false) the innkeeper asks again; "trade" opens the stock.
+            c.Send("click /Canvas/Discussion/Contenu/ChoixDiscussion(Clone)");
+            c.Talk("Il me faut toujours trois baies");
+            c.Choose("/Marchand/Stock/Pain/Titre");
+        }
+
+        [Fact]
+        public void ALearnedSkillOnTheBarHitsAnotherPlayer()
+        {
+            string a = GameServer.NewName(), b = GameServer.NewName();
+            using Proc bob = game.Player(b, "bob");
+            using Proc c = game.Player(a);
+            c.DoQuest();
+            c.Shows("/Canvas/Notifications", "Attaque avec une arme");
+            c.Send("click /Canvas/HUD/Competences");
+            c.Shows("/Canvas/Competences/Liste", "Attaque avec une arme");
+            c.Send("drag \"/Canvas/Competences/Liste/CompetenceListe(Clone)\" /Canvas/BarreCompetences/Slot1");
+            c.Send("hover \"/Canvas/BarreCompetences/Slot1/Attaque avec une arme\"");
+            c.Send("click /Canvas/Inventaire/Objets/Dague right");
+            c.Walk("Horizontal", -1, 1.0);
+            // The nearest target is the player itself, on whom the skill is refused; the next one is the other player.
+            c.Press("SwitchTarget");
+            c.Press("SwitchTarget");
+            bob.Send("click /Canvas/Tchat/Canaux/Combats");
+            c.Send("click /Canvas/Tchat/Canaux/Combats");
+            for (int i = 0; i < 5; i++) { c.Press("Slot 1"); c.Send("wait 1.1"); }
+            bob.Shows("/Canvas/Tchat/Zone", a + "</color>");
+            c.Shows("/Canvas/Tchat/Zone", "Vous ");
+        }
+
+        [Fact]
+        public void PlayersAskToJoinAGroupAndTheLeaderRejectsThenAccepts()
+        {
+            string a = GameServer.NewName(), b = GameServer.NewName();
+            using Proc leader = game.Player(a);
+            using Proc bob = game.Player(b, "bob");
+            bob.MenuOnOther("Rejoindre le groupe");
+            leader.Shows("/Canvas/Groupe/Demande", b + " souhaite rejoindre le groupe.");
+            leader.Send("click /Canvas/Groupe/Demande/Refuser");
+            bob.Send("click /Canvas/Tchat/Canaux/Evenements");
+            bob.Shows("/Canvas/Tchat/Zone", "Vous avez été refusé par le groupe.");
+            bob.Menu("Rejoindre le groupe");
+            leader.Shows("/Canvas/Groupe/Demande", b + " souhaite rejoindre le groupe.");
+            leader.Send("click /Canvas/Groupe/Demande/Accepter");
+            bob.Shows("/Canvas/Tchat/Zone", "Vous rejoignez le groupe.");
+            bob.Send("click /Canvas/Tchat/Canaux/Groupe");
+            bob.Send("type /Canvas/Tchat/Saisie \"salut le groupe\"");
+            bob.Send("key Return");
+            leader.Send("click /Canvas/Tchat/Canaux/Groupe");
+            leader.Shows("/Canvas/Tchat/Zone", b + "</color> : salut le groupe");
+            leader.Menu("Marqueur de groupe");
+            bob.Send("wait 0.5");
+            bob.Send("hover /Canvas/Drapeaux/Drapeau(Clone)");
+            bob.Send("click /Canvas/Tchat/Canaux/Evenements");
+            bob.Menu("Quitter le groupe");
+            bob.Shows("/Canvas/Tchat/Zone", "Vous quittez le groupe.");
+            leader.Send("click /Canvas/Tchat/Canaux/Evenements");
+            leader.Shows("/Canvas/Tchat/Zone", b + " quitte le groupe.");
+            Assert.DoesNotContain("host: no object", bob.Tail(100000));
+            Assert.DoesNotContain("Unknown message", leader.Tail(100000));
+        }
+
+        [Fact]
+        public void BuildingFromASchemeShowsItToOthersAndTheWorldSaveKeepsIt()
+        {
+            using Proc c = game.Player(GameServer.NewName());
+            c.DoQuest();
+            c.BuildCabin(640);
+            using Proc other = game.Player(GameServer.NewName(), "other");
+            other.Send("list Building");
+            string n = other.WaitFor("Building: ").Split(' ')[1];
+            Assert.NotEqual("0", n);
+            // One building of a kind per player.
+            c.Send("click /Canvas/HUD/Inventaire");
+            c.Send("click \"/Canvas/Inventaire/Objets/Plan de cabane\" right");
+            c.Send("click /Canvas/Tchat/Canaux/Evenements");
+            c.Shows("/Canvas/Tchat/Zone", "déjà en votre possession");
+            game.StopServer();
+            game.Web.WaitFor("save_world.php -> 200 " + n + " building(s)");
+            game.StartServer();
+            Assert.DoesNotContain("Exception", game.Server.Tail(400));
+        }
+
+        [Fact]
+        public void RepairingAndStockingABuildingSetsPricesItsShopUses()
+        {
+            using Proc c = game.Player(GameServer.NewName());
+            c.DoQuest();
+            c.Gather(1, 1.0);
+            c.Walk("Horizontal", -1, 1.0);
+            c.BuildCabin(400);
+            c.Walk("Horizontal", -1, 2.6);
+            c.Walk("Vertical", -1, 0.8);
+            // Repair: a berry per step, and the Construction skill.
+            c.Menu("Réparer");
+            c.Shows("/Canvas/Notifications", "- Baies (x1)");
+            c.Shows("/Canvas/Notifications", "Construction");
+            c.Menu("Ouvrir l'inventaire");
+            c.Shows("/Canvas/Batiment/Titre", "Cabane");
+            c.Send("click /Canvas/HUD/Inventaire");
+            c.Send("drag /Canvas/Inventaire/Objets/Gourde /Canvas/Batiment");
+            c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
+            c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 15 Cornes");
+            c.Send("click /Canvas/Batiment/Objets/Gourde");
+            c.Send("type /Canvas/Batiment/Prix 25");
+            c.Send("key Return");
+            c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 25 Cornes");
+            using (Proc buyer = game.Player(GameServer.NewName(), "buyer"))
+            {
+                buyer.Walk("Horizontal", -1, 1.2);
+                buyer.Walk("Vertical", -1, 0.5);
+                buyer.Menu("Mode marchand");
+                buyer.Shows("/Canvas/Marchand/Stock/Gourde", "/Cornes: 25");
+            }
+            c.Send("click /Canvas/Batiment/Objets/Gourde right");
+            c.Shows("/Canvas/Inventaire/Objets", "/Gourde/Text: 1");
+        }
+
+        [Fact]
+        public void NotificationsSoundsAppearanceAndWindows()
+        {
+            string a = GameServer.NewName();
+            using Proc c = game.Player(a);
+            c.Send("click /Canvas/HUD/Inventaire");
+            c.Gather(1, 2.0);
+            c.Shows("/Canvas/Notifications", "+ Baies");
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(c.Tail(100000), "Getting audio clip").Count);
+            using (Proc other = game.Player(GameServer.NewName(), "other"))
+            {
+                other.Send("list Player");
+                other.WaitFor("Player: 2");
+                Assert.DoesNotContain("OnClientSetAppearance", other.Tail(100000));
+            }
+            c.Send("drag /Canvas/Inventaire /Canvas/BarreCompetences/Slot1");
+            c.Send("click /Canvas/Inventaire/Fermer");
+            c.Send("click /Canvas/HUD/Quetes");
+            c.Send("click /Canvas/Quetes/Fermer");
+            c.Send("show /Canvas/Inventaire");
+            c.Send("show /Canvas/HUD");
+            c.WaitFor("/HUD/Zone");
+            Assert.DoesNotContain("/Inventaire/Poids", c.Tail(6));
+            c.Send("click /Canvas/HUD/Options");
+            c.Send("click /Canvas/Options/Quitter");
+            for (int i = 0; i < 50 && !c.Exited; i++) System.Threading.Thread.Sleep(100);
+            Assert.True(c.Exited);
+        }
+    }
+
+    /// <summary>What a player types for the progression jobs.</summary>
+    static class ProgressionTyping
+    {
+        public static void Walk(this Proc c, string axis, int dir, double seconds)
+        {
+            c.Send("axis " + axis + " " + dir);
+            c.Send("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            c.Send("axis " + axis + " 0");
+            c.Send("wait 0.3");
+        }
+
+        public static void Press(this Proc c, string axis)
+        {
+            c.Send("axis \"" + axis + "\" 1");
+            c.Send("wait 0.1");
+            c.Send("axis \"" + axis + "\" 0");
+            c.Send("wait 0.2");
+        }
+
+        /// <summary>Switches the target (the first is the player itself) until the context menu offers the action, and clicks it.</summary>
+        public static void MenuOnOther(this Proc c, string action)
+        {
+            c.Send("wait 1");
+            for (int i = 0; i < 4; i++)
+            {
+                c.Press("SwitchTarget");
+                c.Send("button ContextualMenu");
+                c.Send("wait 0.3");
+                c.Send("show /Canvas/MenuContextuel");
+                if (c.Sees(action, 4)) break;
+            }
+            c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
+            c.Send("wait 0.5");
+        }
+
+        public static void Menu(this Proc c, string action)
+        {
+            c.Send("button ContextualMenu");
+            c.Send("wait 0.3");
+            c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
+            c.Send("wait 0.5");
+        }
+
+        /// <summary>Talks with the innkeeper (next to him) until the dialog shows the text.</summary>
+        public static void Talk(this Proc c, string text)
+        {
+            c.Menu("Discuter");
+            c.Shows("/Canvas/Discussion/Contenu", text);
+        }
+
+        /// <summary>Clicks the first choice of the dialog and waits for the text.</summary>
+        public static void Choose(this Proc c, string text)
+        {
+            c.Send("click \"/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)\"");
+            c.Shows("/Canvas", text);
+        }
+
+        /// <summary>Gathers at the bush (from 25,25 or back there) until the open inventory holds the berries.</summary>
+        public static int Gather(this Proc c, int wanted, double right)
+        {
+            c.Walk("Horizontal", 1, right);
+            c.Walk("Vertical", -1, 1.8);
+            int have = 0;
+            for (int i = 0; i < 8 && have < wanted; i++)
+            {
+                c.Menu("Cueillir des baies");
+                c.Send("wait 2.5");
+                c.Send("show /Canvas/Inventaire/Objets/Baies");
+                string line = c.WaitFor("/Baies");
+                have = line.Contains("Text: ") ? int.Parse(line.Substring(line.IndexOf("Text: ") + 6)) : 0;
+            }
+            c.Walk("Vertical", 1, 1.8);
+            return have;
+        }
+
+        /// <summary>From the start, the innkeeper's quest: the flask, three berries, then the dagger, 40 Cornes and the skills.</summary>
+        public static void DoQuest(this Proc c)
+        {
+            c.Walk("Horizontal", 1, 0.6);
+            c.Talk("Avez-vous du travail pour moi ?");
+            c.Choose("Prends cette gourde");
+            c.Send("click /Canvas/HUD/Inventaire");
+            Assert.True(c.Gather(3, 1.4) >= 3);
+            c.Walk("Horizontal", -1, 1.0);
+            c.Talk("Voici vos trois baies.");
+            c.Choose("quarante Cornes");
+            c.Shows("/Canvas/Inventaire", "/Inventaire/Cornes: 40");
+        }
+
+        /// <summary>Next to the innkeeper: buys the scheme and builds the cabin under the screen point (x, 150).</summary>
+        public static void BuildCabin(this Proc c, int x)
+        {
+            c.Talk("Voir vos marchandises");
+            c.Send("click \"/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)\"");
+            c.Send("wait 0.5");
+            c.Send("click \"/Canvas/Marchand/Stock/Plan de cabane/Acheter\"");
+            c.Shows("/Canvas/Inventaire/Objets", "/Plan de cabane/Text: 1");
+            c.Send("click \"/Canvas/Inventaire/Objets/Plan de cabane\" right");
+            c.Send("mouse " + x + " 150");
+            c.Send("wait 0.3");
+            c.Send("click \"/Cabane(Clone)\"");
+            c.WaitFor("client received details : 1");
+        }
+    }
+}
