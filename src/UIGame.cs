@@ -88,6 +88,7 @@ public class UIGame : MonoBehaviour {
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.FishAppeared, UIFishing.OnClientFishAppeared);
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.ReceivedDamages, OnClientReceivedDamages);
       NetworkHandler.instance.client.RegisterHandler((short)MsgType.Projectile, OnClientProjectile);
+      PlayerGroup.RegisterClientHandlers();
     }
   }
 
@@ -131,7 +132,7 @@ public class UIGame : MonoBehaviour {
     // Chat lines are only written when the local player is the target or the attacker; fights
     // between other entities only get the floating text.
     if (target == Player.current.gameObject) {
-      GameObject attacker = ClientScene.FindLocalObject(msg.target);
+      GameObject attacker = ClientScene.FindLocalObject(msg.player);
       if (msg.damages < 1) {
         UITchat.instance.AddTchatMessage("<color=#454545>" + attacker.name + "</color> rate son coup...", "fights", "");
       } else {
