@@ -79,7 +79,7 @@ namespace Tests
             c.Walk("Vertical", -1, 2);
             int berries = c.GatherBerries(1);
             c.Send("click /Canvas/Inventaire/Objets/Baies right");
-            c.Send("wait 0.5");
+            for (int i = 0; i < 40 && Playing.Berries(c.Block(Inv)) != berries - 1; i++) { }
             Assert.Equal(berries - 1, Playing.Berries(c.Block(Inv)));
             c.Walk("Horizontal", -1, 4);
             c.Send("click /Canvas/Inventaire/Objets/Gourde right");

@@ -166,14 +166,6 @@ namespace Tests
     /// <summary>What a player types for the progression jobs.</summary>
     static class ProgressionTyping
     {
-        public static void Walk(this Proc c, string axis, int dir, double seconds)
-        {
-            c.Send("axis " + axis + " " + dir);
-            c.Send("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            c.Send("axis " + axis + " 0");
-            c.Send("wait 0.3");
-        }
-
         public static void Press(this Proc c, string axis)
         {
             c.Send("axis \"" + axis + "\" 1");
@@ -194,14 +186,6 @@ namespace Tests
                 c.Send("show /Canvas/MenuContextuel");
                 if (c.Sees(action, 4)) break;
             }
-            c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
-            c.Send("wait 0.5");
-        }
-
-        public static void Menu(this Proc c, string action)
-        {
-            c.Send("button ContextualMenu");
-            c.Send("wait 0.3");
             c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
             c.Send("wait 0.5");
         }

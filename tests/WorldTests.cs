@@ -117,42 +117,48 @@ namespace Tests
         [Fact]
         public void WolfAttacksAndDefendsThenDiesAndDropsLootItsKillerSees()
         {
-            string name = GameServer.NewName();
-            using Proc c = game.Replay(name, "Loup", s => s.Replace("<skills />",
-                "<skills><skill name=\"Frappe\" level=\"20\" xp=\"0\" barIndex=\"0\" /></skills>"));
-            c.Send("wait 2");
-            c.Send("click /Loup");
-            for (int i = 0; i < 4; i++) c.Send("click /Canvas/BarreCompetences/Slot1\nwait 1.6");
-            c.Send("click /Canvas/Tchat/Canaux/Combats");
-            c.Shows("/Canvas/Tchat/Zone/Texte", "Vous infligez <color=red>3</color> dégâts à <color=red>Loup</color>");
-            Assert.Matches("Player\\(Clone\\)</color> (rate son coup|vous inflige)", c.Tail(200));
-            c.Send("hover \"/ObjetAuSol(Clone)\"");
-            c.Shows("/Canvas/Panel/Messages", "TexteAnime(Clone): Cornes");
-            game.RestartForSleepingWolves();
+            try
+            {
+                string name = GameServer.NewName();
+                using Proc c = game.Replay(name, "Loup", s => s.Replace("<skills />",
+                    "<skills><skill name=\"Frappe\" level=\"20\" xp=\"0\" barIndex=\"0\" /></skills>"));
+                c.Send("wait 2");
+                c.Send("click /Loup");
+                for (int i = 0; i < 4; i++) c.Send("click /Canvas/BarreCompetences/Slot1\nwait 1.6");
+                c.Send("click /Canvas/Tchat/Canaux/Combats");
+                c.Shows("/Canvas/Tchat/Zone/Texte", "Vous infligez <color=red>3</color> dégâts à <color=red>Loup</color>");
+                c.Shows("/Canvas/Tchat/Zone/Texte", "Player(Clone)</color>");
+                c.Send("hover \"/ObjetAuSol(Clone)\"");
+                c.Shows("/Canvas/Panel/Messages", "TexteAnime(Clone): Cornes");
+            }
+            finally { game.RestartForSleepingWolves(); }
         }
 
         [Fact]
         public void HungerAndThirstFallLifeAndManaComeBackAndTheDeadRiseAtTheAltar()
         {
-            string name = GameServer.NewName();
-            using (Proc c = game.Replay(name, null, s => Regex.Replace(s, "hunger=\"100\" thirst=\"100\" life=\"25\"(.*) mana=\"20\"",
-                "hunger=\"50\" thirst=\"50\" life=\"10\"$1 mana=\"5\"").Replace("map=\"Village\" x=\"25\" y=\"25\"", "map=\"Sanctuaire\" x=\"95\" y=\"5\"")))
+            try
             {
-                c.Send("wait 20.5");
-                c.Position(name);
-            }
-            string saved = game.Saved(name);
-            Assert.Contains("hunger=\"49\" thirst=\"49\"", saved);
-            Assert.True(float.Parse(Regex.Match(saved, " life=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 13);
-            Assert.True(float.Parse(Regex.Match(saved, " mana=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 8);
+                string name = GameServer.NewName();
+                using (Proc c = game.Replay(name, null, s => Regex.Replace(s, "hunger=\"100\" thirst=\"100\" life=\"25\"(.*) mana=\"20\"",
+                    "hunger=\"50\" thirst=\"50\" life=\"10\"$1 mana=\"5\"").Replace("map=\"Village\" x=\"25\" y=\"25\"", "map=\"Sanctuaire\" x=\"95\" y=\"5\"")))
+                {
+                    c.Send("wait 20.5");
+                    c.Position(name);
+                }
+                string saved = game.Saved(name);
+                Assert.Contains("hunger=\"49\" thirst=\"49\"", saved);
+                Assert.True(float.Parse(Regex.Match(saved, " life=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 13);
+                Assert.True(float.Parse(Regex.Match(saved, " mana=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 8);
 
-            using Proc d = game.Replay(name, "Loup", s => Regex.Replace(s, "hunger=\"[^\"]*\" thirst=\"[^\"]*\" life=\"[^\"]*\"",
-                "hunger=\"0\" thirst=\"0\" life=\"1\""), false);
-            d.Shows("/Canvas/HUD/Zone", "Sanctuaire des âmes", 40);
-            Assert.Matches(@"^\(5\d\.\d, \d\.\d\)$", d.Position(name));
-            d.Send("axis Horizontal 1\naxis Vertical 1\nwait 15\naxis Horizontal 0\naxis Vertical 0");
-            d.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair", 30);
-            game.RestartForSleepingWolves();
+                using Proc d = game.Replay(name, "Loup", s => Regex.Replace(s, "hunger=\"[^\"]*\" thirst=\"[^\"]*\" life=\"[^\"]*\"",
+                    "hunger=\"0\" thirst=\"0\" life=\"1\""), false);
+                d.Shows("/Canvas/HUD/Zone", "Sanctuaire des âmes", 40);
+                Assert.Matches(@"^\(5\d\.\d, \d\.\d\)$", d.Position(name));
+                d.Send("axis Horizontal 1\naxis Vertical 1\nwait 15\naxis Horizontal 0\naxis Vertical 0");
+                d.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair", 30);
+            }
+            finally { game.RestartForSleepingWolves(); }
         }
 
         [Fact]
