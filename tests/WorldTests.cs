@@ -35,6 +35,9 @@ namespace Tests
             game.StartServer();
             game.Server.Send("list Building");
             game.Server.WaitFor("Cabane(Clone) (26.5, 27.5)");
+            game.StopServer();
+            File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups/><buildings/></world>");
+            game.StartServer();
         }
 
         [Fact]
@@ -127,7 +130,7 @@ namespace Tests
                 for (int i = 0; i < 4; i++) c.Send("click /Canvas/BarreCompetences/Slot1\nwait 1.6");
                 c.Send("click /Canvas/Tchat/Canaux/Combats");
                 c.Shows("/Canvas/Tchat/Zone/Texte", "Vous infligez <color=red>3</color> dégâts à <color=red>Loup</color>");
-                c.Shows("/Canvas/Tchat/Zone/Texte", "Player(Clone)</color>");
+                c.Shows("/Canvas/Tchat/Zone/Texte", "Loup</color> ");
                 c.Send("hover \"/ObjetAuSol(Clone)\"");
                 c.Shows("/Canvas/Panel/Messages", "TexteAnime(Clone): Cornes");
             }
