@@ -51,6 +51,27 @@ namespace Tests
             c.Shows("/Canvas/Tchat/Zone", "Vous ");
         }
 
+        /// <summary>The bow hands the damage to its arrow (no hit roll); critical hits are a random roll and are not forced.</summary>
+        [Fact]
+        public void ABowSkillHitsThroughItsArrowAndRaisesTheSkillXp()
+        {
+            string a = GameServer.NewName(), b = GameServer.NewName();
+            using (Proc c = game.Replay(a, null, s => s.Replace("<items />", "<items><item name=\"Arc\" qty=\"1\" equiped=\"1\" /></items>")
+                .Replace("<skills />", "<skills><skill name=\"Attaque avec une arme\" level=\"1\" xp=\"0\" barIndex=\"0\" /></skills>")
+                .Replace("x=\"25\" y=\"25\"", "x=\"22\" y=\"25\"")))
+            using (Proc bob = game.Player(b, "bob"))
+            {
+                bob.Send("click /Canvas/Tchat/Canaux/Combats");
+                c.Send("wait 1");
+                c.Press("SwitchTarget");
+                c.Press("SwitchTarget");
+                c.Send("axis \"Slot 1\" 1\nwait 0.02\naxis \"Slot 1\" 0\nwait 0.4\nlist Projectile");
+                Assert.Matches("Projectile: [1-9]", c.WaitFor("Projectile: "));
+                bob.Shows("/Canvas/Tchat/Zone", a + "</color> vous inflige <color=red>");
+            }
+            Assert.Matches("name=\"Attaque avec une arme\" level=\"1\" xp=\"[1-9]", game.Saved(a));
+        }
+
         [Fact]
         public void PlayersAskToJoinAGroupAndTheLeaderRejectsThenAccepts()
         {
@@ -166,14 +187,6 @@ namespace Tests
     /// <summary>What a player types for the progression jobs.</summary>
     static class ProgressionTyping
     {
-        public static void Walk(this Proc c, string axis, int dir, double seconds)
-        {
-            c.Send("axis " + axis + " " + dir);
-            c.Send("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            c.Send("axis " + axis + " 0");
-            c.Send("wait 0.3");
-        }
-
         public static void Press(this Proc c, string axis)
         {
             c.Send("axis \"" + axis + "\" 1");
@@ -194,14 +207,6 @@ namespace Tests
                 c.Send("show /Canvas/MenuContextuel");
                 if (c.Sees(action, 4)) break;
             }
-            c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
-            c.Send("wait 0.5");
-        }
-
-        public static void Menu(this Proc c, string action)
-        {
-            c.Send("button ContextualMenu");
-            c.Send("wait 0.3");
             c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
             c.Send("wait 0.5");
         }
