@@ -99,7 +99,10 @@ public class UITrade : MonoBehaviour {
                                         uint cid = System.Convert.ToUInt32(b.owner);
                                         UnityAction method = () => World.instance.StartCoroutine(SavePlayerMoney(cid, cost));
                                         if(World.instance.LoadPlayer(cid, method) != null){
-                                            World.instance.StartCoroutine(SavePlayerMoney(cid, cost));
+                                            foreach (GameObject o in GameObject.FindGameObjectsWithTag("Player")) {
+                                                Player owner = o.GetComponent<Player>();
+                                                if (owner && owner.cid == cid) UIInventory.AddItemsToPlayer(owner.connectionToClient, new AddItemsToPlayerMessage{cid = cid, items = new string[] { "Cornes", "Lumines", "Cranes" }, qties = prices});
+                                            }
                                         }
                                     }
                                     RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[] { "Cornes", "Lumines", "Cranes" }, qties = prices };
