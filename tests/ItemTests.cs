@@ -116,6 +116,38 @@ namespace Tests
         }
 
         [Fact]
+        public void BuyingAtABuildingsStockPaysItsOnlineOwner()
+        {
+            using Proc c = game.Player(GameServer.NewName());
+            c.DoQuest();
+            c.Gather(1, 1.0);
+            c.Walk("Horizontal", -1, 1.0);
+            c.BuildCabin(640);
+            c.Send("click /Canvas/HUD/Inventaire");
+            c.Walk("Horizontal", -1, 1.0);
+            c.Walk("Vertical", -1, 0.8);
+            c.Menu("Réparer");
+            c.Shows("/Canvas/Notifications", "Construction");
+            c.Menu("Ouvrir l'inventaire");
+            c.Send("drag /Canvas/Inventaire/Objets/Gourde /Canvas/Batiment");
+            c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
+            c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 15 Cornes");
+            c.Send("click /Canvas/Batiment/Objets/Gourde");
+            c.Send("type /Canvas/Batiment/Prix 25");
+            c.Send("key Return");
+            c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 25 Cornes");
+            c.Shows(Inv, "/Inventaire/Cornes: 10");
+            using Proc buyer = game.Player(GameServer.NewName(), "buyer");
+            buyer.DoQuest();
+            buyer.Walk("Horizontal", -1, 1.4);
+            buyer.Walk("Vertical", -1, 0.5);
+            buyer.Menu("Mode marchand");
+            buyer.Send("click /Canvas/Marchand/Stock/Gourde/Acheter");
+            buyer.Shows(Inv, "/Inventaire/Cornes: 15");
+            c.Shows(Inv, "/Inventaire/Cornes: 35");
+        }
+
+        [Fact]
         public void PlayersTradeOnceBothAccept()
         {
             string bob = GameServer.NewName();
