@@ -118,6 +118,7 @@ namespace Tests
         [Fact]
         public void BuyingAtABuildingsStockPaysItsOnlineOwner()
         {
+            game.FreshWorld();
             using Proc c = game.Player(GameServer.NewName());
             c.DoQuest();
             c.Gather(1, 1.0);
@@ -254,6 +255,22 @@ namespace Tests
 
     static class Playing
     {
+        public static void Walk(this Proc c, string axis, int dir, double seconds)
+        {
+            c.Send("axis " + axis + " " + dir);
+            c.Send("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            c.Send("axis " + axis + " 0");
+            c.Send("wait 0.3");
+        }
+
+        public static void Menu(this Proc c, string action)
+        {
+            c.Send("button ContextualMenu");
+            c.Send("wait 0.3");
+            c.Send("click \"/Canvas/MenuContextuel/" + action + "\"");
+            c.Send("wait 0.5");
+        }
+
         /// <summary>Lines shown under a path, once the host has printed them.</summary>
         public static string Block(this Proc c, string path)
         {

@@ -108,6 +108,7 @@ namespace Tests
         [Fact]
         public void BuildingFromASchemeThenRepairingAndStockingIt()
         {
+            game.FreshWorld();
             using Proc c = game.Player(GameServer.NewName());
             c.DoQuest();
             c.Gather(1, 1.0);

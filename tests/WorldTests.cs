@@ -35,9 +35,7 @@ namespace Tests
             game.StartServer();
             game.Server.Send("list Building");
             game.Server.WaitFor("Cabane(Clone) (26.5, 27.5)");
-            game.StopServer();
-            File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups/><buildings/></world>");
-            game.StartServer();
+            game.FreshWorld();
         }
 
         [Fact]
@@ -234,7 +232,6 @@ namespace Tests
         public static string WebFolder(this GameServer game) =>
             Regex.Match(game.Web.Tail(int.MaxValue), "with data in (.+)").Groups[1].Value.Trim();
 
-        /// <summary>Holds an axis for some seconds, then lets go.</summary>
         /// <summary>Wolves woken by a test roam as far as the village: the next tests start with a fresh server.</summary>
         public static void RestartForSleepingWolves(this GameServer game)
         {
@@ -242,6 +239,15 @@ namespace Tests
             game.StartServer();
         }
 
+        /// <summary>A fresh server on an empty world, so buildings of earlier tests are not in the way.</summary>
+        public static void FreshWorld(this GameServer game)
+        {
+            game.StopServer();
+            File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups/><buildings/></world>");
+            game.StartServer();
+        }
+
+        /// <summary>Holds an axis for some seconds, then lets go.</summary>
         public static void Move(this Proc c, string axis, int value, double seconds)
         {
             c.Send("axis " + axis + " " + value);
