@@ -107,6 +107,12 @@ namespace Tests
             catch (Xunit.Sdk.XunitException) { return false; }
         }
 
+        /// <summary>Lines printed so far are not matched any more.</summary>
+        public void SkipSeen()
+        {
+            lock (output) seen = output.Count;
+        }
+
         /// <summary>The first output line holding the text, matched or not (null if none).</summary>
         public string First(string text)
         {
@@ -147,9 +153,11 @@ namespace Tests
 
         public void StartServer()
         {
+            Web.SkipSeen();
             Server = Proc.Host("server", "isServer=true\nweb_domain=http://127.0.0.1:" + WebPort + "\n");
             Server.WaitFor("scene: carte du jeu");
             Web.WaitFor("load_world.php");
+            Server.Send("wait 0.5");
         }
 
         /// <summary>Quits the server as its operator would.</summary>
