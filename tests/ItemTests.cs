@@ -47,11 +47,11 @@ namespace Tests
             c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
             c.Field("/ObjetAuSol(Clone)", "AreaItem.itemPrefab", "Gourde (EdibleItem)");
             Assert.DoesNotContain("Gourde", c.Block(Inv));
-            c.Walk("Vertical", -1, 1.5);
+            c.Move("Vertical", -1, 1.5);
             c.Send("click \"/ObjetAuSol(Clone)\"");
             c.Send("wait 0.5");
             Assert.DoesNotContain("Gourde", c.Block(Inv));
-            c.Walk("Vertical", 1, 1.5);
+            c.Move("Vertical", 1, 1.5);
             c.Send("click \"/ObjetAuSol(Clone)\"");
             c.Shows(Inv, "Objets/Gourde/Text: 1");
         }
@@ -75,13 +75,13 @@ namespace Tests
             string name = GameServer.NewName();
             using Proc c = game.Enter(name);
             c.TakeQuest();
-            c.Walk("Horizontal", 1, 1.5);
-            c.Walk("Vertical", -1, 2);
+            c.Move("Horizontal", 1, 1.5);
+            c.Move("Vertical", -1, 2);
             int berries = c.GatherBerries(1);
             c.Send("click /Canvas/Inventaire/Objets/Baies right");
             for (int i = 0; i < 40 && Playing.Berries(c.Block(Inv)) != berries - 1; i++) { }
             Assert.Equal(berries - 1, Playing.Berries(c.Block(Inv)));
-            c.Walk("Horizontal", -1, 4);
+            c.Move("Horizontal", -1, 4);
             c.Send("click /Canvas/Inventaire/Objets/Gourde right");
             c.Shows(Inv, "Objets/Gourde (eau)/Text: 1");
             c.Send("click \"/Canvas/Inventaire/Objets/Gourde (eau)\" right");
@@ -122,11 +122,11 @@ namespace Tests
             using Proc c = game.Player(GameServer.NewName());
             c.DoQuest();
             c.Gather(1, 1.0);
-            c.Walk("Horizontal", -1, 1.0);
+            c.Move("Horizontal", -1, 1.0);
             c.BuildCabin(640);
             c.Send("click /Canvas/HUD/Inventaire");
-            c.Walk("Horizontal", -1, 1.0);
-            c.Walk("Vertical", -1, 0.8);
+            c.Move("Horizontal", -1, 1.0);
+            c.Move("Vertical", -1, 0.8);
             c.Menu("Réparer");
             c.Shows("/Canvas/Notifications", "Construction");
             c.Menu("Ouvrir l'inventaire");
@@ -140,8 +140,8 @@ namespace Tests
             c.Shows(Inv, "/Inventaire/Cornes: 10");
             using Proc buyer = game.Player(GameServer.NewName(), "buyer");
             buyer.DoQuest();
-            buyer.Walk("Horizontal", -1, 1.4);
-            buyer.Walk("Vertical", -1, 0.5);
+            buyer.Move("Horizontal", -1, 1.4);
+            buyer.Move("Vertical", -1, 0.5);
             buyer.Menu("Mode marchand");
             buyer.Send("click /Canvas/Marchand/Stock/Gourde/Acheter");
             buyer.Shows(Inv, "/Inventaire/Cornes: 15");
@@ -153,10 +153,10 @@ namespace Tests
         {
             string bob = GameServer.NewName();
             using Proc other = game.Enter(bob, "other");
-            other.Walk("Horizontal", -1, 0.6);
+            other.Move("Horizontal", -1, 0.6);
             using Proc c = game.Enter(GameServer.NewName());
             c.TakeQuest();
-            c.Walk("Horizontal", -1, 0.5);
+            c.Move("Horizontal", -1, 0.5);
             c.Send("click /" + bob);
             c.Menu("Échanger des objets");
             other.Shows("/Canvas/Echange", "MesCornes");
@@ -177,24 +177,24 @@ namespace Tests
         {
             using Proc c = game.Enter(GameServer.NewName());
             c.FinishQuest();
-            c.Walk("Vertical", 1, 2);
-            c.Walk("Horizontal", -1, 3.7);
+            c.Move("Vertical", 1, 2);
+            c.Move("Horizontal", -1, 3.7);
             c.Menu("Cuisiner");
             c.Send("click \"/Canvas/Artisanat/Recettes/Recette(Clone)\"");
             c.Shows("/Canvas/Artisanat", "Quantite: 0/1");
             c.Send("click /Canvas/Artisanat/Fabriquer");
             c.Send("wait 4");
             Assert.DoesNotContain("Soupe/Text", c.Block(Inv));
-            c.Walk("Horizontal", 1, 3.7);
-            c.Walk("Vertical", -1, 2);
+            c.Move("Horizontal", 1, 3.7);
+            c.Move("Vertical", -1, 2);
             c.OpenShop();
             c.Send("click /Canvas/Marchand/Stock/Poisson/Acheter");
             c.Send("type /Canvas/Marchand/Stock/Baies/Quantite 2");
             c.Send("click /Canvas/Marchand/Stock/Baies/Acheter");
             c.Shows(Inv, "Objets/Poisson/Text: 1");
             c.Send("click /Canvas/Marchand/Fermer");
-            c.Walk("Vertical", 1, 2);
-            c.Walk("Horizontal", -1, 3.7);
+            c.Move("Vertical", 1, 2);
+            c.Move("Horizontal", -1, 3.7);
             c.Menu("Cuisiner");
             c.Send("click \"/Canvas/Artisanat/Recettes/Recette(Clone)\"");
             c.Send("click /Canvas/Artisanat/Fabriquer");
@@ -208,15 +208,15 @@ namespace Tests
         {
             string name = GameServer.NewName();
             using Proc c = game.Enter(name);
-            c.Walk("Horizontal", 1, 2);
-            c.Walk("Vertical", -1, 2);
+            c.Move("Horizontal", 1, 2);
+            c.Move("Vertical", -1, 2);
             c.Menu("Cueillir des baies");
-            c.Walk("Vertical", 1, 1);
+            c.Move("Vertical", 1, 1);
             c.Send("wait 2.5");
             Assert.DoesNotContain("Baies", c.Block(Inv));
-            c.Walk("Vertical", -1, 1);
+            c.Move("Vertical", -1, 1);
             c.GatherBerries(1);
-            c.Walk("Horizontal", -1, 4);
+            c.Move("Horizontal", -1, 4);
             c.Field("/Player(Clone)", "Player.thirst", "99", 40);
             c.Menu("Boire");
             c.Field("/Player(Clone)", "Player.thirst", "100");
@@ -232,16 +232,16 @@ namespace Tests
             c.Send("click /Canvas/Marchand/Stock/Ver/Acheter");
             c.Shows(Inv, "Objets/Ver/Text: 1");
             c.Send("click /Canvas/Marchand/Fermer");
-            c.Walk("Horizontal", 1, 2.4);
-            c.Walk("Vertical", 1, 3.4);
+            c.Move("Horizontal", 1, 2.4);
+            c.Move("Vertical", 1, 3.4);
             c.Menu("Pêcher");
             c.Send("drag /Canvas/Inventaire/Objets/Gaule /Canvas/Peche/Canne");
             c.Send("drag /Canvas/Inventaire/Objets/Ver /Canvas/Peche/Appat");
             c.Send("click /Canvas/Peche/Pecher");
             c.WaitFor("fish appared");
             c.Send("wait 2.5");
-            c.Walk("Vertical", -1, 0.2);
-            c.Walk("Vertical", 1, 0.2);
+            c.Move("Vertical", -1, 0.2);
+            c.Move("Vertical", 1, 0.2);
             Assert.DoesNotContain("Poisson", c.Block(Inv));
             c.Send("click /Canvas/Peche/Pecher");
             c.WaitFor("fish appared");
@@ -255,14 +255,6 @@ namespace Tests
 
     static class Playing
     {
-        public static void Walk(this Proc c, string axis, int dir, double seconds)
-        {
-            c.Send("axis " + axis + " " + dir);
-            c.Send("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            c.Send("axis " + axis + " 0");
-            c.Send("wait 0.3");
-        }
-
         public static void Menu(this Proc c, string action)
         {
             c.Send("button ContextualMenu");
@@ -309,7 +301,7 @@ namespace Tests
         /// <summary>Next to the innkeeper, takes his berry quest: a flask.</summary>
         public static void TakeQuest(this Proc c)
         {
-            c.Walk("Horizontal", 1, 0.5);
+            c.Move("Horizontal", 1, 0.5);
             c.Menu("Discuter");
             c.Shows("/Canvas/Discussion", "Avez-vous du travail");
             c.Send("click \"" + "/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)" + "\"");
@@ -340,11 +332,11 @@ namespace Tests
         public static void FinishQuest(this Proc c)
         {
             c.TakeQuest();
-            c.Walk("Horizontal", 1, 1.5);
-            c.Walk("Vertical", -1, 2);
+            c.Move("Horizontal", 1, 1.5);
+            c.Move("Vertical", -1, 2);
             c.GatherBerries(3);
-            c.Walk("Vertical", 1, 2);
-            c.Walk("Horizontal", -1, 0.8);
+            c.Move("Vertical", 1, 2);
+            c.Move("Horizontal", -1, 0.8);
             c.Menu("Discuter");
             c.Shows("/Canvas/Discussion", "Voici vos trois baies.");
             c.Send("click \"/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)\"");

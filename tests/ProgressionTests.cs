@@ -14,7 +14,7 @@ namespace Tests
         public void TalkingToTheInnkeeperGivesAQuestAndOpensTheShop()
         {
             using Proc c = game.Player(GameServer.NewName());
-            c.Walk("Horizontal", 1, 0.6);
+            c.Move("Horizontal", 1, 0.6);
             c.Talk("Avez-vous du travail pour moi ?");
             c.Choose("Prends cette gourde");
             c.Shows("/Canvas/Notifications", "+ Gourde (x1)");
@@ -40,7 +40,7 @@ namespace Tests
             c.Send("drag \"/Canvas/Competences/Liste/CompetenceListe(Clone)\" /Canvas/BarreCompetences/Slot1");
             c.Send("hover \"/Canvas/BarreCompetences/Slot1/Attaque avec une arme\"");
             c.Send("click /Canvas/Inventaire/Objets/Dague right");
-            c.Walk("Horizontal", -1, 1.0);
+            c.Move("Horizontal", -1, 1.0);
             // The nearest target is the player itself, on whom the skill is refused; the next one is the other player.
             c.Press("SwitchTarget");
             c.Press("SwitchTarget");
@@ -112,7 +112,7 @@ namespace Tests
             using Proc c = game.Player(GameServer.NewName());
             c.DoQuest();
             c.Gather(1, 1.0);
-            c.Walk("Horizontal", -1, 1.0);
+            c.Move("Horizontal", -1, 1.0);
             c.BuildCabin(640);
             string n;
             using (Proc other = game.Player(GameServer.NewName(), "other"))
@@ -126,8 +126,8 @@ namespace Tests
             c.Send("click \"/Canvas/Inventaire/Objets/Plan de cabane\" right");
             c.Send("click /Canvas/Tchat/Canaux/Evenements");
             c.Shows("/Canvas/Tchat/Zone", "déjà en votre possession");
-            c.Walk("Horizontal", -1, 1.0);
-            c.Walk("Vertical", -1, 0.8);
+            c.Move("Horizontal", -1, 1.0);
+            c.Move("Vertical", -1, 0.8);
             // Repair: a berry per step, and the Construction skill.
             c.Menu("Réparer");
             c.Shows("/Canvas/Notifications", "- Baies (x1)");
@@ -143,8 +143,8 @@ namespace Tests
             c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 25 Cornes");
             using (Proc buyer = game.Player(GameServer.NewName(), "buyer"))
             {
-                buyer.Walk("Horizontal", -1, 0.4);
-                buyer.Walk("Vertical", -1, 0.5);
+                buyer.Move("Horizontal", -1, 0.4);
+                buyer.Move("Vertical", -1, 0.5);
                 buyer.Menu("Mode marchand");
                 buyer.Shows("/Canvas/Marchand/Stock/Gourde", "/Cornes: 25");
             }
@@ -229,8 +229,8 @@ namespace Tests
         /// <summary>Gathers at the bush (from 25,25 or back there) until the open inventory holds the berries.</summary>
         public static int Gather(this Proc c, int wanted, double right)
         {
-            c.Walk("Horizontal", 1, right);
-            c.Walk("Vertical", -1, 1.8);
+            c.Move("Horizontal", 1, right);
+            c.Move("Vertical", -1, 1.8);
             int have = 0;
             for (int i = 0; i < 8 && have < wanted; i++)
             {
@@ -241,19 +241,19 @@ namespace Tests
                 if (line.StartsWith("> ")) line = c.WaitFor("/Baies");
                 have = line.Contains("Text: ") ? int.Parse(line.Substring(line.IndexOf("Text: ") + 6)) : 0;
             }
-            c.Walk("Vertical", 1, 1.8);
+            c.Move("Vertical", 1, 1.8);
             return have;
         }
 
         /// <summary>From the start, the innkeeper's quest: the flask, three berries, then the dagger, 40 Cornes and the skills.</summary>
         public static void DoQuest(this Proc c)
         {
-            c.Walk("Horizontal", 1, 0.6);
+            c.Move("Horizontal", 1, 0.6);
             c.Talk("Avez-vous du travail pour moi ?");
             c.Choose("Prends cette gourde");
             c.Send("click /Canvas/HUD/Inventaire");
             Assert.True(c.Gather(3, 1.4) >= 3);
-            c.Walk("Horizontal", -1, 1.0);
+            c.Move("Horizontal", -1, 1.0);
             c.Talk("Voici vos trois baies.");
             c.Choose("quarante Cornes");
             c.Shows("/Canvas/Inventaire", "/Inventaire/Cornes: 40");
