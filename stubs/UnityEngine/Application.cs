@@ -27,8 +27,6 @@ namespace UnityEngine
 
         public static int targetFrameRate { get; set; } = -1;
 
-        public static bool isPlaying => true;
-
         /// <summary>Asks to quit: OnApplicationQuit reaches the scripts at the end of the frame; the host stops.</summary>
         public static void Quit()
         {
@@ -47,7 +45,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time { get; private set; }
         public static int frameCount { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
 
         internal static void BeginFrame(float dt)
         {

@@ -157,7 +157,6 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
         public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public Color GetColor(string name) => m_Colors.TryGetValue(name, out Color c) ? c : Color.clear;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out float f) ? f : 0f;
     }
 }

@@ -35,7 +35,6 @@ namespace UnityEngine
     {
         public Vector2 position { get; set; }
         public TouchPhase phase { get; set; }
-        public int fingerId { get; set; }
     }
 
     /// <summary>

@@ -182,13 +182,6 @@ namespace UnityEngine
             foreach (Coroutine co in m_Coroutines.ToArray()) co.Stop();
             m_Coroutines.Clear();
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.Stop();
-            m_Coroutines.Remove(routine);
-        }
     }
 
     /// <summary>Base of what a coroutine may yield.</summary>

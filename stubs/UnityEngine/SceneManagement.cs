@@ -12,7 +12,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => m_Name;
         public int handle => m_Handle;
-        public bool isLoaded => m_Handle > 0;
         public bool IsValid() => m_Handle != 0;
 
         /// <summary>The scene's root objects, inactive ones included, in hierarchy order.</summary>
