@@ -230,14 +230,20 @@ namespace Tests
             c.Send("click \"/Menu principal/Connexion\"");
         }
 
-        /// <summary>Asks the host to show an object until a line holds the text.</summary>
+        /// <summary>Asks the host to show an object until a line holds the text. One show at a time, each read after
+        /// its echo: shows queued while the host is busy would print the same lines again, which a later wait for
+        /// the same text would take for new ones.</summary>
         public static string Shows(this Proc c, string path, string text, int seconds = 20)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
                 c.Send("show \"" + path + "\"");
-                try { return c.WaitFor(text, 0.3); }
+                try
+                {
+                    c.WaitFor("> show \"" + path + "\"", Math.Max(0.3, (until - DateTime.UtcNow).TotalSeconds));
+                    return c.WaitFor(text, 0.3);
+                }
                 catch (Xunit.Sdk.XunitException) when (DateTime.UtcNow < until) { }
             }
         }
