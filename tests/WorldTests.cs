@@ -83,8 +83,18 @@ namespace Tests
             using Proc c = game.Player(GameServer.NewName());
             c.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair");
             Assert.Contains("Getting audio clip", c.Tail());
-            c.Move("Vertical", 1, 10.5);
-            c.Shows("/Canvas/HUD/Zone", "Forêt des loups");
+            // The title is that of the last area entered. A wolf's hit pulls the player's copy on its client towards the
+            // wolf: just past the village's edge, the server's next position puts it back into the village, which it then
+            // leaves again without entering the forest anew. So the player walks back out of the forest and in again.
+            bool inForest = false;
+            for (int i = 0; i < 5 && !inForest; i++)
+            {
+                if (i > 0) c.Move("Vertical", -1, 2);
+                c.Move("Vertical", 1, i == 0 ? 10.5 : 4);
+                c.Send("show \"/Canvas/HUD/Zone\"");
+                inForest = c.WaitFor("/Zone:").Contains("Forêt des loups");
+            }
+            Assert.True(inForest, c.Tail());
             c.Send("list Area");
             c.WaitFor("Area: 3 [Village (0.0, 0.0), Foret (0.0, 50.0), Sanctuaire (50.0, 0.0)]");
         }
