@@ -11,7 +11,7 @@ namespace UnityEngine
     /// <summary>
     /// Stand-in only: what the host drives. Step runs one frame: Time, posted actions, BeforeUpdate,
     /// Start, FixedUpdate, physics, Update, coroutines, OnGUI, AfterUpdate, then the end of the frame
-    /// (pending Destroy, then a pending scene load).
+    /// (pending Destroy, then a pending scene load), then the network packets of the frame go out.
     /// </summary>
     public static class Engine
     {
@@ -87,6 +87,7 @@ namespace UnityEngine
             Safe(AfterUpdate);
 
             EndOfFrame();
+            Networking.NetLink.FlushAll();
         }
 
         private static void RunPhase(string message)
