@@ -83,14 +83,15 @@ namespace Tests
             using Proc c = game.Player(GameServer.NewName());
             c.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair");
             Assert.Contains("Getting audio clip", c.Tail());
-            // The title is that of the last area entered. A wolf's hit pulls the player's copy on its client towards the
-            // wolf: just past the village's edge, the server's next position puts it back into the village, which it then
-            // leaves again without entering the forest anew. So the player walks back out of the forest and in again.
+            // The title is that of the last area entered. Just past the village's edge, the server's next position may put
+            // the player's copy on its client back over that edge (the copy runs a little ahead between positions, and a
+            // wolf's hit pulls it towards the wolf): it enters the village again, then leaves it without entering the
+            // forest anew. So the player walks back out of the forest and in again.
             bool inForest = false;
             for (int i = 0; i < 5 && !inForest; i++)
             {
-                if (i > 0) c.Move("Vertical", -1, 2);
-                c.Move("Vertical", 1, i == 0 ? 10.5 : 4);
+                if (i > 0) c.Move("Vertical", -1, 3);
+                c.Move("Vertical", 1, i == 0 ? 10.5 : 3);
                 c.Send("show \"/Canvas/HUD/Zone\"");
                 inForest = c.WaitFor("/Zone:").Contains("Forêt des loups");
             }
