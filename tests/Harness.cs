@@ -177,7 +177,8 @@ namespace Tests
             return c;
         }
 
-        /// <summary>Registers an account, logs in, creates a character and plays it; returns at "carte du jeu".</summary>
+        /// <summary>Registers an account, logs in, creates a character and plays it; returns at "carte du jeu", once the
+        /// client lists its player.</summary>
         public Proc Player(string character, string clientName = "client")
         {
             Proc c = Client(clientName);
@@ -195,6 +196,7 @@ namespace Tests
             c.Send("click /Selection/UI/Jouer");
             c.WaitFor("scene: carte du jeu");
             c.Shows("/Canvas/HUD/Nom", character);
+            c.Position(character);
             return c;
         }
 

@@ -267,11 +267,16 @@ namespace Tests
             c.Send("wait 0.5");
         }
 
-        /// <summary>Where the local player stands, as the host lists it.</summary>
+        /// <summary>Where the local player stands, as the host lists it. Just after "carte du jeu" the server's spawn
+        /// of the player may not have reached the client yet: the list is asked again until it holds the player.</summary>
         public static string Position(this Proc c, string name)
         {
-            c.Send("list Player");
-            return Regex.Match(c.WaitFor("Player:"), @"(?:Player\(Clone\)|" + name + @") (\([^)]*\))").Groups[1].Value;
+            for (var until = DateTime.UtcNow.AddSeconds(10); ; c.Send("wait 0.2"))
+            {
+                c.Send("list Player");
+                string at = Regex.Match(c.WaitFor("Player:"), @"(?:Player\(Clone\)|" + name + @") (\([^)]*\))").Groups[1].Value;
+                if (at != "" || DateTime.UtcNow > until) return at;
+            }
         }
     }
 }
