@@ -80,24 +80,29 @@ namespace Tests
         [Fact]
         public void EnteringTheForestShowsItsTitle()
         {
-            using Proc c = game.Player(GameServer.NewName());
-            c.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair");
-            Assert.Contains("Getting audio clip", c.Tail());
-            // The title is that of the last area entered. Just past the village's edge, the server's next position may put
-            // the player's copy on its client back over that edge (the copy runs a little ahead between positions, and a
-            // wolf's hit pulls it towards the wolf): it enters the village again, then leaves it without entering the
-            // forest anew. So the player walks back out of the forest and in again.
-            bool inForest = false;
-            for (int i = 0; i < 5 && !inForest; i++)
+            // The walks wake wolves near the forest's edge, and one put back to sleep in mid-step keeps going, out of the forest.
+            try
             {
-                if (i > 0) c.Move("Vertical", -1, 3);
-                c.Move("Vertical", 1, i == 0 ? 10.5 : 3);
-                c.Send("show \"/Canvas/HUD/Zone\"");
-                inForest = c.WaitFor("/Zone:").Contains("Forêt des loups");
+                using Proc c = game.Player(GameServer.NewName());
+                c.Shows("/Canvas/HUD/Zone", "Village de Bourg-Clair");
+                Assert.Contains("Getting audio clip", c.Tail());
+                // The title is that of the last area entered. Just past the village's edge, the server's next position may put
+                // the player's copy on its client back over that edge (the copy runs a little ahead between positions, and a
+                // wolf's hit pulls it towards the wolf): it enters the village again, then leaves it without entering the
+                // forest anew. So the player walks back out of the forest and in again.
+                bool inForest = false;
+                for (int i = 0; i < 5 && !inForest; i++)
+                {
+                    if (i > 0) c.Move("Vertical", -1, 3);
+                    c.Move("Vertical", 1, i == 0 ? 10.5 : 3);
+                    c.Send("show \"/Canvas/HUD/Zone\"");
+                    inForest = c.WaitFor("/Zone:").Contains("Forêt des loups");
+                }
+                Assert.True(inForest, c.Tail());
+                c.Send("list Area");
+                c.WaitFor("Area: 3 [Village (0.0, 0.0), Foret (0.0, 50.0), Sanctuaire (50.0, 0.0)]");
             }
-            Assert.True(inForest, c.Tail());
-            c.Send("list Area");
-            c.WaitFor("Area: 3 [Village (0.0, 0.0), Foret (0.0, 50.0), Sanctuaire (50.0, 0.0)]");
+            finally { game.RestartForSleepingWolves(); }
         }
 
         [Fact]
@@ -216,7 +221,7 @@ namespace Tests
         }
 
         /// <summary>Creates the character (or takes its last save), changes the save, puts it where the server lists
-        /// a TAG object (if given), and plays it again.</summary>
+        /// a TAG object (if given), and plays it again; returns once the client lists its player.</summary>
         public static Proc Replay(this GameServer game, string name, string at, Func<string, string> change, bool create = true)
         {
             if (create) game.Player(name).Dispose();
@@ -235,6 +240,7 @@ namespace Tests
                 c.Shows("/Selection/UI/Nom", "Nom: " + name);
                 c.Send("click /Selection/UI/Jouer");
                 c.WaitFor("scene: carte du jeu");
+                c.Position(name);
                 return c;
             }
             catch { c.Dispose(); throw; }
