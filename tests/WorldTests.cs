@@ -168,8 +168,10 @@ namespace Tests
                 Assert.True(float.Parse(Regex.Match(saved, " life=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 13);
                 Assert.True(float.Parse(Regex.Match(saved, " mana=\"([\\d.]+)\"").Groups[1].Value, CultureInfo.InvariantCulture) > 8);
 
+                // A wolf's hit lands at 28 % plus the ratio of its agility to the target's: with its usual agility the player
+                // could be missed until the wolf wanders out of the player's reach and falls asleep.
                 using Proc d = game.Replay(name, "Loup", s => Regex.Replace(s, "hunger=\"[^\"]*\" thirst=\"[^\"]*\" life=\"[^\"]*\"",
-                    "hunger=\"0\" thirst=\"0\" life=\"1\""), false);
+                    "hunger=\"0\" thirst=\"0\" life=\"1\"").Replace("agility=\"1\"", "agility=\"0.01\""), false);
                 d.Shows("/Canvas/HUD/Zone", "Sanctuaire des âmes", 40);
                 Assert.Matches(@"^\(5\d\.\d, \d\.\d\)$", d.Position(name));
                 d.Send("axis Horizontal 1\naxis Vertical 1\nwait 15\naxis Horizontal 0\naxis Vertical 0");
