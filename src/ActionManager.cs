@@ -17,6 +17,8 @@ public class ActionManager : MonoBehaviour {
     public void OnServerDoAction(NetworkMessage netMsg) {
         
         NetworkActionMessage msg = netMsg.ReadMessage<NetworkActionMessage>();
+        GameObject playerObj = NetworkServer.FindLocalObject(msg.player);
+        if (!playerObj || playerObj.GetComponent<NetworkIdentity>().connectionToClient != netMsg.conn) return;
         ServerDoAction(msg);
     
     }
