@@ -59,6 +59,9 @@ public class ActionManager : MonoBehaviour {
                         skill = UISkill.ServerGetSkill(usMsg.title, usMsg.user);
                     }
                 }
+
+                if (!skill)
+                    yield break;
                 
                 //use skill
                 UISkill.ServerUseSkill(usMsg, null);
