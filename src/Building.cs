@@ -54,9 +54,11 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
     public static void ServerSetBuildingItemPrice(NetworkConnection conn, BuildingItemSellMessage sellMsg)
     {
         GameObject buildingObject = NetworkServer.FindLocalObject(sellMsg.building);
-        Building building = buildingObject.GetComponent<Building>();
+        Building building = buildingObject ? buildingObject.GetComponent<Building>() : null;
+        GameObject playerObject = conn.playerControllers.Count > 0 ? conn.playerControllers[0].gameObject : null;
+        Player player = playerObject ? playerObject.GetComponent<Player>() : null;
 
-        if (building)
+        if (building && player && building.owner == player.cid.ToString())
         {
             string path = "Items/" + sellMsg.item;
             Item itemAsset = Resources.Load<Item>(path);
