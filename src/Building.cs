@@ -77,7 +77,10 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
     public static void ServerRepairBuilding(RepairBuildingMessage msg, NetworkConnection conn)
     {
         GameObject b = NetworkServer.FindLocalObject(msg.building);
-        Building building = b.GetComponent<Building>();
+        Building building = b ? b.GetComponent<Building>() : null;
+        GameObject p = NetworkServer.FindLocalObject(msg.player);
+        Player player = p ? p.GetComponent<Player>() : null;
+        if (!building || !player || player.connectionToClient != conn || building.owner != player.cid.ToString()) return;
 
         building.playerRepairConnection = conn;
         building.repairMsg = msg;
