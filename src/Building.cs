@@ -250,6 +250,9 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
     public void OnClientRepair(NetworkMessage netMsg)
     {
         repairMsg = netMsg.ReadMessage<RepairBuildingMessage>();
+        // One handler serves every building (the last one registered): act for the building named in the reply
+        GameObject buildingObject = ClientScene.FindLocalObject(repairMsg.building);
+        Building building = buildingObject ? buildingObject.GetComponent<Building>() : this;
 
         GameObject playerObject = ClientScene.FindLocalObject(repairMsg.player);
         if (playerObject)
@@ -257,9 +260,9 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
             Player player = playerObject.GetComponent<Player>();
             Motion playerMotion = player.GetComponent<Motion>();
 
-            if (string.IsNullOrEmpty(currentPlayerWeapon))
+            if (string.IsNullOrEmpty(building.currentPlayerWeapon))
             {
-                currentPlayerWeapon = player.GetWeapon();
+                building.currentPlayerWeapon = player.GetWeapon();
             }
             
             if (repairMsg.res == true)
@@ -291,12 +294,12 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
 
                     anim.Update(0);
                     AnimatorStateInfo animStateInfo = anim.GetCurrentAnimatorStateInfo(0);
-                    StartCoroutine(WaitForRepairFinished(anim, animStateInfo.length, "attack"));
+                    building.StartCoroutine(WaitForRepairFinished(anim, animStateInfo.length, "attack"));
                 }
             }
             else
             {
-                player.LoadWeapon(currentPlayerWeapon, true);
+                player.LoadWeapon(building.currentPlayerWeapon, true);
                 playerMotion.NetworkcanMove = true;
             }
         }
