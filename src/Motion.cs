@@ -84,7 +84,7 @@ public class Motion : NetworkBehaviour {
 		// send to server
 		GameObject entityObject = NetworkServer.FindLocalObject(msg.entity);
 		
-		if (entityObject) {
+		if (entityObject && entityObject.GetComponent<NetworkIdentity>().connectionToClient == netMsg.conn) {
 			// set position (client position can be too far)
 			entityObject.GetComponent<Motion>().ServerMoveTo(msg);
 		}
