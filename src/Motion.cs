@@ -155,13 +155,14 @@ public class Motion : NetworkBehaviour {
 		if (spriteRenderer) {
 			savedSortingLayerName.Add(spriteRenderer, spriteRenderer.sortingLayerName);
 			savedSortingOrder.Add(spriteRenderer, spriteRenderer.sortingOrder);
-		} else {
-			SpriteRenderer[] spriteRenderers = GetComponentsInChildren<SpriteRenderer>();
+		}
 
-			foreach (SpriteRenderer sp in spriteRenderers) {
-				savedSortingLayerName.Add(sp, sp.sortingLayerName);
-				savedSortingOrder.Add(sp, sp.sortingOrder);
-			}
+		// and every child sprite, hidden ones too (ApplyZPosition sorts them all with the root)
+		SpriteRenderer[] spriteRenderers = GetComponentsInChildren<SpriteRenderer>(true);
+
+		foreach (SpriteRenderer sp in spriteRenderers) {
+			savedSortingLayerName[sp] = sp.sortingLayerName;
+			savedSortingOrder[sp] = sp.sortingOrder;
 		}
 	}
 
