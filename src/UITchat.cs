@@ -51,7 +51,12 @@ public class UITchat : MonoBehaviour {
             }
         }
         if(msg.channel == "group"){            
-            foreach(PlayerGroup.PlayerGroupStruct p in NetworkServer.FindLocalObject(currentPlayer.groupId).GetComponent<PlayerGroup>().players){
+            GameObject groupObject = NetworkServer.FindLocalObject(currentPlayer.groupId);
+            PlayerGroup group = groupObject ? groupObject.GetComponent<PlayerGroup>() : null;
+            if(group == null){
+                return;
+            }
+            foreach(PlayerGroup.PlayerGroupStruct p in group.players){
                 GameObject player = NetworkServer.FindLocalObject(p.player);
                 if (player) {
                     NetworkServer.SendToClient (player.GetComponent<NetworkIdentity> ().connectionToClient.connectionId, (short)1000, msg);
