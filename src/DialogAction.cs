@@ -52,6 +52,7 @@ public class DialogAction : MonoBehaviour
 	public string title;
 
 	private bool inTrigger = false;
+	private Dictionary<int, List<string>> offeredChoices = new Dictionary<int, List<string>>(); // choix proposés à chaque connexion (serveur)
 	private B83.ExpressionParser.ExpressionParser parser = new B83.ExpressionParser.ExpressionParser();
 
 	void Start() 
@@ -229,6 +230,12 @@ public class DialogAction : MonoBehaviour
 			p.thirst = Util.ToFloat( val );
 			return;
 		}
+		else if ( id == "{Player.money}" )
+		{
+			p.money = (int)Util.ToFloat( val );
+			((XmlElement)xmlDoc.GetElementsByTagName("character")[0]).SetAttribute( "money", p.money.ToString() );
+			return;
+		}
 		else if ( id == "{Player.life}" )
 		{
 			p.life = Util.ToFloat( val );
@@ -274,7 +281,7 @@ public class DialogAction : MonoBehaviour
 		{
 			id = "global." + id;
 		}
-		else
+		else if (!id.StartsWith("global."))
 		{
 			id = context + "." + id;
 		}
@@ -386,7 +393,7 @@ public class DialogAction : MonoBehaviour
 
 	private string ParseExpression ( Player p, string val )
     {
-		val = System.Text.RegularExpressions.Regex.Replace(val, @"\{([^\}]+)\}", m => this.GetCharacterVar( p, m.Groups[1].Value ));
+		val = System.Text.RegularExpressions.Regex.Replace(val, @"\{([^\}]+)\}", m => this.ParseVar( p, m.Value ));
 
 		// parse dates (days, hours, minutes); eg: Date(3,0,0) means 'after 3 days'
 		val = System.Text.RegularExpressions.Regex.Replace(val, @"Date\(([0-9]+),([0-9]+),([0-9]+)\)", m => 
@@ -586,13 +593,13 @@ public class DialogAction : MonoBehaviour
 			string varVal = UIInventory.GetItemVariable ( UIInventory.GetItemNode ( p.connectionToClient, node.Attributes["item"].Value ), node.Attributes["var"].Value );
 			string val = ParseExpression(p, node.Attributes["value"].Value);
 
-			if (op == "==" && val == varVal)
+			if (op == "==")
 			{
-				return node.Attributes["value"].Value == varVal;
+				return val == varVal;
 			}
-			else if (op == "!=" && val != varVal)
+			else if (op == "!=")
 			{
-				return node.Attributes["value"].Value != varVal;
+				return val != varVal;
 			}
 			else
 			{
@@ -635,6 +642,9 @@ public class DialogAction : MonoBehaviour
 		if ( node.Name == "text" || node.Name == "choice" )
 		{
 			node.InnerText = ParseText ( p, node.InnerText );
+
+			if ( node.Name == "choice" && node.Attributes["id"] != null )
+				offeredChoices[p.connectionToClient.connectionId].Add( node.Attributes["id"].Value );
 			
 			XmlNode newNode = doc.ImportNode(node, true);
 			doc.DocumentElement.AppendChild(newNode);
@@ -735,6 +745,9 @@ public class DialogAction : MonoBehaviour
 				node = newNode;
 		}
 		
+	   if ( node == null )
+		  return doc;
+
 	   foreach( XmlNode child in node.ChildNodes )
 	   {
 		  doc = GenerateDialogElements ( p, originalDoc, doc, child );
@@ -781,6 +794,9 @@ public class DialogAction : MonoBehaviour
 		{
 			var elements = FindTagElement ( choice, originalDoc.DocumentElement );
 			
+			if ( elements == null )
+				return doc.OuterXml;
+
 			foreach ( XmlNode child in elements )
 			{
 				doc = GenerateDialogElements ( p, originalDoc, doc, child );
@@ -808,6 +824,13 @@ public class DialogAction : MonoBehaviour
 				{
 					DialogActionMessage msgToClient = new DialogActionMessage ();
 					Player p = NetworkServer.connections[connectionId].playerControllers[0].gameObject.GetComponent <Player>();
+					List<string> offered;
+
+					// un choix n'est accepté que s'il a été proposé au joueur par le dernier dialogue envoyé
+					if ( !string.IsNullOrEmpty( msg.choice ) && ( !action.offeredChoices.TryGetValue( connectionId, out offered ) || !offered.Contains( msg.choice ) ) )
+						continue;
+
+					action.offeredChoices[connectionId] = new List<string>();
 
 					msgToClient.cid = msg.cid;
 					msgToClient.npcId = msg.npcId;
