@@ -56,10 +56,9 @@ public class AreaSpawn : MonoBehaviour {
     public void SpawnObjects() {
         int i = 0;
         foreach (GameObject spawnable in spawnables) {
-            // Spawns spawnablesCount[i] objects whenever anything is owed. If fewer are owed, the
-            // counter drops below zero, and the != 0 checks elsewhere then treat it as still owed.
+            // Spawns the owed objects, so the counter goes back to zero.
             if (spawnable != null && spawnablesNeeded[i] != 0) {
-                int count = spawnablesCount[i];
+                int count = spawnablesNeeded[i];
                 for (int j = 0; j < count; j++) {
                     SpawnObject(spawnable);
                     spawnablesNeeded[i]--;
@@ -73,8 +72,7 @@ public class AreaSpawn : MonoBehaviour {
         int i = 0;
         foreach (GameObject spawnable in spawnables) {
             if (spawnable != null && spawnablesNeeded[i] != 0) {
-                // Spawns exactly the owed amount and then clears it, unlike SpawnObjects, which
-                // spawns the full configured count.
+                // Spawns exactly the owed amount and then clears it.
                 int count = spawnablesNeeded[i];
                 for (int j = 0; j < count; j++) {
                     SpawnObject(spawnable);
@@ -131,7 +129,7 @@ public class AreaSpawn : MonoBehaviour {
 
             index++;
         } while (!spawnPlace && index < nbTries);
-        if (index >= nbTries) {
+        if (!spawnPlace) {
             Debug.LogWarning("Impossible de trouver une position aléatoire sans collision avec le décor. Vérifiez vos colliders.");
             return polygon.bounds.center;
         }
@@ -158,7 +156,7 @@ public class AreaSpawn : MonoBehaviour {
         } while (!spawnPlace && index < nbTries);
         // Unlike the collider overload, this one still returns the last sampled point after all
         // tries fail, so the caller can get a point that matched nothing.
-        if (index >= nbTries) {
+        if (!spawnPlace) {
             Debug.LogWarning("Impossible de trouver une position aléatoire sans collision avec le décor. Vérifiez vos colliders.");
         }
 
@@ -173,7 +171,7 @@ public class AreaSpawn : MonoBehaviour {
                 // Respawn waits until this slot's timer reaches its respawn timeout and something
                 // is still owed, then spawns every owed object in one frame and resets the timer
                 // to zero.
-                if (timeouts[i] >= respawnTimeouts[i] && spawnablesNeeded[i] != 0) {
+                if (timeouts[i] >= respawnTimeouts[i] && spawnablesNeeded[i] > 0) {
                     do {
                         SpawnObject(spawnables[i]);
                         timeouts[i] = 0;
