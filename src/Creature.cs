@@ -92,12 +92,13 @@ public class Creature : Entity
                 }
                 else
                 {
-                    dropInstance = Instantiate(drop, Vector3.zero, Quaternion.identity);
+                    dropInstance = Instantiate(drop, transform.position, Quaternion.identity);
                     dropInstance.transform.parent = transform.parent;
                 }
 
                 NetworkServer.Spawn(dropInstance);
-                mapItems.Add(dropInstance.GetComponent<NetworkIdentity>().netId);
+                if (item)
+                    mapItems.Add(dropInstance.GetComponent<NetworkIdentity>().netId);
             }
             i++;
         }
@@ -136,7 +137,8 @@ public class Creature : Entity
                 return;
             }
 
-            PlayerGroup group = NetworkServer.FindLocalObject(player.groupId).GetComponent<PlayerGroup>();
+            GameObject groupObject = NetworkServer.FindLocalObject(player.groupId);
+            PlayerGroup group = groupObject ? groupObject.GetComponent<PlayerGroup>() : null;
             if (group)
             {
                 foreach (PlayerGroup.PlayerGroupStruct playerGroupStruct in group.players)
@@ -197,7 +199,7 @@ public class Creature : Entity
                     {
                         entity = this.netId,
                         move = (rand != 5),
-                        orientation = (rand != 5 ? rand : UnityEngine.Random.Range(1, 4) * 2),
+                        orientation = (rand != 5 ? rand : UnityEngine.Random.Range(1, 5) * 2),
                     };
                     motion.ServerDoMotion(motionMsg);
 
