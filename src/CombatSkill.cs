@@ -324,9 +324,9 @@ public class CombatSkill : Skill {
 		}
 		else {
 			// For example, strength 10, stamina 5, skill 4 and weapon 6 give 2 * 10 = 20, minus
-			// armour.
-			float B15D1 = attackerEntity.strength / targetEntity.stamina * (strenthSkill + weaponStrength) - armor;
-			float B15D2 = attackerEntity.mind / targetEntity.mind * (this.skillElementalDamages * (1f + Mathf.Log(this.level))) - magicArmor;
+			// armour. A building attacker has no stats: its ratios count as 1.
+			float B15D1 = (attackerEntity ? attackerEntity.strength / targetEntity.stamina : 1f) * (strenthSkill + weaponStrength) - armor;
+			float B15D2 = (attackerEntity ? attackerEntity.mind / targetEntity.mind : 1f) * (this.skillElementalDamages * (1f + Mathf.Log(this.level))) - magicArmor;
 
 			damages = UnityEngine.Random.Range (strenthSkill, B15D1 + B15D2);
 		}
@@ -359,7 +359,7 @@ public class CombatSkill : Skill {
 		else {
 			// For example, a hit rate of 50 at level 1 gives 50 * ln 2 ≈ 34.7, plus the agility
 			// ratio.
-			float hitRate = this.skillHitRate * Mathf.Log(level + 1) + attackerEntity.agility / targetEntity.agility;
+			float hitRate = this.skillHitRate * Mathf.Log(level + 1) + (attackerEntity ? attackerEntity.agility / targetEntity.agility : 1f);
 			if (UnityEngine.Random.Range(1, 100) < hitRate) {
 				if (UnityEngine.Random.Range(1, 100) == 1) {
 					isCritical = true;

@@ -129,7 +129,7 @@ public class Creature : Entity
         if (drops != null)
         {
             //loot to player
-            Player player = owner.GetComponent<Player>();
+            Player player = owner ? owner.GetComponent<Player>() : null;
 
             if (!player)
             {

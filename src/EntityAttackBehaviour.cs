@@ -53,7 +53,8 @@ public class EntityAttackBehaviour : MonoBehaviour
         foreach (GameObject player in players)
         {
             Targetable playerTargetable = player.GetComponent<Targetable>();
-            if (playerTargetable && !player.Equals(this.gameObject))
+            Entity playerEntity = player.GetComponent<Entity>();
+            if (playerTargetable && !player.Equals(this.gameObject) && !(playerEntity && playerEntity.isDead))
             {
                 float distanceToTarget = Vector2.Distance(new Vector3(this.transform.position.x, this.transform.position.y, 0), new Vector3(playerTargetable.transform.position.x, playerTargetable.transform.position.y, 0));
 
@@ -78,7 +79,7 @@ public class EntityAttackBehaviour : MonoBehaviour
             return;
         }
 
-        if (target.GetComponent<Entity>().isDead)
+        if (target.GetComponent<Entity>() && target.GetComponent<Entity>().isDead)
         {
             target = null;
 

@@ -24,12 +24,14 @@ public class EntityDefendBehaviour : MonoBehaviour
     void OnAttacked(Entity t)
     {
         target = t;
-        StartCoroutine(AttackTarget());
+        StartCoroutine(AttackTarget(t));
     }
 
-    IEnumerator AttackTarget()
+    IEnumerator AttackTarget(Entity target)
     {
         yield return new WaitForSeconds(Random.Range(0f, 1f/entity.agility));
+        // The attacker may have been destroyed during the wait.
+        if (!target) yield break;
         if (entity.spawnedSkills.Count == 0)
         {
             Debug.Log("entity " + entity.title + " could not respond to the attack. No skill spawned");
