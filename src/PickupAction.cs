@@ -62,9 +62,9 @@ public class PickupAction : NetworkAction {
                 int oneIndex = Random.Range(0, items.Length);
                 Item item = items[oneIndex];
 
-                if (TestPickupForSuccess(skill, dropsRate[i]))
+                if (TestPickupForSuccess(skill, dropsRate[oneIndex]))
                 {
-                    int qty = Random.Range(dropsMinQty[i], dropsMaxQty[i] + 1);
+                    int qty = Random.Range(dropsMinQty[oneIndex], dropsMaxQty[oneIndex] + 1);
                     if (qty > 0)
                     {
                         items_title.Add(item.title);

@@ -100,8 +100,9 @@ public class UIMainMenu : MonoBehaviour {
 
 		if(rememberMe.isOn) {
 			PlayerPrefs.SetString("username", username.text);
-			PlayerPrefs.SetString("password", password.text);
 		}
+		// Le mot de passe n'est jamais gardé en clair : on efface celui qui aurait été enregistré
+		PlayerPrefs.SetString("password", "");
 	}
     public static IEnumerator WaitForClientLogin(LoginMessage login, NetworkConnection client) {
         
