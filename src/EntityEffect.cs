@@ -18,6 +18,7 @@ public class EntityEffect : NetworkBehaviour {
 	public float duration = -1;
 	float durationTimer;
 	GameObject spawned;
+	float scale = 1;
 	[Range(0, 1), Tooltip("Chances de déclencher l'effet (100% par défaut)")]
 	public float chances = 1;
 	public float life = 0;
@@ -127,6 +128,7 @@ public class EntityEffect : NetworkBehaviour {
 			return; // Abort
 		this.activated = true;
 		Skill skill = this.GetComponent<Skill>();
+		scale = skill ? Mathf.Log(1 + skill.level * skill.level) : 1;
 		// With a Skill on the same object, values scale by ln(1 + level²): at level 1 the factor
 		// is about 0.69, and at level 3 about 2.30.
 		ent.life = ent.life + (skill ? life * Mathf.Log(1 + skill.level * skill.level) : life);
@@ -163,26 +165,26 @@ public class EntityEffect : NetworkBehaviour {
 		}
 	}
 	/// <summary>
-	/// Only the unscaled base values are removed, so a skill-scaled bonus is not fully reversed.
+	/// Removes the values with the scale they were applied with.
 	/// </summary>
 	public virtual void ServerStopEffect (Entity ent) {
 		if (!activated || ent == null) return;
-		ent.life = ent.life - life;
+		ent.life = ent.life - life * scale;
 		// Removing a life bonus can kill the entity.
 		if (ent.life <= 0) {
 			ent.isDead = true;
 			ent.SendMessage("OnDeath", (Entity)ent, SendMessageOptions.DontRequireReceiver);
 		}
-		ent.mana = ent.mana - mana;
+		ent.mana = ent.mana - mana * scale;
 		if (ent.mana <= 0) {
 			ent.mana = 0;
 		}
-		ent.lifeMax = ent.lifeMax - lifeMax;
-		ent.manaMax = ent.manaMax - manaMax;
-		ent.strength = ent.strength - strength;
-		ent.mind = ent.mind - mind;
-		ent.stamina = ent.stamina - stamina;
-		ent.agility = ent.agility - agility;
+		ent.lifeMax = ent.lifeMax - lifeMax * scale;
+		ent.manaMax = ent.manaMax - manaMax * scale;
+		ent.strength = ent.strength - strength * scale;
+		ent.mind = ent.mind - mind * scale;
+		ent.stamina = ent.stamina - stamina * scale;
+		ent.agility = ent.agility - agility * scale;
 		if (spawned) NetworkServer.Destroy (spawned);
 	}
 	void Update () {
