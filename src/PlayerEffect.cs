@@ -12,6 +12,8 @@ public class PlayerEffect : EntityEffect {
 	public float thirstBonus;
 	[Range(0, 100)]
 	public float thirstMalus;
+	// Hunger and thirst really given (after the cap at 100), taken back when the effect stops
+	float hungerGiven, thirstGiven;
 
 	public override string ToDescription () {
 		string d = base.ToDescription();
@@ -31,8 +33,13 @@ public class PlayerEffect : EntityEffect {
 		return d;
 	}
 	public override void ServerApplyEffect (Entity ent) {
-		base.ServerApplyEffect (ent);
 		Player player = ent.GetComponent<Player> ();
+		// Kept before the base, which copies an effect with a duration
+		if (player) {
+			hungerGiven = Mathf.Min (player.hunger + hungerBonus - hungerMalus, 100) - player.hunger;
+			thirstGiven = Mathf.Min (player.thirst + thirstBonus - thirstMalus, 100) - player.thirst;
+		}
+		base.ServerApplyEffect (ent);
 		if (!player)
 			return;
 		player.hunger += hungerBonus;
@@ -52,10 +59,8 @@ public class PlayerEffect : EntityEffect {
 		Player player = ent.GetComponent<Player> ();
 		if (!player)
 			return;
-		// Reversal has no cap, so a bonus clipped at 100 takes away more than it added.
-		player.hunger -= hungerBonus;
-		player.hunger += hungerMalus;
-		player.thirst -= thirstBonus;
-		player.thirst += thirstMalus;
+		// Only what was given is taken back, so a bonus clipped at 100 takes away no more than it added.
+		player.hunger -= hungerGiven;
+		player.thirst -= thirstGiven;
 	}
 }
