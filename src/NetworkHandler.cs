@@ -230,7 +230,7 @@ public class NetworkHandler : NetworkManager {
                     // Looking at the building document
                     foreach (XmlNode node in doc.GetElementsByTagName("building"))
                     {
-                        if(build.GetBuildingId () == null || build.GetBuildingId () == node.Attributes["id"].Value)
+                        if(build.GetBuildingId () == node.Attributes["id"].Value)
                         {
                             // Setting XML values
                             node.Attributes["structure"].Value=build.structure.ToString();
