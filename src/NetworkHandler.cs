@@ -243,12 +243,14 @@ public class NetworkHandler : NetworkManager {
             int x = (int)(playerobj.transform.position.x / 50f);
             int y = (int)(playerobj.transform.position.y / 50f);
             int z = (int)playerobj.transform.position.z;
+            // Off every tile, the player is saved in the area he was last put in
+            bool onTile = Game.mapDocument.SelectSingleNode("//carte[@x=" + x + " and @y=" + y + " and @z=" + z + "]") != null;
             foreach (XmlNode n in Game.mapDocument.GetElementsByTagName("carte"))
             {
                 int xa = Convert.ToInt32(n.Attributes["x"].Value);
                 int ya = Convert.ToInt32(n.Attributes["y"].Value);
                 int za = Convert.ToInt32(n.Attributes["z"].Value);
-                if (x == xa && y == ya && z == za)
+                if (x == xa && y == ya && z == za || !onTile && n.Attributes["name"].Value == player.area)
                 {
                     // Save data
                     // Destroy player
