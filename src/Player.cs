@@ -358,7 +358,8 @@ public class Player : Entity, IPointerClickHandler {
 	///   for enemies detection.
 	/// </summary>
 	public override void Start() {
-		groupId = this.netId;
+		// A group joined at spawn (ServerJoinPlayerGroup, or the SyncVar on a client) is kept
+		if (groupId.IsEmpty()) groupId = this.netId;
 		this.rigidbody = GetComponent<Rigidbody2D>();
 		this.tag = "Player";
 		GameObject probe = new GameObject("NetworkProbe");
