@@ -191,6 +191,7 @@ public class Stock : MonoBehaviour{
         }
 
         int i = 0;
+        bool stock = false;
         foreach (Item _item in items)
         {
             if (_item == item)
@@ -200,9 +201,11 @@ public class Stock : MonoBehaviour{
                     return false;
                 }
                 quantities[i] -= qty;
+                stock = true;
             }
             i++;
         }
+        if (!stock) return false;
 
         weight -= item.weight * qty;
         SendStockToClients();
