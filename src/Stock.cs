@@ -115,6 +115,7 @@ public class Stock : MonoBehaviour{
                 {
                     for (int i = 0; i < maxQuantities.Length; i++)
                     {
+                        weight += items[i].weight * (maxQuantities[i] - quantities[i]);
                         quantities[i] = maxQuantities[i];
                     }
                     qtyTimer = 0f;
