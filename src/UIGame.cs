@@ -464,9 +464,9 @@ public class UIGame : MonoBehaviour {
       playerManaBar.sizeDelta  = new Vector2((Player.current.mana * 131f / Player.current.manaMax), playerManaBar.sizeDelta.y);
 
       // The karma bar is 147 wide with its midpoint at 73.5 for karma 0; positive karma of 50
-      // gives 110.25, while negative values give a negative width.
+      // gives 110.25, and negative karma of -50 gives 36.75.
       if (Player.current.karma < 0) {
-        playerKarmaBar.sizeDelta  = new Vector2((Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
+        playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
       } else {
         playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
       }
