@@ -112,6 +112,7 @@ public class UIGame : MonoBehaviour {
   public void OnClientReceivedDamages(NetworkMessage netMsg) {
     DamagesMessage msg = netMsg.ReadMessage<DamagesMessage>();
     GameObject target = ClientScene.FindLocalObject(msg.target);
+    if (!target) return;
     
     // A critical hit dealt by the local player zooms the camera in to 5/6 of its size over 0.5 s,
     // then the second tween, delayed 0.5 s, zooms back; with size 6 that is 6 to 5 and back to 6.
