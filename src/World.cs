@@ -501,9 +501,9 @@ public class World : MonoBehaviour {
             XmlDocument val = (XmlDocument)ee.Value;
             XmlNodeList buildingRoot = val.GetElementsByTagName("buildings");
             foreach (XmlNode b in val.GetElementsByTagName("building")) {
-                // This compares the building's cid with the owner and removes at most one matching
-                // building per player document.
-                if (b.Attributes["cid"].Value == building.owner) {
+                // The owner's building with this building's id is removed, at most one per player
+                // document.
+                if (b.Attributes["cid"].Value == building.owner && b.Attributes["id"].Value == building.GetBuildingId()) {
                     buildingRoot[0].RemoveChild(b);
                     break;
                 }
