@@ -299,6 +299,7 @@ public class World : MonoBehaviour {
         GameObject[] areas = GameObject.FindGameObjectsWithTag("Area");
         foreach (GameObject area in areas) {
             if (Mathf.Approximately(area.transform.position.z, zindex)) {
+                loadedMaps.Remove(area.name);
                 DestroyImmediate(area);
             }
         }
