@@ -14,10 +14,10 @@ using UnityEngine.Events;
 public class World : MonoBehaviour {
     public static World instance;
     /// <summary>
-    /// The singleton is assigned in the constructor instead of Awake, so the latest constructed
-    /// World wins, including ones the engine constructs for serialization.
+    /// The singleton is assigned in Awake, so only a World living in the scene becomes the
+    /// instance, not one the engine constructs for serialization.
     /// </summary>
-    public World() {
+    void Awake() {
         instance = this;
     }
     [Tooltip("Temps minimal avant le déchargement d'une carte")]
