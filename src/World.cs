@@ -151,6 +151,7 @@ public class World : MonoBehaviour {
         yield return www.SendWebRequest();
         if(www.isNetworkError || www.isHttpError) {
             Debug.LogError(www.error);
+            action.Invoke();
         }
         else {
             string response = Util.GetWithoutBom(www.downloadHandler.data);
@@ -160,8 +161,7 @@ public class World : MonoBehaviour {
             
             playersToSave.Add(player);
             Debug.Log("player loaded in memory");
-            // The callback runs only on success. On a network or HTTP error the caller is never
-            // notified.
+            // The callback runs here and on a network or HTTP error, where no document is added.
             action.Invoke();
         }
     }
