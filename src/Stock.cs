@@ -115,6 +115,7 @@ public class Stock : MonoBehaviour{
                 {
                     for (int i = 0; i < maxQuantities.Length; i++)
                     {
+                        weight += items[i].weight * (maxQuantities[i] - quantities[i]);
                         quantities[i] = maxQuantities[i];
                     }
                     qtyTimer = 0f;
@@ -191,6 +192,7 @@ public class Stock : MonoBehaviour{
         }
 
         int i = 0;
+        bool stock = false;
         foreach (Item _item in items)
         {
             if (_item == item)
@@ -200,9 +202,11 @@ public class Stock : MonoBehaviour{
                     return false;
                 }
                 quantities[i] -= qty;
+                stock = true;
             }
             i++;
         }
+        if (!stock) return false;
 
         weight -= item.weight * qty;
         SendStockToClients();

@@ -112,6 +112,7 @@ public class UIGame : MonoBehaviour {
   public void OnClientReceivedDamages(NetworkMessage netMsg) {
     DamagesMessage msg = netMsg.ReadMessage<DamagesMessage>();
     GameObject target = ClientScene.FindLocalObject(msg.target);
+    if (!target) return;
     
     // A critical hit dealt by the local player zooms the camera in to 5/6 of its size over 0.5 s,
     // then the second tween, delayed 0.5 s, zooms back; with size 6 that is 6 to 5 and back to 6.
@@ -464,9 +465,9 @@ public class UIGame : MonoBehaviour {
       playerManaBar.sizeDelta  = new Vector2((Player.current.mana * 131f / Player.current.manaMax), playerManaBar.sizeDelta.y);
 
       // The karma bar is 147 wide with its midpoint at 73.5 for karma 0; positive karma of 50
-      // gives 110.25, while negative values give a negative width.
+      // gives 110.25, and negative karma of -50 gives 36.75.
       if (Player.current.karma < 0) {
-        playerKarmaBar.sizeDelta  = new Vector2((Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
+        playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
       } else {
         playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
       }

@@ -14,10 +14,10 @@ using UnityEngine.Events;
 public class World : MonoBehaviour {
     public static World instance;
     /// <summary>
-    /// The singleton is assigned in the constructor instead of Awake, so the latest constructed
-    /// World wins, including ones the engine constructs for serialization.
+    /// The singleton is assigned in Awake, so only a World living in the scene becomes the
+    /// instance, not one the engine constructs for serialization.
     /// </summary>
-    public World() {
+    void Awake() {
         instance = this;
     }
     [Tooltip("Temps minimal avant le déchargement d'une carte")]
@@ -151,6 +151,7 @@ public class World : MonoBehaviour {
         yield return www.SendWebRequest();
         if(www.isNetworkError || www.isHttpError) {
             Debug.LogError(www.error);
+            action.Invoke();
         }
         else {
             string response = Util.GetWithoutBom(www.downloadHandler.data);
@@ -160,8 +161,7 @@ public class World : MonoBehaviour {
             
             playersToSave.Add(player);
             Debug.Log("player loaded in memory");
-            // The callback runs only on success. On a network or HTTP error the caller is never
-            // notified.
+            // The callback runs here and on a network or HTTP error, where no document is added.
             action.Invoke();
         }
     }
@@ -299,6 +299,7 @@ public class World : MonoBehaviour {
         GameObject[] areas = GameObject.FindGameObjectsWithTag("Area");
         foreach (GameObject area in areas) {
             if (Mathf.Approximately(area.transform.position.z, zindex)) {
+                loadedMaps.Remove(area.name);
                 DestroyImmediate(area);
             }
         }
@@ -501,9 +502,9 @@ public class World : MonoBehaviour {
             XmlDocument val = (XmlDocument)ee.Value;
             XmlNodeList buildingRoot = val.GetElementsByTagName("buildings");
             foreach (XmlNode b in val.GetElementsByTagName("building")) {
-                // This compares the building's cid with the owner and removes at most one matching
-                // building per player document.
-                if (b.Attributes["cid"].Value == building.owner) {
+                // The owner's building with this building's id is removed, at most one per player
+                // document.
+                if (b.Attributes["cid"].Value == building.owner && b.Attributes["id"].Value == building.GetBuildingId()) {
                     buildingRoot[0].RemoveChild(b);
                     break;
                 }
