@@ -120,6 +120,11 @@ public class PlayerGroup : NetworkBehaviour {
 		JoinPlayerGroupMessage msg = netMsg.ReadMessage<JoinPlayerGroupMessage>();
 		GameObject playerGroupObj = NetworkServer.FindLocalObject(msg.groupId);
 		PlayerGroup group = playerGroupObj.GetComponent<PlayerGroup>();
+		bool answer = msg.accepted == 0 || msg.accepted == 1;
+		GameObject requester = NetworkServer.FindLocalObject(msg.player);
+		//a request comes from the requesting player himself; an answer from a member of the group, for a player who asked
+		if (!answer && (!requester || requester.GetComponent<NetworkIdentity>().connectionToClient != netMsg.conn)) return;
+		if (answer && (group == null || netMsg.conn.playerControllers[0].gameObject.GetComponent<Player>().groupId != msg.groupId || !group.requestingPlayers.Contains(new PlayerGroupStruct{ player = msg.player }))) return;
 
 		if (group == null){
 			//create new group
@@ -173,6 +178,7 @@ public class PlayerGroup : NetworkBehaviour {
 			} else {
                 Debug.LogError(player + " not found !!");
 				group.players.Remove(psr);
+				group.requestingPlayers.Remove(psr);
 			}
 		}
 	}
@@ -180,6 +186,8 @@ public class PlayerGroup : NetworkBehaviour {
 	public static void OnServerLeavePlayerGroup(NetworkMessage netMsg)
 	{
 		LeavePlayerGroupMessage msg = netMsg.ReadMessage<LeavePlayerGroupMessage>();
+		GameObject leaver = NetworkServer.FindLocalObject(msg.player);
+		if (!leaver || leaver.GetComponent<NetworkIdentity>().connectionToClient != netMsg.conn || leaver.GetComponent<Player>().groupId != msg.groupId) return;
 		LeavePlayerGroup(msg);
 	}
 	
