@@ -40,18 +40,20 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         Player otherPlayer = otherPlayerObj.GetComponent<Player>();
 
         if(player == null || otherPlayer == null) return;
+        if(netMsg.conn != player.connectionToClient && netMsg.conn != otherPlayer.connectionToClient) return;
 
         // Check if both players finished the trade
         if(msg.firstPlayerFinished && msg.secondPlayerFinished ) {
+            if(!HoldsOffer(player, msg.playerItems, msg.playerQties) || !HoldsOffer(otherPlayer, msg.otherPlayerItems, msg.otherPlayerQties)) return;
             // Add / Remove the items
-            RemoveItemsFromPlayerMessage removeMsgPlayer = new RemoveItemsFromPlayerMessage { items = msg.playerItems, qties = msg.playerQties };
+            RemoveItemsFromPlayerMessage removeMsgPlayer = new RemoveItemsFromPlayerMessage { items = msg.playerItems, qties = msg.playerQties, allowEquiped = true };
             UIInventory.RemoveItemsFromPlayer(player.connectionToClient, removeMsgPlayer);
 
             AddItemsToPlayerMessage addMsgPlayer = new AddItemsToPlayerMessage { items = msg.otherPlayerItems, equiped = null, qties = msg.otherPlayerQties };
             UIInventory.AddItemsToPlayer(player.connectionToClient, addMsgPlayer);
 
 
-            RemoveItemsFromPlayerMessage removeMsgOtherPlayer = new RemoveItemsFromPlayerMessage { items = msg.otherPlayerItems, qties = msg.otherPlayerQties };
+            RemoveItemsFromPlayerMessage removeMsgOtherPlayer = new RemoveItemsFromPlayerMessage { items = msg.otherPlayerItems, qties = msg.otherPlayerQties, allowEquiped = true };
             UIInventory.RemoveItemsFromPlayer(otherPlayer.connectionToClient, removeMsgOtherPlayer);
 
             AddItemsToPlayerMessage addMsgOtherPlayer = new AddItemsToPlayerMessage { items = msg.playerItems, equiped = null, qties = msg.playerQties };
@@ -61,6 +63,25 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         // Send trade message to both clients
         NetworkServer.SendToClient(player.connectionToClient.connectionId, (short)CustomMsgType.PlayersTrade, msg);
         NetworkServer.SendToClient(otherPlayer.connectionToClient.connectionId, (short)CustomMsgType.PlayersTrade, msg);
+    }
+
+    // Whether the player holds all he offers: each item at its total quantity, the money at its total value
+    static bool HoldsOffer(Player p, string[] items, int[] qties) {
+        if(items == null) return true;
+        if(qties == null || qties.Length < items.Length) return false;
+        Dictionary<string, long> totals = new Dictionary<string, long>();
+        long[] money = new long[3];
+        for(int i = 0; i < items.Length; i++) {
+            if(qties[i] <= 0 || string.IsNullOrEmpty(items[i])) continue;
+            int m = Array.IndexOf(new string[] { "Cornes", "Lumines", "Cranes" }, items[i]);
+            if(m >= 0) money[m] += qties[i];
+            else totals[items[i]] = (totals.ContainsKey(items[i]) ? totals[items[i]] : 0) + qties[i];
+        }
+        if(money[0] + money[1] * 100 + money[2] * 10000 > p.money) return false;
+        foreach(KeyValuePair<string, long> t in totals) {
+            if(t.Value > int.MaxValue || !UIInventory.ServerPlayerHasItem(p.connectionToClient.connectionId, t.Key, (int)t.Value)) return false;
+        }
+        return true;
     }
 
     public void Trade() {
@@ -269,6 +290,7 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         if(Item.GetRawPrice(inputs) > Player.current.money) {
             // Give max how player can
             int[] max = Item.GetPrice(Player.current.money);
+            inputs = max;
 
             playerCornesField.text = max[0].ToString();
             playerLuminesField.text = max[1].ToString();
@@ -285,6 +307,11 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
             inputs[1] = 99;
             playerLuminesField.text = inputs[1].ToString();
         }
+
+        // Write back the values read, so an empty or non-numeric field reads 0
+        playerCornesField.text = inputs[0].ToString();
+        playerLuminesField.text = inputs[1].ToString();
+        playerCranesField.text = inputs[2].ToString();
     }
 
     public void AddCornes(string qtyStr) {
@@ -362,11 +389,13 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
             tradeMsg.playerQties = qtiesList.ToArray();
 
             tradeMsg.firstPlayerFinished = false;
+            tradeMsg.secondPlayerFinished = false;
         } else {
             tradeMsg.otherPlayerItems = itemsList.ToArray();
             tradeMsg.otherPlayerQties = qtiesList.ToArray();
 
             tradeMsg.secondPlayerFinished = false;
+            tradeMsg.firstPlayerFinished = false;
         }
 
         NetworkHandler.instance.client.Send((short)CustomMsgType.PlayersTrade, tradeMsg);
