@@ -141,9 +141,11 @@ public class Area : MonoBehaviour {
                         AreaSpawn[] spawns = GetComponentsInChildren<AreaSpawn>(true);
                         foreach (AreaSpawn s in spawns)
                         {
-                            if (s.instanceId != ei.instanceId)
+                            // Only the area's own spawns are copied: the copies for other instances are its children too
+                            if (s.instanceId == 0)
                             {
-                                GameObject so = GameObject.Instantiate(s.gameObject, Vector3.zero, Quaternion.identity) as GameObject;
+                                GameObject so = GameObject.Instantiate(s.gameObject, s.transform.position, s.transform.rotation) as GameObject;
+                                so.transform.SetParent(transform);
                                 AreaSpawn s2 = so.GetComponent<AreaSpawn>();
                                 s2.instanceId = ei.instanceId;
                                 s2.SpawnObjects();
@@ -228,6 +230,7 @@ public class Area : MonoBehaviour {
     public static void OnServerPlayerDropItem(NetworkMessage netMsg)
     {
         DropItemsMessage message = netMsg.ReadMessage<DropItemsMessage>();
+        if (message.qties[0] <= 0 || !UIInventory.ServerPlayerHasItem(netMsg.conn.connectionId, message.items[0], message.qties[0])) return;
         GameObject prefab = (GameObject)Resources.Load("Items/" + message.items[0]);
 
         GameObject dropper = NetworkServer.FindLocalObject(message.dropper);
@@ -246,6 +249,7 @@ public class Area : MonoBehaviour {
             RemoveItemsFromPlayerMessage removeItemsMessage = new RemoveItemsFromPlayerMessage() {
                 items = message.items,
                 qties = message.qties,
+                allowEquiped = true,
             };
             UIInventory.RemoveItemsFromPlayer(netMsg.conn, removeItemsMessage);
         }

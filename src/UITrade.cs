@@ -86,7 +86,7 @@ public class UITrade : MonoBehaviour {
                         Building b = st.GetComponent<Building>();
                         int cost = -1;
                         if (b) {
-                            cost = st.GetPrice(referencedItem, true);
+                            cost = st.GetPrice(referencedItem, true) * stockMessage.qty;
                         }else{
                             cost = referencedItem.GetRawPrice()*stockMessage.qty  - (int)(discount*referencedItem.GetRawPrice()*stockMessage.qty);
                             cost = (int)(cost*st.tradeBuyRate);
@@ -156,9 +156,9 @@ public class UITrade : MonoBehaviour {
                             int worth;
 
                             worth = referencedItem.GetRawPrice()*stockMessage.qty+(int) (discount*referencedItem.GetRawPrice()*stockMessage.qty);
-                            if(st.AddStock(referencedItem, stockMessage.qty)){
+                            if(stockMessage.qty > 0 && UIInventory.ServerPlayerHasItem(netMsg.conn.connectionId, referencedItem.name, stockMessage.qty) && st.AddStock(referencedItem, stockMessage.qty)){
                                 worth = (int)(worth * st.tradeSellRate);
-                                RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{(int)stockMessage.qty}, allowEquiped = false};
+                                RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{(int)stockMessage.qty}, allowEquiped = true};
                                 UIInventory.RemoveItemsFromPlayer (netMsg.conn, removeMessage);
                                 AddItemsToPlayerMessage addMessage = new AddItemsToPlayerMessage{cid = p.cid, items = new string[]{"Cornes", "Lumines", "Cranes"}, qties = Item.GetPrice(worth)};
                                 UIInventory.AddItemsToPlayer (netMsg.conn, addMessage);    
