@@ -253,6 +253,11 @@ public class PlayerGroup : NetworkBehaviour {
 			if (players.Count == 0 || (players.Count == 1 && requestingPlayers.Count == 0)){
 				destroyTimer+=Time.deltaTime;
 				if (destroyTimer > destructAfter) {
+					//the player left alone is no longer in a group
+					foreach (PlayerGroupStruct ps in players) {
+						GameObject playerObj = NetworkServer.FindLocalObject(ps.player);
+						if (playerObj) playerObj.GetComponent<Player>().NetworkgroupId = ps.player;
+					}
 					NetworkServer.Destroy(gameObject);
 				}
 			}
