@@ -34,26 +34,31 @@ public class UIItemDropper : MonoBehaviour {
 
 
 	public int GetDropperQuantity() {
-		return System.Convert.ToInt32(dropper.Find("InputField").GetComponent<InputField>().text);
+		int qty;
+		int.TryParse(dropper.Find("InputField").GetComponent<InputField>().text, out qty);
+		return qty;
 	}
 
 	public void SetMinusQuantity() {
 		InputField iq = dropper.Find("InputField").GetComponent<InputField>();
-		int qty = System.Convert.ToInt32(iq.text);
+		int qty;
+		int.TryParse(iq.text, out qty);
 		if(qty == 0) qty = 0;
 		else qty--;
 		iq.text = qty.ToString();
 	}
 	public void SetPlusQuantity() {
 		InputField iq = dropper.Find("InputField").GetComponent<InputField>();
-		int qty = System.Convert.ToInt32(iq.text);
+		int qty;
+		int.TryParse(iq.text, out qty);
 		if(qty == item.quantity) qty = item.quantity;
 		else qty++;
 		iq.text = qty.ToString();
 	}
 	public void OnDropperQuantityChanged(string qtyStr) {
 		InputField iq = dropper.Find("InputField").GetComponent<InputField>();
-		int qty = System.Convert.ToInt32(iq.text);
+		int qty;
+		int.TryParse(iq.text, out qty);
 		if(qty > item.quantity) qty = item.quantity;
 		else if(qty < 0) qty = 0;
 
