@@ -31,7 +31,7 @@ public class UISound : MonoBehaviour
            {
                       Debug.Log("Getting audio clip...");
                                 yield return www.SendWebRequest();
-                                         if(www.isNetworkError)
+                                         if(www.isNetworkError || www.isHttpError)
        {
             Debug.Log(www.error);
        }
