@@ -105,6 +105,12 @@ public class NetworkAction : MonoBehaviour {
                 Destroy(progressBar.gameObject);
                 progressBar = null;
             }
+            if (progressText)
+            {
+                Destroy(progressText.gameObject);
+                progressText = null;
+            }
+            timerBeforeAction = 0;
 
             NetworkAction.current = null;
 
@@ -133,7 +139,7 @@ public class NetworkAction : MonoBehaviour {
             if (timerBeforeAction > timeBeforeAction)
             {
                 Destroy(progressBar.gameObject);
-                Destroy(progressText.gameObject);
+                if (progressText) Destroy(progressText.gameObject);
                 progressBar = null;
                 timerBeforeAction = 0;
             }
