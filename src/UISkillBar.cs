@@ -82,12 +82,14 @@ public class UISkillBar : MonoBehaviour, IDropHandler
                             RemoveSkill(from);
                         }
                         AddSkill(save, index, true);
+                        // The displaced skill leaves the bar: the server forgets its index
+                        NetworkHandler.instance.client.Send(4001, new SkillIndexMessage { skill = slotSkill.title, index = -1, owner = Player.current.netId });
 
                     }
                     else
                     {
-                        AddSkill(src.skill, index, true);
                         RemoveSkill(from);
+                        AddSkill(src.skill, index, true);
                     }
                 }
             }
@@ -96,7 +98,7 @@ public class UISkillBar : MonoBehaviour, IDropHandler
                 UISkillBarItem srcItm = data.pointerDrag.GetComponent<UISkillBarItem>();
                 if (srcItm)
                 {
-                    if (srcItm.skill && !srcItm.skill.draggable)
+                    if (!srcItm.skill || !srcItm.skill.draggable)
                     {
                         return;
                     }
@@ -231,7 +233,7 @@ public class UISkillBar : MonoBehaviour, IDropHandler
             SkillIndexMessage msg = new SkillIndexMessage
             {
                 skill = skill.title,
-                index = GetIndexFromSkill(skill),
+                index = System.Array.IndexOf(skillSlots, slot),
                 owner = Player.current.netId
             };
             //Send msg to the server (Saving is here)
