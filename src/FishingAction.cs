@@ -197,11 +197,11 @@ public class FishingAction : PickupAction
                 {
                     if (horizontalEnabled == false)
                     {
-                        if (mot.serverOrientation == Orientation.Bottom && h > 0f)
+                        if (mot.serverOrientation == 4 && h > 0f) // left
                         {
                             final = true;
                         }
-                        else if (mot.serverOrientation == Orientation.Top && h < 0)
+                        else if (mot.serverOrientation == 6 && h < 0) // right
                         {
                             final = true;
                         }
@@ -217,6 +217,7 @@ public class FishingAction : PickupAction
                 {
                     mot.NetworkcanMove = true;
                     shoeLineEnabled = false;
+                    shoeLineTimer = 0f;
                     Debug.Log("FINISHED");
                     SetFishingBubbleAnimation(false);
                     fishingActionMessage.finished = true;
