@@ -110,8 +110,8 @@ public class UIQuest : MonoBehaviour {
             if (qi.name == questName) {
                 // The group holding the quest is turned on so the quest can be seen.
                 qi.transform.parent.gameObject.SetActive(true);
-                qi.gameObject.SetActive(qi.step < qi.steps.Count);
                 qi.step = step;
+                qi.gameObject.SetActive(qi.step < qi.steps.Count);
                 return;
             }
         }
