@@ -79,6 +79,10 @@ public class BuildingSchemeItem : Item
                             // update for all observers
                             NetworkServer.Spawn(buildingGameObject);
                         }
+                        else
+                        {
+                            GameObject.DestroyImmediate(buildingGameObject);
+                        }
                     }
 
                     // response
@@ -107,6 +111,8 @@ public class BuildingSchemeItem : Item
 
         // SET BUILDING TO PLACE IN GAME
         UIGame.instance.ToggleInventory();
+        if (BuildingSchemeItem.current)
+            BuildingSchemeItem.current.RemoveFloatingBuilding();
         floatingBuilding = GameObject.Instantiate(schemeBuilding, Vector3.zero, Quaternion.identity);
         floatingBuilding.SetPlacing(true);
         buildingCollider = floatingBuilding.GetComponent<Collider2D>();
