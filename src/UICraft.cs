@@ -172,6 +172,9 @@ public class UICraft : MonoBehaviour
             craftSkill = UISkill.ServerGetSkill(useSkillMsg.title, useSkillMsg.user);
         }
 
+        // Character of the crafting player (Game.characterId is the server's own, not his)
+        uint cid = conn.playerControllers[0].gameObject.GetComponent<Player>().cid;
+
         // Wait for craft time (based on recipe and artisanat level)
         float duration = Mathf.Max(1, recipe.time - 4f * Mathf.Log(craftSkill.level));
         yield return new WaitForSeconds(duration);
@@ -188,7 +191,7 @@ public class UICraft : MonoBehaviour
             quantities.Add(recipe.quantities[index++]);
         }
 
-        rItems.cid = Game.characterId;
+        rItems.cid = cid;
         rItems.items = names.ToArray();
         rItems.qties = quantities.ToArray();
         UIInventory.RemoveItemsFromPlayer(conn, rItems);
@@ -196,7 +199,7 @@ public class UICraft : MonoBehaviour
         // Add crafted item in inventory
         var aItems = new AddItemsToPlayerMessage()
         {
-            cid = Game.characterId,
+            cid = cid,
             items = new string[] { recipe.product.name },
             qties = new int[] { 1 },
             equiped = new bool[1]
