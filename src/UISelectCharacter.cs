@@ -84,6 +84,7 @@ public class UISelectCharacter : MonoBehaviour
             msg.res = doc.OuterXml;
             NetworkServer.SendToClient(client.connectionId, 1006, msg);
         }
+        req.Dispose();
     }
 
     private void Start()
@@ -162,7 +163,7 @@ public class UISelectCharacter : MonoBehaviour
             }
         }
 
-        playBtn.enabled = true;
+        playBtn.enabled = characters.Length > 0;
 
         UpdateCharacterView();
 
@@ -249,6 +250,9 @@ public class UISelectCharacter : MonoBehaviour
         if (req.isNetworkError || req.isHttpError)
         {
             Debug.Log(req.error);
+            req.Dispose();
+            msg.res = "Error";
+            NetworkServer.SendToClient(client.connectionId, 1005, msg);
             yield break;
         }
 
@@ -257,6 +261,7 @@ public class UISelectCharacter : MonoBehaviour
         {
             msg.res = "AlreadyInUse";
         }
+        req.Dispose();
 
         NetworkServer.SendToClient(client.connectionId, 1005, msg);
     }
@@ -265,7 +270,7 @@ public class UISelectCharacter : MonoBehaviour
     {
         SelectCharacterMessage msg = netMsg.ReadMessage<SelectCharacterMessage>();
 
-        if (msg.res.Equals("AlreadyInUse"))
+        if (msg.res != "") // "AlreadyInUse" or "Error"
         {
             playBtn.enabled = true;
             return;
@@ -318,6 +323,10 @@ public class UISelectCharacter : MonoBehaviour
         {
             deletionButton.interactable = true;
         }
+        else
+        {
+            deletionButton.interactable = false;
+        }
     }
 
     /// <summary>
@@ -338,6 +347,8 @@ public class UISelectCharacter : MonoBehaviour
         if (req.isNetworkError || req.isHttpError)
         {
             Debug.Log(req.error);
+            msg.res = "<response res=\"0\"/>";
+            NetworkServer.SendToClient(client.connectionId, 1004, msg);
         }
         else
         {
@@ -345,6 +356,7 @@ public class UISelectCharacter : MonoBehaviour
             msg.res = txt;
             NetworkServer.SendToClient(client.connectionId, 1004, msg);
         }
+        req.Dispose();
     }
 
     public int GetIndexByCharacterName(string name)
