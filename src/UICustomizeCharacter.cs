@@ -174,6 +174,8 @@ public class UICustomizeCharacter : MonoBehaviour
         if (req.isNetworkError || req.isHttpError)
         {
             Debug.Log(req.error);
+            msg.res = "<response res=\"0\"/>";
+            NetworkServer.SendToClient(client.connectionId, CreateCharacterMsgType, msg);
         }
         else
         {
@@ -182,6 +184,7 @@ public class UICustomizeCharacter : MonoBehaviour
             msg.res = resp;
             NetworkServer.SendToClient(client.connectionId, CreateCharacterMsgType, msg);
         }
+        req.Dispose();
     }
 
     public void OnClientCreateCharacter(NetworkMessage netMsg)
