@@ -113,6 +113,8 @@ public class UIRegister : MonoBehaviour {
         
         if(req.isNetworkError || req.isHttpError) {
             Debug.Log(req.error);
+            msg.res = "<response res=\"0\" resMsg=\"ERROR_REQUEST\"/>";
+            NetworkServer.SendToClient(client.connectionId, (short)CustomMsgType.Register, msg);
         } else {
             
             // Avoid bom chars
@@ -122,6 +124,7 @@ public class UIRegister : MonoBehaviour {
             msg.res = inputStr;
             NetworkServer.SendToClient(client.connectionId, (short)CustomMsgType.Register, msg);
         }
+        req.Dispose();
     }
 
     public void OnClientRegister(NetworkMessage netMsg) {
