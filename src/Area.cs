@@ -249,7 +249,6 @@ public class Area : MonoBehaviour {
             RemoveItemsFromPlayerMessage removeItemsMessage = new RemoveItemsFromPlayerMessage() {
                 items = message.items,
                 qties = message.qties,
-                allowEquiped = true,
             };
             UIInventory.RemoveItemsFromPlayer(netMsg.conn, removeItemsMessage);
         }

@@ -40,7 +40,9 @@ public class UIMainMenu : MonoBehaviour {
 			rememberMe.isOn = remember;
 			if(rememberMe.isOn) {
 				username.text = PlayerPrefs.GetString("username");
-				password.text = PlayerPrefs.GetString("password");
+				// the password is kept encrypted, with the IV it was encrypted with
+				if(PlayerPrefs.GetString("ivs") != "")
+					password.text = Util.decrypt(PlayerPrefs.GetString("password"), "ENCRYPTION_KEY_PLACEHOLDER", PlayerPrefs.GetString("ivs"));
 			}
 		}
 	}
@@ -100,9 +102,13 @@ public class UIMainMenu : MonoBehaviour {
 
 		if(rememberMe.isOn) {
 			PlayerPrefs.SetString("username", username.text);
+			PlayerPrefs.SetString("password", encryptPass);
+			PlayerPrefs.SetString("ivs", Util.ivs);
+		} else {
+			PlayerPrefs.SetString("username", "");
+			PlayerPrefs.SetString("password", "");
+			PlayerPrefs.SetString("ivs", "");
 		}
-		// Le mot de passe n'est jamais gardé en clair : on efface celui qui aurait été enregistré
-		PlayerPrefs.SetString("password", "");
 	}
     public static IEnumerator WaitForClientLogin(LoginMessage login, NetworkConnection client) {
         

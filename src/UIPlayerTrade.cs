@@ -46,14 +46,14 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         if(msg.firstPlayerFinished && msg.secondPlayerFinished ) {
             if(!HoldsOffer(player, msg.playerItems, msg.playerQties) || !HoldsOffer(otherPlayer, msg.otherPlayerItems, msg.otherPlayerQties)) return;
             // Add / Remove the items
-            RemoveItemsFromPlayerMessage removeMsgPlayer = new RemoveItemsFromPlayerMessage { items = msg.playerItems, qties = msg.playerQties, allowEquiped = true };
+            RemoveItemsFromPlayerMessage removeMsgPlayer = new RemoveItemsFromPlayerMessage { items = msg.playerItems, qties = msg.playerQties };
             UIInventory.RemoveItemsFromPlayer(player.connectionToClient, removeMsgPlayer);
 
             AddItemsToPlayerMessage addMsgPlayer = new AddItemsToPlayerMessage { items = msg.otherPlayerItems, equiped = null, qties = msg.otherPlayerQties };
             UIInventory.AddItemsToPlayer(player.connectionToClient, addMsgPlayer);
 
 
-            RemoveItemsFromPlayerMessage removeMsgOtherPlayer = new RemoveItemsFromPlayerMessage { items = msg.otherPlayerItems, qties = msg.otherPlayerQties, allowEquiped = true };
+            RemoveItemsFromPlayerMessage removeMsgOtherPlayer = new RemoveItemsFromPlayerMessage { items = msg.otherPlayerItems, qties = msg.otherPlayerQties };
             UIInventory.RemoveItemsFromPlayer(otherPlayer.connectionToClient, removeMsgOtherPlayer);
 
             AddItemsToPlayerMessage addMsgOtherPlayer = new AddItemsToPlayerMessage { items = msg.playerItems, equiped = null, qties = msg.playerQties };
@@ -65,21 +65,10 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         NetworkServer.SendToClient(otherPlayer.connectionToClient.connectionId, (short)CustomMsgType.PlayersTrade, msg);
     }
 
-    // Whether the player holds all he offers: each item at its total quantity, the money at its total value
+    // Whether the player holds all he offers
     static bool HoldsOffer(Player p, string[] items, int[] qties) {
-        if(items == null) return true;
-        if(qties == null || qties.Length < items.Length) return false;
-        Dictionary<string, long> totals = new Dictionary<string, long>();
-        long[] money = new long[3];
-        for(int i = 0; i < items.Length; i++) {
-            if(qties[i] <= 0 || string.IsNullOrEmpty(items[i])) continue;
-            int m = Array.IndexOf(new string[] { "Cornes", "Lumines", "Cranes" }, items[i]);
-            if(m >= 0) money[m] += qties[i];
-            else totals[items[i]] = (totals.ContainsKey(items[i]) ? totals[items[i]] : 0) + qties[i];
-        }
-        if(money[0] + money[1] * 100 + money[2] * 10000 > p.money) return false;
-        foreach(KeyValuePair<string, long> t in totals) {
-            if(t.Value > int.MaxValue || !UIInventory.ServerPlayerHasItem(p.connectionToClient.connectionId, t.Key, (int)t.Value)) return false;
+        for(int i = 0; items != null && i < items.Length; i++) {
+            if(qties[i] < 0 || !UIInventory.ServerPlayerHasItem(p.connectionToClient.connectionId, items[i], qties[i])) return false;
         }
         return true;
     }

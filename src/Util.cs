@@ -48,6 +48,22 @@ public static class Util
     }
 
     /// <summary>
+    /// Decrypts a text made by <see cref="encrypt"/> with the same key string and the IV it was made with.
+    /// </summary>
+    /// <returns>The text.</returns>
+    /// <param name="cipher">The Base64 cipher text.</param>
+    /// <param name="key">The key string.</param>
+    /// <param name="ivs">The IV, in Base64.</param>
+    public static string decrypt(string cipher, string key, string ivs)
+    {
+        using (Aes aes = Aes.Create())
+        {
+            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+            return Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(cipher), Convert.FromBase64String(ivs), PaddingMode.PKCS7));
+        }
+    }
+
+    /// <summary>
     /// Decodes UTF-8 data without its leading byte order mark, so that the text can be given to
     /// XmlDocument.LoadXml.
     /// </summary>
