@@ -85,6 +85,13 @@ namespace Tests
             again.Shows(Menu + "/Identifiant", "[" + name + "]");
             again.Shows(Menu + "/MotDePasse", "[secret12]");
             again.Shows(Menu + "/SeSouvenir", "(x)");
+            string prefs = Path.Combine(data, "prefs.xml");
+            Assert.DoesNotContain("secret12", File.ReadAllText(prefs));
+            // Unticked, the fields are no longer kept
+            again.Send("click \"" + Menu + "/SeSouvenir\"");
+            again.Login(name, "secret12");
+            again.WaitFor("scene: selection du personnage");
+            Assert.DoesNotContain(name, File.ReadAllText(prefs));
         }
 
         [Fact]

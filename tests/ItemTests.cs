@@ -44,6 +44,9 @@ namespace Tests
             c.TakeQuest();
             c.Send("drag /Canvas/Inventaire/Objets/Gourde /World/Maps/Village");
             c.Shows("/Canvas/Deposer", "InputField [1]");
+            c.Send("type /Canvas/Deposer/Fenetre/InputField abc\nkey Return");
+            c.Shows("/Canvas/Deposer", "InputField [0]");
+            c.Send("type /Canvas/Deposer/Fenetre/InputField 1\nkey Return");
             c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
             c.Field("/ObjetAuSol(Clone)", "AreaItem.itemPrefab", "Gourde (EdibleItem)");
             Assert.DoesNotContain("Gourde", c.Block(Inv));
@@ -110,6 +113,11 @@ namespace Tests
             c.Send("click /Canvas/Marchand/Stock/Gourde/Vendre");
             c.Shows(Inv, "Cornes: 37");
             Assert.DoesNotContain("Gourde", c.Block(Inv));
+            // A worn item sold is taken off and given up
+            c.Send("click /Canvas/Inventaire/Objets/Dague right");
+            c.Send("click /Canvas/Marchand/Stock/Dague/Vendre");
+            c.Shows(Inv, "Cornes: 62");
+            Assert.DoesNotContain("Dague", c.Block(Inv));
             c.Send("click /Canvas/Marchand/Fermer");
             c.Send("click /Canvas/HUD/Competences");
             c.Shows("/Canvas/Competences", "Commerce");
@@ -160,6 +168,11 @@ namespace Tests
             c.Send("click /" + bob);
             c.Menu("Échanger des objets");
             other.Shows("/Canvas/Echange", "MesCornes");
+            // An entry that is no number offers 0 Cornes, and so does one over the money held (none here)
+            c.Send("type /Canvas/Echange/MesCornes abc\nkey Return");
+            c.Shows("/Canvas/Echange", "MesCornes [0]");
+            c.Send("type /Canvas/Echange/MesCornes 150\nkey Return");
+            c.Shows("/Canvas/Echange", "MesCornes [0]");
             c.Send("drag /Canvas/Inventaire/Objets/Gourde /Canvas/Echange/MesObjets");
             c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
             other.Shows("/Canvas/Echange", "SesObjets/ObjetEchange(Clone)/Quantity: 1");

@@ -38,7 +38,13 @@ namespace Tests
             c.Send("click /Canvas/HUD/Competences");
             c.Shows("/Canvas/Competences/Liste", "Attaque avec une arme");
             c.Send("drag \"/Canvas/Competences/Liste/CompetenceListe(Clone)\" /Canvas/BarreCompetences/Slot1");
-            c.Send("hover \"/Canvas/BarreCompetences/Slot1/Attaque avec une arme\"");
+            // Dropped again on its slot the skill stays; dropped on a later empty slot it moves there; an empty slot dropped on it changes nothing
+            c.Send("drag \"/Canvas/Competences/Liste/CompetenceListe(Clone)\" /Canvas/BarreCompetences/Slot1");
+            c.Field("/Canvas/BarreCompetences/Slot1", "UISkillBarItem.skill", "Attaque avec une arme(Clone) (CombatSkill)");
+            c.Send("drag \"/Canvas/Competences/Liste/CompetenceListe(Clone)\" /Canvas/BarreCompetences/Slot2");
+            c.Send("drag /Canvas/BarreCompetences/Slot3 /Canvas/BarreCompetences/Slot2");
+            c.Field("/Canvas/BarreCompetences/Slot2", "UISkillBarItem.skill", "Attaque avec une arme(Clone) (CombatSkill)");
+            c.Send("hover \"/Canvas/BarreCompetences/Slot2/Attaque avec une arme\"");
             c.Send("click /Canvas/Inventaire/Objets/Dague right");
             c.Move("Horizontal", -1, 1.0);
             // The nearest target is the player itself, on whom the skill is refused; the next one is the other player.
@@ -46,9 +52,11 @@ namespace Tests
             c.Press("SwitchTarget");
             bob.Send("click /Canvas/Tchat/Canaux/Combats");
             c.Send("click /Canvas/Tchat/Canaux/Combats");
-            for (int i = 0; i < 5; i++) { c.Press("Slot 1"); c.Send("wait 1.1"); }
+            for (int i = 0; i < 5; i++) { c.Press("Slot 2"); c.Send("wait 1.1"); }
             bob.Shows("/Canvas/Tchat/Zone", a + "</color>");
             c.Shows("/Canvas/Tchat/Zone", "Vous ");
+            c.Send("quit");
+            Assert.Matches("name=\"Attaque avec une arme\"[^>]* barIndex=\"1\"", game.Saved(a));
         }
 
         /// <summary>The bow hands the damage to its arrow (no hit roll); critical hits are a random roll and are not forced.</summary>
