@@ -168,14 +168,17 @@ namespace Tests
             c.Send("click /" + bob);
             c.Menu("Échanger des objets");
             other.Shows("/Canvas/Echange", "MesCornes");
-            // An entry that is no number offers 0 Cornes, and so does one over the money held (none here)
+            c.Send("drag /Canvas/Inventaire/Objets/Gourde /Canvas/Echange/MesObjets");
+            c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
+            other.Shows("/Canvas/Echange", "SesObjets/ObjetEchange(Clone)/Quantity: 1");
+            // The offer changed after the other accepted asks his acceptance again. An entry that is no number offers
+            // 0 Cornes, and so does one over the money held (none here).
+            other.Send("click /Canvas/Echange/Echanger");
+            c.Send("wait 0.5");
             c.Send("type /Canvas/Echange/MesCornes abc\nkey Return");
             c.Shows("/Canvas/Echange", "MesCornes [0]");
             c.Send("type /Canvas/Echange/MesCornes 150\nkey Return");
             c.Shows("/Canvas/Echange", "MesCornes [0]");
-            c.Send("drag /Canvas/Inventaire/Objets/Gourde /Canvas/Echange/MesObjets");
-            c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
-            other.Shows("/Canvas/Echange", "SesObjets/ObjetEchange(Clone)/Quantity: 1");
             c.Send("click /Canvas/Echange/Echanger");
             other.Send("wait 0.5");
             Assert.DoesNotContain("Gourde", other.Block(Inv));

@@ -17,8 +17,11 @@ namespace Tests
         [Fact]
         public void ServerLoadsTheWorldSpawnsCreaturesAndSavesOnQuit()
         {
+            string name = GameServer.NewName();
+            game.Player(name).Dispose();
+            string cid = Regex.Match(game.Saved(name), "<character id=\"(\\d+)\"").Groups[1].Value;
             game.StopServer();
-            File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups><group players=\"99\"/></groups><buildings>"
+            File.WriteAllText(Path.Combine(game.WebFolder(), "world.xml"), "<world><groups><group players=\"99," + cid + "\"/></groups><buildings>"
                 + "<building name=\"Cabane\" id=\"900\" cid=\"99\" x=\"26.5\" y=\"27.5\" structure=\"50\" instanceId=\"0\">"
                 + "<buildingItem id=\"1\" name=\"Pain\" qty=\"3\" equiped=\"0\" sellPrice=\"4\"/>"
                 + "<buildingItem id=\"2\" name=\"Dague\" qty=\"1\" equiped=\"1\" sellPrice=\"0\"/></building></buildings></world>");
@@ -27,6 +30,10 @@ namespace Tests
             game.Server.WaitFor("Cabane(Clone) (26.5, 27.5)");
             game.Server.Send("list Entity");
             Assert.Matches(@"Entity: 2 \[Loup \(.*, [5-9]\d\.\d\), Loup", game.Server.WaitFor("Entity:"));
+            // A character of a saved group joins it again
+            using Proc c = game.Replay(name, null, s => s, false);
+            c.Send("button ContextualMenu");
+            c.Shows("/Canvas/MenuContextuel", "Quitter le groupe");
             game.StopServer();
             game.Web.WaitFor("save_world.php -> 200 1 building(s)");
             string saved = File.ReadAllText(Path.Combine(game.WebFolder(), "world.xml"));
@@ -58,6 +65,11 @@ namespace Tests
             again.WaitFor("scene: carte du jeu");
             Assert.NotEqual("(25.0, 25.0)", at);
             Assert.Equal(at, again.Position(name));
+            again.Dispose();
+            game.Saved(name);
+            // Off every map tile the player is still saved, in the area he was last in
+            using (game.Replay(name, null, s => Regex.Replace(s, " map=\"[^\"]*\" x=\"[^\"]*\" y=\"[^\"]*\"", " map=\"Village\" x=\"75\" y=\"75\""), false)) { }
+            Assert.Contains("map=\"Village\" x=\"75\" y=\"75\"", game.Saved(name));
         }
 
         [Fact]
