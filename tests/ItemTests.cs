@@ -129,7 +129,7 @@ namespace Tests
             game.FreshWorld();
             using Proc c = game.Player(GameServer.NewName());
             c.DoQuest();
-            c.Gather(1, 1.0);
+            c.Gather(3, 1.0);
             c.Move("Horizontal", -1, 1.0);
             c.BuildCabin(640);
             c.Send("click /Canvas/HUD/Inventaire");
@@ -145,6 +145,10 @@ namespace Tests
             c.Send("type /Canvas/Batiment/Prix 25");
             c.Send("key Return");
             c.Shows("/Canvas/Batiment/Objets", "/Gourde/Prix: 25 Cornes");
+            c.Send("drag /Canvas/Inventaire/Objets/Baies /Canvas/Batiment");
+            c.Send("type /Canvas/Deposer/Fenetre/InputField 2");
+            c.Send("click /Canvas/Deposer/Fenetre/OkBtn");
+            c.Shows("/Canvas/Batiment/Objets", "/Baies/Prix: 2 Cornes");
             c.Shows(Inv, "/Inventaire/Cornes: 10");
             using Proc buyer = game.Player(GameServer.NewName(), "buyer");
             buyer.DoQuest();
@@ -154,6 +158,11 @@ namespace Tests
             buyer.Send("click /Canvas/Marchand/Stock/Gourde/Acheter");
             buyer.Shows(Inv, "/Inventaire/Cornes: 15");
             c.Shows(Inv, "/Inventaire/Cornes: 35");
+            // Several units cost the price of one times their number
+            buyer.Send("type /Canvas/Marchand/Stock/Baies/Quantite 2");
+            buyer.Send("click /Canvas/Marchand/Stock/Baies/Acheter");
+            buyer.Shows(Inv, "/Inventaire/Cornes: 11");
+            c.Shows(Inv, "/Inventaire/Cornes: 39");
         }
 
         [Fact]
