@@ -268,6 +268,11 @@ namespace Tests
             c.Move("Vertical", -1, 0.2);
             c.Move("Vertical", 1, 0.2);
             Assert.DoesNotContain("Poisson", c.Block(Inv));
+            // Facing the water upwards, a sideways pull lands nothing
+            c.Send("click /Canvas/Peche/Pecher");
+            c.WaitFor("fish appared");
+            c.Send("axis Horizontal -1\nwait 0.2\naxis Horizontal 0\nwait 2.5");
+            Assert.DoesNotContain("Poisson", c.Block(Inv));
             c.Send("click /Canvas/Peche/Pecher");
             c.WaitFor("fish appared");
             c.Send("axis Vertical -1");
