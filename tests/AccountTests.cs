@@ -127,6 +127,13 @@ namespace Tests
             c.Send("click /Creation/UI/BoutonCheveux");
             c.Send("click /Creation/UI/Cheveux/Female/Tresses");
             c.Send("click /Creation/UI/Cheveux/Female/Roux");
+            // With the web API down the creation fails, and it can be validated again once the web API is back
+            game.WithoutWeb(() =>
+            {
+                c.Send("type /Creation/UI/Nom " + name);
+                c.Send("click /Creation/UI/Valider");
+                c.WaitFor("Erreur à la création du personnage.");
+            });
             c.Create(name, false);
             c.Shows("/Selection/UI/Nom", name);
             XElement stored = game.Stored(name);

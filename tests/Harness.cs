@@ -56,7 +56,13 @@ namespace Tests
             l.Start();
             port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            Proc p = new Proc("web", Built("stubs/WebApi", "WebApi.dll"), port + " \"" + NewFolder() + "\"");
+            return WebApi(port, NewFolder());
+        }
+
+        /// <summary>Starts the web API stand-in on this port, keeping its files in this folder.</summary>
+        public static Proc WebApi(int port, string folder)
+        {
+            Proc p = new Proc("web", Built("stubs/WebApi", "WebApi.dll"), port + " \"" + folder + "\"");
             p.WaitFor("127.0.0.1:" + port);
             return p;
         }
@@ -141,7 +147,7 @@ namespace Tests
     /// </summary>
     public sealed class GameServer : IDisposable
     {
-        public readonly Proc Web;
+        public Proc Web { get; private set; }
         public readonly int WebPort;
         public Proc Server { get; private set; }
 
@@ -158,6 +164,15 @@ namespace Tests
             Server.WaitFor("scene: carte du jeu");
             Web.WaitFor("load_world.php");
             Server.Send("wait 0.5");
+        }
+
+        /// <summary>Runs the steps while the web API stand-in is down, then starts it again on its port and folder.</summary>
+        public void WithoutWeb(Action steps)
+        {
+            string folder = this.WebFolder();
+            Web.Dispose();
+            try { steps(); }
+            finally { Web = Proc.WebApi(WebPort, folder); }
         }
 
         /// <summary>Quits the server as its operator would.</summary>
