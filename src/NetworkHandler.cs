@@ -460,7 +460,9 @@ public class NetworkHandler : NetworkManager {
     /// <param name="netMsg">Net message.</param>
     void OnServerUseSkill(NetworkMessage netMsg)
     {
-        UISkill.ServerUseSkill(netMsg.ReadMessage<UseSkillMessage>(), null);
+        UseSkillMessage msg = netMsg.ReadMessage<UseSkillMessage>();
+        GameObject user = NetworkServer.FindLocalObject(msg.user);
+        if (user && user.GetComponent<NetworkIdentity>().connectionToClient == netMsg.conn) UISkill.ServerUseSkill(msg, null);
     }
 
     /// <summary>
@@ -668,6 +670,8 @@ public class NetworkHandler : NetworkManager {
     public void OnServerFishingAction(NetworkMessage netMsg)
     {
         FishingAction.FishingActionMessage msg = netMsg.ReadMessage<FishingAction.FishingActionMessage>();
+        GameObject playerObj = NetworkServer.FindLocalObject(msg.player);
+        if (!playerObj || playerObj.GetComponent<NetworkIdentity>().connectionToClient != netMsg.conn) return;
         // Getting action
         NetworkAction action = ActionManager.instance.GetNetworkAction(msg.actionId);
         if (action)
