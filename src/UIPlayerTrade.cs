@@ -278,26 +278,19 @@ public class UIPlayerTrade : MonoBehaviour, IDropHandler {
         // Check money
         if(Item.GetRawPrice(inputs) > Player.current.money) {
             // Give max how player can
-            int[] max = Item.GetPrice(Player.current.money);
-            inputs = max;
-
-            playerCornesField.text = max[0].ToString();
-            playerLuminesField.text = max[1].ToString();
-            playerCranesField.text = max[2].ToString();
+            inputs = Item.GetPrice(Player.current.money);
         }
 
         // Cap the value to 99
         if(inputs[0] > 99) {
             inputs[0] = 99;
-            playerCornesField.text = inputs[0].ToString();
         }
 
         if(inputs[1] > 99) {
             inputs[1] = 99;
-            playerLuminesField.text = inputs[1].ToString();
         }
 
-        // Write back the values read, so an empty or non-numeric field reads 0
+        // Show the values kept, so an empty or non-numeric field reads 0
         playerCornesField.text = inputs[0].ToString();
         playerLuminesField.text = inputs[1].ToString();
         playerCranesField.text = inputs[2].ToString();
