@@ -100,8 +100,17 @@ namespace Tests
             bob.Send("key Return");
             leader.Send("click /Canvas/Tchat/Canaux/Groupe");
             leader.Shows("/Canvas/Tchat/Zone", b + "</color> : salut le groupe");
+            // A group formed later elsewhere is on each client too; the leader's marker still goes to his own group, which places it
+            string d = GameServer.NewName();
+            using Proc carl = game.Player(GameServer.NewName(), "carl");
+            using Proc dan = game.Player(d, "dan");
+            carl.Move("Horizontal", -1, 1.5);
+            dan.Move("Horizontal", -1, 1.5);
+            dan.MenuOnOther("Rejoindre le groupe");
+            carl.Shows("/Canvas/Groupe/Demande", d + " souhaite rejoindre le groupe.");
             leader.Menu("Marqueur de groupe");
             bob.Send("wait 0.5");
+            bob.Field("/Canvas/Drapeaux/Drapeau(Clone)", "RectTransform.anchoredPosition", "(640.0, 360.0)");
             bob.Send("hover /Canvas/Drapeaux/Drapeau(Clone)");
             bob.Send("click /Canvas/Tchat/Canaux/Evenements");
             bob.Menu("Quitter le groupe");
