@@ -75,7 +75,7 @@ public class Area : MonoBehaviour {
         minimap.localScale = new Vector3(width, height, 1);
         minimap.GetComponent<SpriteRenderer>().sprite = null;
 
-        Texture2D areaMinimap = Resources.Load<Texture2D>("Minimap/" + name) as Texture2D;
+        Texture2D areaMinimap = Resources.Load<Texture2D>("Minimap/" + name);
 
         if (areaMinimap)
         {

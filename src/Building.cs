@@ -93,7 +93,7 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
         int minItemQty = 0;
         foreach(Item item in neededItems)
         {
-            if (((float)neededItemsQties[i] / 1) < minItemQty || minItemQty == 0)
+            if (neededItemsQties[i] < minItemQty || minItemQty == 0)
             {
                 minItemQty = neededItemsQties[i];
             }
@@ -114,7 +114,7 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
         i = 0;
         foreach(Item item in neededItems)
         {
-            int calculatedNeededItemQty = Mathf.FloorToInt(((float)neededItemsQties[i] / (float)minItemQty));
+            int calculatedNeededItemQty = Mathf.FloorToInt((float)neededItemsQties[i] / minItemQty);
             if (!UIInventory.ServerPlayerHasItem(playerRepairConnection.connectionId, item.name, calculatedNeededItemQty))
             {
                 hasNeededItems = false;

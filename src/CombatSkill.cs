@@ -370,7 +370,7 @@ public class CombatSkill : Skill {
 				}
 				if (targetEntity.life <= 0) {
 					targetEntity.isDead = true;
-					target.SendMessage("OnDeath", (Entity)attackerEntity, SendMessageOptions.DontRequireReceiver);
+					target.SendMessage("OnDeath", attackerEntity, SendMessageOptions.DontRequireReceiver);
 				}
 			}
 			else {
@@ -381,7 +381,7 @@ public class CombatSkill : Skill {
 		ExpUp();
 
 		// Autres événements
-		target.SendMessage("OnAttacked", (Entity)attackerEntity, SendMessageOptions.DontRequireReceiver);
+		target.SendMessage("OnAttacked", attackerEntity, SendMessageOptions.DontRequireReceiver);
 
 		// Service mesage
 		DamagesMessage svcMsg = new DamagesMessage {

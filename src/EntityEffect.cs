@@ -173,7 +173,7 @@ public class EntityEffect : NetworkBehaviour {
 		// Removing a life bonus can kill the entity.
 		if (ent.life <= 0) {
 			ent.isDead = true;
-			ent.SendMessage("OnDeath", (Entity)ent, SendMessageOptions.DontRequireReceiver);
+			ent.SendMessage("OnDeath", ent, SendMessageOptions.DontRequireReceiver);
 		}
 		ent.mana = ent.mana - mana * scale;
 		if (ent.mana <= 0) {

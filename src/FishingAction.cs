@@ -88,7 +88,7 @@ public class FishingAction : PickupAction
                 finished = false
             };
 
-            NetworkHandler.instance.client.Send(5001, (MessageBase)fishingActionMessage);
+            NetworkHandler.instance.client.Send(5001, fishingActionMessage);
         }
     }
 
@@ -221,7 +221,7 @@ public class FishingAction : PickupAction
                     Debug.Log("FINISHED");
                     SetFishingBubbleAnimation(false);
                     fishingActionMessage.finished = true;
-                    NetworkHandler.instance.client.Send(5001, (MessageBase) fishingActionMessage);
+                    NetworkHandler.instance.client.Send(5001, fishingActionMessage);
                     return;
                 }
             }

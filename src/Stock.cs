@@ -140,8 +140,8 @@ public class Stock : MonoBehaviour{
 
     public int GetPrice(Item item, bool buyMode = true) {
         int index = new List<Item>(items).IndexOf(item);
-        int price = index >= 0 && index < prices.Length ? prices[index] : (int)item.GetRawPrice();
-        if (price < 0) price = (int)item.GetRawPrice();
+        int price = index >= 0 && index < prices.Length ? prices[index] : item.GetRawPrice();
+        if (price < 0) price = item.GetRawPrice();
         return (int)(price * (buyMode ? tradeBuyRate : tradeSellRate));
     }
 

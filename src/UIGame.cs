@@ -479,7 +479,7 @@ public class UIGame : MonoBehaviour {
         // min.
         DateTime dt = Util.TimestampToDateTime(Util.GetTimestamp() * 4.5);
         // intraday is the fraction of the day from 0 to 1; 18:00 gives 0.75.
-        intraday = ((float)dt.Hour / 24f) + ((float)dt.Minute / 1440f) + ((float)dt.Second / 1440f / 60);
+        intraday = (dt.Hour / 24f) + (dt.Minute / 1440f) + (dt.Second / 1440f / 60);
         Color color = Color.clear;
         // The sun gradient texture is sampled from bottom to top until noon and back down after,
         // so the light colour mirrors around midday; at 0.75 it reads the row at a quarter of the

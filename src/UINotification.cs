@@ -32,9 +32,9 @@ public class UINotification : MonoBehaviour {
         return msg;
     }
     public UINotificationItem AddMoney(int[] price, bool isPositive = true) {
-        if (price[2] > 0) return AddMoney("Cranes", price[2], isPositive) as UINotificationItem;
-        else if (price[1] > 0) return AddMoney("Lumines", price[1], isPositive) as UINotificationItem;
-        else if (price[0] > 0) return AddMoney("Cornes", price[0], isPositive) as UINotificationItem;
+        if (price[2] > 0) return AddMoney("Cranes", price[2], isPositive);
+        else if (price[1] > 0) return AddMoney("Lumines", price[1], isPositive);
+        else if (price[0] > 0) return AddMoney("Cornes", price[0], isPositive);
         return null;
     }
 

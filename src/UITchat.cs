@@ -59,7 +59,7 @@ public class UITchat : MonoBehaviour {
             foreach(PlayerGroup.PlayerGroupStruct p in group.players){
                 GameObject player = NetworkServer.FindLocalObject(p.player);
                 if (player) {
-                    NetworkServer.SendToClient (player.GetComponent<NetworkIdentity> ().connectionToClient.connectionId, (short)1000, msg);
+                    NetworkServer.SendToClient (player.GetComponent<NetworkIdentity> ().connectionToClient.connectionId, 1000, msg);
                 }
             }
         }else{
@@ -117,7 +117,7 @@ public class UITchat : MonoBehaviour {
             message.sender = Player.current.netId;
             message.channel = groupChannel.activeSelf ? "group" : "global";
 
-            NetworkHandler.instance.client.Send((short)1000, message);
+            NetworkHandler.instance.client.Send(1000, message);
 
             tchatInput.text = "";
             tchatInput.Select();

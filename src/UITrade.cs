@@ -107,7 +107,7 @@ public class UITrade : MonoBehaviour {
                                     }
                                     RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[] { "Cornes", "Lumines", "Cranes" }, qties = prices };
                                     UIInventory.RemoveItemsFromPlayer (netMsg.conn, removeMessage);
-                                    AddItemsToPlayerMessage addMessage = new AddItemsToPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{(int)stockMessage.qty}, equiped = new bool[] { false }};
+                                    AddItemsToPlayerMessage addMessage = new AddItemsToPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{stockMessage.qty}, equiped = new bool[] { false }};
                                     UIInventory.AddItemsToPlayer (netMsg.conn, addMessage);   
                                     stockMessage.res = 1;                     
                                     UISkill.ServerUseSkill(skillMessage,s);
@@ -115,7 +115,7 @@ public class UITrade : MonoBehaviour {
                             }                            
                         }
                     }
-                    NetworkServer.SendToClient(netMsg.conn.connectionId, (short)2010, stockMessage);
+                    NetworkServer.SendToClient(netMsg.conn.connectionId, 2010, stockMessage);
                     return;
                 }
             }
@@ -158,7 +158,7 @@ public class UITrade : MonoBehaviour {
                             worth = referencedItem.GetRawPrice()*stockMessage.qty+(int) (discount*referencedItem.GetRawPrice()*stockMessage.qty);
                             if(stockMessage.qty > 0 && UIInventory.ServerPlayerHasItem(netMsg.conn.connectionId, referencedItem.name, stockMessage.qty) && st.AddStock(referencedItem, stockMessage.qty)){
                                 worth = (int)(worth * st.tradeSellRate);
-                                RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{(int)stockMessage.qty}, allowEquiped = true};
+                                RemoveItemsFromPlayerMessage removeMessage = new RemoveItemsFromPlayerMessage{cid = p.cid, items = new string[]{stockMessage.item}, qties = new int[]{stockMessage.qty}, allowEquiped = true};
                                 UIInventory.RemoveItemsFromPlayer (netMsg.conn, removeMessage);
                                 AddItemsToPlayerMessage addMessage = new AddItemsToPlayerMessage{cid = p.cid, items = new string[]{"Cornes", "Lumines", "Cranes"}, qties = Item.GetPrice(worth)};
                                 UIInventory.AddItemsToPlayer (netMsg.conn, addMessage);    
@@ -170,11 +170,11 @@ public class UITrade : MonoBehaviour {
                 }
             }
         }
-        NetworkServer.SendToClient(netMsg.conn.connectionId, (short)2011, stockMessage);
+        NetworkServer.SendToClient(netMsg.conn.connectionId, 2011, stockMessage);
     }
     public void ShowBuyingPanel () {             
         ListenStockMessage message = new ListenStockMessage { stockId = stock.stockId };
-        NetworkHandler.instance.client.Send ((short)2100, message);
+        NetworkHandler.instance.client.Send (2100, message);
     }
 
     public void ShowSellingPanel () {
@@ -188,7 +188,7 @@ public class UITrade : MonoBehaviour {
             UITradeItem tradeItem = prefab.GetComponent<UITradeItem>();
             int price = inventoryItem.item.GetRawPrice() + (int)(GetItemDiscount(inventoryItem.item)*inventoryItem.item.GetRawPrice());
             price = (int)(price * stock.tradeSellRate);
-            tradeItem.Init(inventoryItem.item, (int) inventoryItem.quantity, price, true);
+            tradeItem.Init(inventoryItem.item, inventoryItem.quantity, price, true);
         }
     }
 
@@ -205,7 +205,7 @@ public class UITrade : MonoBehaviour {
         btnSell.gameObject.SetActive(sell);
         stock = s;
         ListenStockMessage message = new ListenStockMessage { stockId = stock.stockId };
-        NetworkHandler.instance.client.Send ((short)2100, message);
+        NetworkHandler.instance.client.Send (2100, message);
     }
 
     public void Close () {
@@ -213,7 +213,7 @@ public class UITrade : MonoBehaviour {
         if(stock){
             DontListenStockAnymoreMessage message = new DontListenStockAnymoreMessage ();
             message.stockId = stock.stockId;
-            NetworkHandler.instance.client.Send ((short)2101, message);
+            NetworkHandler.instance.client.Send (2101, message);
         }    
     }
 
@@ -268,7 +268,7 @@ public class UITrade : MonoBehaviour {
         }
         if (qty <= tradeItem.maxQty && qty > 0) {
             BuyItemMessage message = new BuyItemMessage { stockId = stock.stockId, item = tradeItem.item.name, qty = qty};
-            NetworkHandler.instance.client.Send ((short)2010, message);
+            NetworkHandler.instance.client.Send (2010, message);
         }
     }
 
@@ -281,7 +281,7 @@ public class UITrade : MonoBehaviour {
         }        
         if (qty <= tradeItem.maxQty && qty > 0) {
             SellItemMessage message = new SellItemMessage { stockId = stock.stockId, item = tradeItem.item.name, qty = qty};
-            NetworkHandler.instance.client.Send ((short)2011, message);
+            NetworkHandler.instance.client.Send (2011, message);
             Debug.Log("send msg");
         }
     }
