@@ -7,12 +7,11 @@ public class DrinkAction : NetworkAction
 
     public static void DrinkOnServer(Player p, string drinkType)
     {
-        Player pl = p.GetComponent<Player>();
-        pl.Networkthirst = 100.0f;
+        p.Networkthirst = 100.0f;
 
         if (drinkType == "eau salée")
         {
-            pl.Networklife = p.life - p.life * 0.30f;
+            p.Networklife = p.life - p.life * 0.30f;
         }
     }
 
@@ -46,9 +45,9 @@ public class DrinkAction : NetworkAction
     {
         base.OnClientAction(player);
 
-        GameObject playerO = ClientScene.FindLocalObject(player);
-        Player playS=playerO.GetComponent<Player>();
-        if(playS.isLocalPlayer)
+        GameObject playerObj = ClientScene.FindLocalObject(player);
+        Player pl=playerObj.GetComponent<Player>();
+        if(pl.isLocalPlayer)
         {
             DrinkOnClient(this.drinkType);
         }
