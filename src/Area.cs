@@ -196,17 +196,17 @@ public class Area : MonoBehaviour {
                 if (NetworkHandler.instance.isServer)
                 {
                     // Verify if other players use instanced spawn
-                    bool isStillUsed = true;
+                    bool isUnused = true;
                     foreach (Player p in players)
                     {
                         if (ei.instanceId == p.GetComponent<NetworkEntity>().instanceId)
                         {
-                            isStillUsed = false;
+                            isUnused = false;
                             break;
                         }
                     }
 
-                    if (isStillUsed)
+                    if (isUnused)
                     {
                         // Destroy spawn instance
                         AreaSpawn[] spawns = GetComponentsInChildren<AreaSpawn>(true);

@@ -147,23 +147,23 @@ public class Building : NetworkBehaviour, IPointerClickHandler, IPointerEnterHan
             };
             UIInventory.RemoveItemsFromPlayer(playerRepairConnection, removeMsg);
 
-            UseSkillMessage repairMsg = new UseSkillMessage
+            UseSkillMessage useSkillMsg = new UseSkillMessage
             {
                 user = this.repairMsg.player,
                 target = this.repairMsg.player,
                 title = "Construction"
             };
 
-            Skill repairSkill = UISkill.ServerGetSkill(repairMsg.title, repairMsg.user);
+            Skill repairSkill = UISkill.ServerGetSkill(useSkillMsg.title, useSkillMsg.user);
             if (!repairSkill)
             {
-                UISkill.ServerAddSkillToPlayer(playerRepairConnection, repairMsg.title);
-                repairSkill = UISkill.ServerGetSkill(repairMsg.title, repairMsg.user);
+                UISkill.ServerAddSkillToPlayer(playerRepairConnection, useSkillMsg.title);
+                repairSkill = UISkill.ServerGetSkill(useSkillMsg.title, useSkillMsg.user);
             }
 
             timeBeforeRepair = 2 - Mathf.Log(repairSkill.level);
 
-            UISkill.ServerUseSkill(repairMsg, repairSkill);
+            UISkill.ServerUseSkill(useSkillMsg, repairSkill);
         }
 
         repairMsg.res = hasNeededItems;

@@ -10,9 +10,9 @@ public class BuildingSchemeItem : Item
     public static void OnServerBuildFromScheme(NetworkMessage netMsg)
     {
         BuildFromSchemeMessage msg = netMsg.ReadMessage<BuildFromSchemeMessage>();
-        int cid = netMsg.conn.connectionId;
+        int connectionId = netMsg.conn.connectionId;
         // xml cache
-        XmlDocument netDoc = (XmlDocument)Game.players[cid];
+        XmlDocument netDoc = (XmlDocument)Game.players[connectionId];
         // find item
         foreach (XmlNode _item in netDoc.GetElementsByTagName("item"))
         {
@@ -86,7 +86,7 @@ public class BuildingSchemeItem : Item
                     }
 
                     // response
-                    NetworkServer.SendToClient(cid, 2500, msg);
+                    NetworkServer.SendToClient(connectionId, 2500, msg);
                     break;
                 }
             }

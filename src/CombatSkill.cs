@@ -314,21 +314,21 @@ public class CombatSkill : Skill {
 		float strenthSkill = this.skillStrength * (1f + Mathf.Log(this.level));
 
 		if (targetBuilding) {
-			float B16D1 = strenthSkill + weaponStrength - armor;
-			float B16D2 = this.skillElementalDamages * (1f + Mathf.Log (this.level)) - magicArmor;
+			float physicalDamages = strenthSkill + weaponStrength - armor;
+			float elementalDamages = this.skillElementalDamages * (1f + Mathf.Log (this.level)) - magicArmor;
 
 			// The roll runs from skill strength up to the sum of physical and elemental damage. If
 			// armour brings the sum below the lower bound, Random.Range still returns a value
 			// between the two.
-			damages = UnityEngine.Random.Range (strenthSkill, B16D1 + B16D2);
+			damages = UnityEngine.Random.Range (strenthSkill, physicalDamages + elementalDamages);
 		}
 		else {
 			// For example, strength 10, stamina 5, skill 4 and weapon 6 give 2 * 10 = 20, minus
 			// armour. A building attacker has no stats: its ratios count as 1.
-			float B15D1 = (attackerEntity ? attackerEntity.strength / targetEntity.stamina : 1f) * (strenthSkill + weaponStrength) - armor;
-			float B15D2 = (attackerEntity ? attackerEntity.mind / targetEntity.mind : 1f) * (this.skillElementalDamages * (1f + Mathf.Log(this.level))) - magicArmor;
+			float physicalDamages = (attackerEntity ? attackerEntity.strength / targetEntity.stamina : 1f) * (strenthSkill + weaponStrength) - armor;
+			float elementalDamages = (attackerEntity ? attackerEntity.mind / targetEntity.mind : 1f) * (this.skillElementalDamages * (1f + Mathf.Log(this.level))) - magicArmor;
 
-			damages = UnityEngine.Random.Range (strenthSkill, B15D1 + B15D2);
+			damages = UnityEngine.Random.Range (strenthSkill, physicalDamages + elementalDamages);
 		}
 
 		// Ranged weapons hand the damage to the projectile, which skips the hit roll and critical

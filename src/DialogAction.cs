@@ -201,8 +201,8 @@ public class DialogAction : MonoBehaviour
     
     public XmlNodeList GetCharacterVars ( Player p )
     {
-		int cid = p.connectionToClient.connectionId;
-		XmlDocument xmlDoc = (XmlDocument)Game.players[cid];
+		int connId = p.connectionToClient.connectionId;
+		XmlDocument xmlDoc = (XmlDocument)Game.players[connId];
 		XmlNodeList vars = xmlDoc.GetElementsByTagName("var");
     
 		return vars;
@@ -210,8 +210,8 @@ public class DialogAction : MonoBehaviour
 
 	private void SetCharacterVar ( Player p, string id, string val, bool global = false )
     {
-		int cid = p.connectionToClient.connectionId;
-		XmlDocument xmlDoc = (XmlDocument)Game.players[cid];
+		int connId = p.connectionToClient.connectionId;
+		XmlDocument xmlDoc = (XmlDocument)Game.players[connId];
 		XmlNodeList vars = xmlDoc.GetElementsByTagName("var");
 
 		// special variables

@@ -150,13 +150,13 @@ public class EntityEffect : NetworkBehaviour {
 		if (spawnEffect) {
 			spawned = GameObject.Instantiate (spawnEffect.gameObject) as GameObject;
 			EntityEffect[] components = spawned.GetComponents<EntityEffect> ();
-			bool activated = false;
+			bool anyActivated = false;
 			foreach (EntityEffect e in components) {
 				e.ServerApplyEffect (ent);
-				if (e.activated) activated = true;
+				if (e.activated) anyActivated = true;
 			}
 			// The spawned effect is networked only if at least one of its components triggered.
-			if (activated) NetworkServer.Spawn (spawned);
+			if (anyActivated) NetworkServer.Spawn (spawned);
 		}
 		if (duration >= 0) {
 			Util.AddComponent<EntityEffect>(new GameObject("DurationEffect") {

@@ -12,15 +12,15 @@ public class UICraftItem : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
         this.item = item;
 
         // Get current inventory
-        var ii = UIInventory.instance.GetUIInventoryItem(item, 0, false);
-        int i = 0;
-        if (ii)
+        var inventoryItem = UIInventory.instance.GetUIInventoryItem(item, 0, false);
+        int ownedQty = 0;
+        if (inventoryItem)
         {
-            i = ii.quantity;
+            ownedQty = inventoryItem.quantity;
         }
 
-        quantity.text = i + "/" + neededQty;
-        if (i < neededQty)
+        quantity.text = ownedQty + "/" + neededQty;
+        if (ownedQty < neededQty)
         {
             quantity.color = Color.red;
         }
