@@ -177,7 +177,7 @@ public class NetworkHandler : NetworkManager {
             // Get document of the player
             XmlDocument doc = (XmlDocument)Game.players [conid];
             XmlNode pdoc = doc.GetElementsByTagName ("character") [0];
-            // Destroy all effects on player
+            // Stop all effects on player
             foreach (GameObject obj in GameObject.FindGameObjectsWithTag("Effect"))
             {
                 EntityEffect eff = obj.GetComponent<EntityEffect> ();
@@ -288,19 +288,19 @@ public class NetworkHandler : NetworkManager {
     }
 
     /// <summary>
-    /// Wait for the player data to be saved and destroy then the game object
+    /// Wait for the player data to be saved
     /// </summary>
     public IEnumerator WaitForPlayerSaved(WWWForm form)
     {
-        UnityWebRequest wwwmoney = UnityWebRequest.Post (PlayerPrefs.GetString("web_path") + "save_character.php", form);
-        yield return wwwmoney.SendWebRequest ();
+        UnityWebRequest www = UnityWebRequest.Post (PlayerPrefs.GetString("web_path") + "save_character.php", form);
+        yield return www.SendWebRequest ();
         // Returning data
-        if (wwwmoney.isNetworkError || wwwmoney.isHttpError)
+        if (www.isNetworkError || www.isHttpError)
         {
-            Debug.Log (wwwmoney.error);
+            Debug.Log (www.error);
         } else
         {
-            Debug.Log (wwwmoney.downloadHandler.text);
+            Debug.Log (www.downloadHandler.text);
         }
     }
 

@@ -80,9 +80,9 @@ public class Stock : MonoBehaviour{
     [Tooltip("Objets disponibles à l'achat")]
     public Item[] buyableItems;
     [Tooltip("Prix de vente des objets par rapport aux prix initiaux")]
-    public float tradeSellRate = 1f; // Price rate when player buy
+    public float tradeSellRate = 1f; // Price rate when player sell
     [Tooltip("Prix d'achat des objets par rapport aux prix initiaux")]
-    public float tradeBuyRate = 1f; // Price rate when player sell
+    public float tradeBuyRate = 1f; // Price rate when player buy
     [Tooltip("Réapprovisionnement actif ?")]
     public bool reloadQuantities = false;
     public List<NetworkConnection> listeners = new List<NetworkConnection>();

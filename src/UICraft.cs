@@ -179,7 +179,7 @@ public class UICraft : MonoBehaviour
         float duration = Mathf.Max(1, recipe.time - 4f * Mathf.Log(craftSkill.level));
         yield return new WaitForSeconds(duration);
 
-        // Remove products from inventory
+        // Remove ingredients from inventory
         var rItems = new RemoveItemsFromPlayerMessage();
         List<string> names = new List<string>();
         List<int> quantities = new List<int>();
