@@ -64,7 +64,7 @@ public class Entity : NetworkBehaviour, IPointerClickHandler, IPointerEnterHandl
 
 	public virtual void Start() {
 		if (!isServer) {
-			// name
+			// hp bar
 			hpBar = UIGame.instance.AddProgressBar(life / lifeMax, 25, Color.green, Color.red, gameObject, new Vector3(0, 0.85f, 0));
 
 			// title

@@ -103,7 +103,7 @@ public class Item : MonoBehaviour {
             strUsage = "0";
         }
 
-        // get player inventory
+        // get player network identity
         NetworkIdentity identity = player.GetComponent<NetworkIdentity>();
 
         if (usageMode)

@@ -77,8 +77,7 @@ public class EquipItemMessage : MessageBase
   public EquipItemMessage() {}
 
   /// <summary>
-  /// Field order here must match Deserialize exactly; offset is packed as an unsigned value, so a
-  /// negative offset does not survive as written.
+  /// Field order here must match Deserialize exactly.
   /// </summary>
   public override void Serialize (NetworkWriter writer)
   {

@@ -81,7 +81,7 @@ public class Motion : NetworkBehaviour {
 	public static void OnServerMoveTo(NetworkMessage netMsg) {
 		MoveToMessage msg = netMsg.ReadMessage<MoveToMessage>();
 		
-		// send to server
+		// find the entity
 		GameObject entityObject = NetworkServer.FindLocalObject(msg.entity);
 		
 		if (entityObject && entityObject.GetComponent<NetworkIdentity>().connectionToClient == netMsg.conn) {
@@ -131,7 +131,7 @@ public class Motion : NetworkBehaviour {
 	public static void OnServerMove(NetworkMessage netMsg) {
 		MotionMessage msg = netMsg.ReadMessage<MotionMessage>();
 		
-		// send to server
+		// find the entity
 		GameObject entityObject = NetworkServer.FindLocalObject(msg.entity);
 		
 		if (entityObject && entityObject.GetComponent<NetworkIdentity>().connectionToClient == netMsg.conn) {
@@ -499,7 +499,7 @@ public class Motion : NetworkBehaviour {
 
 				// send to server only if change (floor to 100 / Mathf.Approximately is not good enought)
 				if (lastDir != orientation && nodesToFollow == null) {
-					// send message to all players
+					// send message to the server
 					MotionMessage msg = new MotionMessage();
 					msg.entity = netId;
 					msg.move = (orientation != 0);
