@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Account jobs, run as a player would through the host against the server and the web API stand-in.</summary>
+    /// <summary>Account tests, run as a player would through the host against the server and the web API stand-in.</summary>
     [Collection("game")]
     public class AccountTests
     {

@@ -5,11 +5,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Item and trade jobs, played through the host against the server and the web API stand-in.</summary>
+    /// <summary>Item and trade tests, played through the host against the server and the web API stand-in.</summary>
     [Collection("game")]
     public class ItemTests
     {
-        const string Inv = "/Canvas/Inventaire", Shop = "/Canvas/Marchand", Choice = "/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)";
+        const string Inv = "/Canvas/Inventaire";
         readonly GameServer game;
         public ItemTests(GameServer game) { this.game = game; }
 
@@ -334,7 +334,7 @@ namespace Tests
             c.Move("Horizontal", 1, 0.5);
             c.Menu("Discuter");
             c.Shows("/Canvas/Discussion", "Avez-vous du travail");
-            c.Send("click \"" + "/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)" + "\"");
+            c.Send("click \"/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)\"");
             c.Shows("/Canvas/Discussion", "J'y vais.");
             c.Send("click \"/Canvas/Discussion/Contenu/ChoixDiscussion(Clone)\"");
         }

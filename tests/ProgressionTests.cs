@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Progression, building and window jobs (26 to 34), run as players would through the host.</summary>
+    /// <summary>Progression, building and window tests, run as players would through the host.</summary>
     [Collection("game")]
     public class ProgressionTests
     {
@@ -121,7 +121,7 @@ namespace Tests
             Assert.DoesNotContain("Unknown message", leader.Tail(100000));
         }
 
-        /// <summary>Jobs 29 to 31 in one chain: a second building of the same kind in the world would be clicked instead of the floating one.</summary>
+        /// <summary>Building, repairing and stocking in one chain: a second building of the same kind in the world would be clicked instead of the floating one.</summary>
         [Fact]
         public void BuildingFromASchemeThenRepairingAndStockingIt()
         {
@@ -202,7 +202,7 @@ namespace Tests
         }
     }
 
-    /// <summary>What a player types for the progression jobs.</summary>
+    /// <summary>What a player types for the progression tests.</summary>
     static class ProgressionTyping
     {
         public static void Press(this Proc c, string axis)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Server and world jobs, run through the host against the server and the web API stand-in.</summary>
+    /// <summary>Server and world tests, run through the host against the server and the web API stand-in.</summary>
     [Collection("game")]
     public class WorldTests
     {
@@ -234,8 +234,8 @@ namespace Tests
             return File.ReadAllText(file);
         }
 
-        /// <summary>Creates the character (or takes its last save), changes the save, puts it where the server lists
-        /// a TAG object (if given), and plays it again; returns once the client lists its player.</summary>
+        /// <summary>Creates the character (or takes its last save), changes the save, puts it in the forest where the
+        /// server lists the entity named at (if given), and plays it again; returns once the client lists its player.</summary>
         public static Proc Replay(this GameServer game, string name, string at, Func<string, string> change, bool create = true)
         {
             if (create) game.Player(name).Dispose();
