@@ -175,20 +175,20 @@ namespace WebApi
                 return Answer("<response res=\"0\" msg=\"" + why + "\"/>", "name=" + name + " " + why);
             int id = NextId("character", i => File.Exists(CharacterPath(i.ToString())));
             XmlDocument doc = new XmlDocument();
-            XmlElement c0 = doc.CreateElement("character");
-            doc.AppendChild(c0);
-            c0.SetAttribute("id", id.ToString());
-            c0.SetAttribute("uid", user);
-            c0.SetAttribute("id_user", user);
-            c0.SetAttribute("name", name);
-            c0.SetAttribute("gender", gender);
-            c0.SetAttribute("skin_color", f["skin_color"] ?? "");
-            c0.SetAttribute("hair", f["hair"] ?? "");
-            c0.SetAttribute("hair_color", f["hair_color"] ?? "");
+            XmlElement character = doc.CreateElement("character");
+            doc.AppendChild(character);
+            character.SetAttribute("id", id.ToString());
+            character.SetAttribute("uid", user);
+            character.SetAttribute("id_user", user);
+            character.SetAttribute("name", name);
+            character.SetAttribute("gender", gender);
+            character.SetAttribute("skin_color", f["skin_color"] ?? "");
+            character.SetAttribute("hair", f["hair"] ?? "");
+            character.SetAttribute("hair_color", f["hair_color"] ?? "");
             Dictionary<string, string> settings = ReadSettings();
             foreach (string[] kv in NewCharacterValues)
-                c0.SetAttribute(kv[0], settings.TryGetValue(kv[0], out string v) ? v : kv[1]);
-            EnsureContainers(c0);
+                character.SetAttribute(kv[0], settings.TryGetValue(kv[0], out string v) ? v : kv[1]);
+            EnsureContainers(character);
             Program.SaveFile(CharacterPath(id.ToString()), doc);
             return Answer("<response res=\"1\" cid=\"" + id + "\"/>", "uid=" + user + " name=" + name + " cid=" + id);
         }
