@@ -59,7 +59,6 @@ namespace UnityEngine
         {
             var tex = new Texture2D(name);
             Sprite s = Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f), 100f);
-            s.m_Name = name;
             return s;
         }
 

@@ -48,9 +48,6 @@ namespace UnityEngine
             if (a != null) s_Posted.Enqueue(a);
         }
 
-        /// <summary>Stand-in helper: loads Scenes/&lt;name&gt;.xml now (the host's first scene).</summary>
-        public static void LoadScene(string name) => SceneManager.LoadSceneNow(name);
-
         /// <summary>One frame, with Time.deltaTime = the real time since the previous Step.</summary>
         public static void Step()
         {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Key codes (the ones used, with Unity's values).</summary>
+    /// <summary>Key codes (a few, with Unity's values).</summary>
     public enum KeyCode
     {
         None = 0,

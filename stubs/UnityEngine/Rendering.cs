@@ -140,12 +140,6 @@ namespace UnityEngine {
         public void Update(float deltaTime) {
         }
 
-        /// <summary>The value last set for a parameter, or null (for the stand-in's host and tests).</summary>
-        internal object GetValue(string name) {
-            object value;
-            return values.TryGetValue(name, out value) ? value : null;
-        }
-
         /// <summary>
         /// Parameter names of a placeholder controller: its public member "parameters" (strings, or objects with
         /// a name) if it has one, else none.

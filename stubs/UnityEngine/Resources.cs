@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, GameObject> s_Prefabs = new Dictionary<string, GameObject>();
         private static readonly Dictionary<(string, Type), Object> s_Assets = new Dictionary<(string, Type), Object>();
-        private static readonly HashSet<string> s_Loading = new HashSet<string>();
 
         public static Object Load(string path) => Load(path, typeof(Object));
 
@@ -75,20 +74,11 @@ namespace UnityEngine
             lock (s_Prefabs)
             {
                 if (s_Prefabs.TryGetValue(path, out GameObject cached)) return cached;
-                s_Loading.Add(path);
             }
-            GameObject go;
-            try
+            GameObject go = SceneLoader.LoadPrefab(file, path, built =>
             {
-                go = SceneLoader.LoadPrefab(file, path, built =>
-                {
-                    lock (s_Prefabs) s_Prefabs[path] = built;
-                });
-            }
-            finally
-            {
-                lock (s_Prefabs) s_Loading.Remove(path);
-            }
+                lock (s_Prefabs) s_Prefabs[path] = built;
+            });
             if ((object)go == null) lock (s_Prefabs) s_Prefabs.Remove(path);
             return go;
         }

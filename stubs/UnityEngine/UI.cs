@@ -59,7 +59,7 @@ namespace UnityEngine.UI {
             set { m_FillAmount = Mathf.Clamp01(value); }
         }
 
-        /// <summary>Sizes the picture to its sprite (placeholder sprites have no size, so the size stays).</summary>
+        /// <summary>Sizes the picture to its sprite (the stand-in leaves the size as it is).</summary>
         public void SetNativeSize() {
         }
     }
