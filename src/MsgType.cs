@@ -1,6 +1,6 @@
 /// <summary>
-/// Numbers of the messages the server sends to the clients, as the client registers its handlers for
-/// them (UIGame). Declared in the global namespace, so it is the one found before
+/// Numbers of messages, named as the client registers its handlers for them (UIGame); several also go
+/// from the client to the server. Declared in the global namespace, so it is the one found before
 /// UnityEngine.Networking.MsgType.
 /// </summary>
 public enum MsgType : short

@@ -165,7 +165,7 @@ public class Skill : NetworkBehaviour {
     }
 
     /// <summary>
-    /// The copy of this skill spawned for owner, or this one when none is in the scene.
+    /// The copy of this skill spawned for user, or this one when none is in the scene.
     /// </summary>
     Skill FindSpawnedSkill(NetworkInstanceId user) {
         if (owner == user) return this;
