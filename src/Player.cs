@@ -439,7 +439,6 @@ public class Player : Entity, IPointerClickHandler {
 		Vector2 screenPosition = Camera.main.WorldToScreenPoint(transform.position);
 		MapNode start = map.GetNode(screenPosition.x * map.width / Screen.width, screenPosition.y * map.height / Screen.height);
 		MapNode end = map.GetNode(Input.mousePosition.x * map.width / Screen.width, Input.mousePosition.y * map.height / Screen.height);
-		Motion motion = GetComponent<Motion>();
 		StartCoroutine(AStar.Search(start, end, map, 1, OnPathFound, gameObject));
 	}
 

@@ -314,7 +314,6 @@ public class PlayerGroup : NetworkBehaviour {
 			if (flag) {
 
 				Vector2 screenPos = RectTransformUtility.WorldToScreenPoint(Camera.main, new Vector3(flagPos.x,flagPos.y,0f));
-				Vector2 centerScreenPos = new Vector2(Screen.width / 2, Screen.height / 2);
 			
 				flag.GetComponent<RectTransform>().anchoredPosition = new Vector2(Mathf.Clamp(screenPos.x, 0, Screen.width), Mathf.Clamp(screenPos.y, 0, Screen.height));
 				Debug.Log(screenPos);

@@ -67,7 +67,6 @@ public class UISkill : MonoBehaviour
     public static void OnServerSetSkillIndex(NetworkMessage netMsg)
     {
         SkillIndexMessage msg = netMsg.ReadMessage<SkillIndexMessage>();
-        int connId = netMsg.conn.connectionId;
 
         GameObject ownerObject = NetworkServer.FindLocalObject(msg.owner);
         if (ownerObject == null)
