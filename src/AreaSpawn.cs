@@ -54,18 +54,8 @@ public class AreaSpawn : MonoBehaviour {
     }
 
     public void SpawnObjects() {
-        int i = 0;
-        foreach (GameObject spawnable in spawnables) {
-            // Spawns the owed objects, so the counter goes back to zero.
-            if (spawnable != null && spawnablesNeeded[i] != 0) {
-                int count = spawnablesNeeded[i];
-                for (int j = 0; j < count; j++) {
-                    SpawnObject(spawnable);
-                    spawnablesNeeded[i]--;
-                }
-            }
-            i++;
-        }
+        // Spawns the owed objects, so the counter goes back to zero.
+        SpawnNeededObjects();
     }
 
     public void SpawnNeededObjects() {

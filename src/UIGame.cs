@@ -466,11 +466,7 @@ public class UIGame : MonoBehaviour {
 
       // The karma bar is 147 wide with its midpoint at 73.5 for karma 0; positive karma of 50
       // gives 110.25, and negative karma of -50 gives 36.75.
-      if (Player.current.karma < 0) {
-        playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
-      } else {
-        playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
-      }
+      playerKarmaBar.sizeDelta  = new Vector2((73.5f + Player.current.karma * 73.5f / 100f), playerKarmaBar.sizeDelta.y);
       // Hunger and thirst are read as 0-100 percentages over a 147-wide bar, so 40 gives 58.8.
       playerHungerBar.sizeDelta = new Vector2(Player.current.hunger * 147f / 100, playerHungerBar.sizeDelta.y);
       playerThirstBar.sizeDelta = new Vector2(Player.current.thirst * 147f / 100, playerThirstBar.sizeDelta.y);
